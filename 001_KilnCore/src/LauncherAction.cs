@@ -1,0 +1,12 @@
+namespace Kiln.Core;
+
+/// <summary>
+/// Actions the launcher can perform.
+/// </summary>
+public enum LauncherAction
+{
+    Launch,
+    Tasks,
+    Log,
+    Show,
+}

@@ -1,0 +1,10 @@
+namespace Kiln.Core;
+
+/// <summary>
+/// Loaders outside the Forge family.
+/// </summary>
+public enum ModLoaderKind
+{
+    Fabric,
+    Quilt,
+}
