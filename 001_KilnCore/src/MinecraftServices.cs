@@ -37,7 +37,7 @@ public static class MinecraftServices
     public static async Task<NameChange> GetNameChange(string token)
     {
         var (s, j) = await Get("/minecraft/profile/namechange", token);
-        if (s != 200) throw new LauncherException(T("无法读取改名信息（HTTP " + s + "）", "Couldn't read name change info (HTTP " + s + ")"));
+        if (s != 200) throw new LauncherException(T.Invoke("无法读取改名信息（HTTP " + s + "）", "Couldn't read name change info (HTTP " + s + ")"));
         // An account that never changed its name has no changedAt, so creation time stands in and
         // NextChange then counts 30 days from creation. A missing nameChangeAllowed is read as not
         // allowed.
@@ -83,19 +83,19 @@ public static class MinecraftServices
 
         // The service reports these as documented statuses; name them for the user rather than
         // showing a bare HTTP code or the API's English sentence.
-        if (s == 400) throw new LauncherException(T("名称不合法：只能用 3～16 个字母、数字或下划线。",
+        if (s == 400) throw new LauncherException(T.Invoke("名称不合法：只能用 3～16 个字母、数字或下划线。",
             "Invalid name: use 3–16 letters, digits or underscores."));
-        if (s == 403) throw new LauncherException(T("现在还不能改名：距离上次改名需要满 30 天。",
+        if (s == 403) throw new LauncherException(T.Invoke("现在还不能改名：距离上次改名需要满 30 天。",
             "You can't change your name yet: it's been less than 30 days since the last change."));
-        if (s == 409) throw new LauncherException(T("这个名称已经被别人用了。",
+        if (s == 409) throw new LauncherException(T.Invoke("这个名称已经被别人用了。",
             "That name is already taken."));
-        if (s == 429) throw new LauncherException(T("请求过于频繁，请稍后再试。",
+        if (s == 429) throw new LauncherException(T.Invoke("请求过于频繁，请稍后再试。",
             "Too many requests. Try again in a little while."));
 
         // The service's own message is appended only for statuses not handled above, and only when
         // it has one.
         var msg = j["errorMessage"].String ?? j["details"]["status"].String ?? "";
-        throw new LauncherException(T("改名失败（HTTP " + s + "）", "Couldn't change the name (HTTP " + s + ")") + (msg.Length == 0 ? "" : "：" + msg));
+        throw new LauncherException(T.Invoke("改名失败（HTTP " + s + "）", "Couldn't change the name (HTTP " + s + ")") + (msg.Length == 0 ? "" : "：" + msg));
     }
 
     /// <summary>Which Mojang games this account owns.</summary>
@@ -105,7 +105,7 @@ public static class MinecraftServices
     public static async Task<Ownership> GetOwnership(string token)
     {
         var (s, j) = await Get("/entitlements/mcstore", token);
-        if (s != 200) throw new LauncherException(T("无法读取拥有的游戏（HTTP " + s + "）", "Couldn't read owned games (HTTP " + s + ")"));
+        if (s != 200) throw new LauncherException(T.Invoke("无法读取拥有的游戏（HTTP " + s + "）", "Couldn't read owned games (HTTP " + s + ")"));
         // Items without a name become "", which matches none of the product names below. The set
         // makes repeated entries harmless.
         var items = j["items"].Array.Select(i => i["name"].String ?? "").ToHashSet();
@@ -134,7 +134,7 @@ public static class MinecraftServices
     public static async Task<Attributes> GetAttributes(string token)
     {
         var (s, j) = await Get("/player/attributes", token);
-        if (s != 200) throw new LauncherException(T("无法读取账号状态（HTTP " + s + "）", "Couldn't read account status (HTTP " + s + ")"));
+        if (s != 200) throw new LauncherException(T.Invoke("无法读取账号状态（HTTP " + s + "）", "Couldn't read account status (HTTP " + s + ")"));
         var priv = j["privileges"];
         Ban? ban = null;
         // The pattern matches only when MULTIPLAYER is an object with at least one member, so an

@@ -36,7 +36,7 @@ public static class Modrinth
 
     // —— 目录展示工具 ——
     public static string Id(this ProjectType t) => t switch { ProjectType.Mod => "mod", ProjectType.ResourcePack => "resourcepack", ProjectType.Shader => "shader", _ => "modpack" };
-    public static string Title(this ProjectType t) => t switch { ProjectType.Mod => "Mod", ProjectType.ResourcePack => T("资源包", "Resource packs"), ProjectType.Shader => T("光影", "Shaders"), _ => T("整合包", "Modpacks") };
+    public static string Title(this ProjectType t) => t switch { ProjectType.Mod => "Mod", ProjectType.ResourcePack => T.Invoke("资源包", "Resource packs"), ProjectType.Shader => T.Invoke("光影", "Shaders"), _ => T.Invoke("整合包", "Modpacks") };
     /// <summary>
     /// Modpacks have no target folder, so this returns an empty string for them.
     /// </summary>

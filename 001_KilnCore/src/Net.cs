@@ -79,9 +79,9 @@ public static class Net
         var source = kind == Kind.VersionList
             ? LauncherSettings.Shared.VersionListSource
             : LauncherSettings.Shared.FileSource;
-        // Any setting other than Mirror puts the official URL first and keeps the mirror as the
+        // Any setting other than MirrorFirst puts the official URL first and keeps the mirror as the
         // fallback.
-        if (source != DownloadSource.Mirror) return new[] { url, mirror };
+        if (source != DownloadSource.MirrorFirst) return new[] { url, mirror };
         return new[] { mirror, url };
     }
 

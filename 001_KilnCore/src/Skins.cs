@@ -63,7 +63,7 @@ public static class Skins
         if (File.Exists(png) && (DateTime.UtcNow - File.GetLastWriteTimeUtc(png)).TotalSeconds < 86400)
             return (png, File.Exists(meta));
 
-        var (status, look) = await Net.request("https://api.mojang.com/users/profiles/minecraft/" + name);
+        var (status, look) = await Net.request("https://api.mojang.com/users/profiles/minecraft/" + name, "GET");
         if (status != 200 || look["id"].String is not { } id)
             throw new LauncherException(T.Invoke("没有名为 " + name + " 的正版玩家", "There's no Minecraft player named " + name));
         var session = await Net.json("https://sessionserver.mojang.com/session/minecraft/profile/" + id);
@@ -86,7 +86,7 @@ public static class Skins
             throw new LauncherException(T.Invoke(name + " 使用的是默认皮肤", name + " uses a default skin"));
         Directory.CreateDirectory(cache);
         // Texture URLs may come back as http; they are rewritten to https before download.
-        var image = await Net.data(url.Replace("http://", "https://"));
+        var image = await Net.data([url.Replace("http://", "https://")]);
         File.WriteAllBytes(png, image);
         // And whether that player uses the slim (Alex) model.
         var slim = doc["textures"]["SKIN"]["metadata"]["model"].String == "slim";
@@ -173,7 +173,7 @@ public static class Skins
     /// <summary>Reads the active skin and capes from a player's Minecraft profile.</summary>
     public static async Task<MinecraftProfile> Profile(string token)
     {
-        var (status, doc) = await Net.request(Services, headers: new() { ["Authorization"] = "Bearer " + token });
+        var (status, doc) = await Net.request(Services, "GET", headers: new Dictionary<string, string> { ["Authorization"] = "Bearer " + token });
         if (status != 200)
             throw new LauncherException(T.Invoke($"无法读取玩家档案（HTTP {status}）", $"Couldn't read the player profile (HTTP {status})"));
         // If no skin is ACTIVE, skin is null-like and both the URL and the slim flag read from it
@@ -216,7 +216,7 @@ public static class Skins
         var (status, doc) = await Net.request(
             "https://api.minecraftservices.com/minecraft/profile/skins", "POST",
             body.ToArray(), "multipart/form-data; boundary=" + boundary,
-            new() { ["Authorization"] = "Bearer " + token });
+            new Dictionary<string, string> { ["Authorization"] = "Bearer " + token });
         // The service's errorMessage is preferred; the HTTP status is shown only when it sends
         // none.
         if (status != 200)
@@ -228,7 +228,7 @@ public static class Skins
     {
         var status = (await Net.request(
             Services + "/skins/active", "DELETE",
-            headers: new() { ["Authorization"] = "Bearer " + token })).Status;
+            headers: new Dictionary<string, string> { ["Authorization"] = "Bearer " + token })).Status;
         // Both 200 and 204 count as success for DELETE and PUT here.
         if (status != 200 && status != 204)
             throw new LauncherException($"HTTP {status}");
@@ -244,12 +244,12 @@ public static class Skins
             var body = Json.From(new Dictionary<string, Json> { ["capeId"] = Json.Of(id) }).Data(pretty: false);
             status = (await Net.request(
                 Services + "/capes/active", "PUT", body, "application/json",
-                new() { ["Authorization"] = "Bearer " + token })).Status;
+                new Dictionary<string, string> { ["Authorization"] = "Bearer " + token })).Status;
         }
         else
             status = (await Net.request(
                 Services + "/capes/active", "DELETE",
-                headers: new() { ["Authorization"] = "Bearer " + token })).Status;
+                headers: new Dictionary<string, string> { ["Authorization"] = "Bearer " + token })).Status;
         if (status != 200 && status != 204)
             throw new LauncherException($"HTTP {status}");
     }

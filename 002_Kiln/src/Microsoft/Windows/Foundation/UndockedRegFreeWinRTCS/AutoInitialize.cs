@@ -1,6 +1,6 @@
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
-    using System.Runtime.CompilerServices;
+    using global::System.Runtime.CompilerServices;
 
     /// <summary>Static initializer for UndockedRegFreeWinRTCS generated code.</summary>
     internal class AutoInitialize
@@ -9,10 +9,10 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
         {
             // Both variables must be set before the runtime is loaded, since they tell it where to
             // find its files and which process set them.
-            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", System.AppContext.BaseDirectory);
-            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID", System.Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", global::System.AppContext.BaseDirectory);
+            global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID", global::System.Environment.ProcessId.ToString(global::System.Globalization.CultureInfo.InvariantCulture));
             // Loads the Windows App Runtime for this process.
-            global::Microsoft.Windows.ApplicationModel.DynamicDependency.NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
+            global::Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         }
     }
 }

@@ -1,7 +1,7 @@
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
-    using System.Runtime.InteropServices;
-    using System.Runtime.Versioning;
+    using global::System.Runtime.InteropServices;
+    using global::System.Runtime.Versioning;
 
     internal static class NativeMethods
     {

@@ -1,6 +1,6 @@
 namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
 {
-    using System.Runtime.CompilerServices;
+    using global::System.Runtime.CompilerServices;
 
     /// <summary>Static initializer for WindowsAppSDK generated code.</summary>
     internal class AutoInitialize

@@ -1,0 +1,7 @@
+namespace Kiln.Core.Tests;
+
+public class SettingsTests
+{
+    [Fact]
+    public void Placeholder() => Assert.True(true);
+}
