@@ -71,17 +71,17 @@ public static class ForgeInstaller
         if (!File.Exists(vjson))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(vjson)!);
-            await Downloader.Fetch(new DownloadItem(game.Url, vjson, game.Sha1, Kind: Net.Kind.VersionList), null, null, job.Token);
+            await Downloader.Fetch(new DownloadItem(game.Url, vjson, game.Sha1, kind: Net.Kind.VersionList), null, null, job.Token);
         }
         var vanilla = new McInstance(folder, game.Id);
         // 先补齐原版游戏本体：
         // 模组安装器会假定基础版 jar / 资源 / 原版库已经就绪，
         // 不能只写一个 version json 就指望后续启动时自愈。
-        await Installer.CompleteFiles(vanilla, job, 0, InstallStages, repairClientLibraries: false);
+        await Installer.CompleteFiles(vanilla, job, 0, InstallStages, quick: true);
 
         job.Enter(T.Invoke($"下载 {kind.Id()} 安装器", $"Downloading the {kind.Id()} installer"), 3, InstallStages);
         var installer = Path.Combine(Paths.Cache, $"{kind.Id().ToLowerInvariant()}-{version}-installer.jar");
-        await Downloader.Fetch(new DownloadItem(kind.InstallerUrl(version), installer, Kind: Net.Kind.File), null, null, job.Token);
+        await Downloader.Fetch(new DownloadItem(kind.InstallerUrl(version), installer, kind: Net.Kind.File), null, null, job.Token);
         var profileBytes = Zip.Read(installer, "install_profile.json")
             ?? throw new LauncherException(T.Invoke("安装器中缺少 install_profile.json", "install_profile.json is missing from the installer"));
         var profile = Json.Parse(Encoding.UTF8.GetString(profileBytes)
@@ -157,7 +157,7 @@ public static class ForgeInstaller
             string? url = artifact["url"].String;
             if (!string.IsNullOrEmpty(url))
                 libraryItems.Add(new DownloadItem(url, localPath, artifact["sha1"].String,
-                    artifact["size"].Double is { } size ? (long)size : null, Kind: Net.Kind.File));
+                    artifact["size"].Double is { } size ? (long)size : null, kind: Net.Kind.File));
             else if (!File.Exists(localPath))
             {
                 try { Zip.Extract(installer, "maven/" + path, localPath); }

@@ -153,7 +153,7 @@ public static class Localization
     /// Chinese text; <paramref name="en"/> is used when the language is English,
     /// otherwise the text goes through <see cref="Localizer.Traditional"/> first.
     /// </summary>
-    public static string T(string zh, string en) => Localizer.Shared.Language switch
+    public static string T(this string zh, string en) => Localizer.Shared.Language switch
     {
         AppLanguage.ZhHans => zh,
         AppLanguage.ZhHant => Localizer.Shared.Traditional(zh),

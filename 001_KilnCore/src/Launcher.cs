@@ -86,7 +86,7 @@ public static class Launcher
             throw new LauncherException(T.Invoke("游戏路径中不能包含 !（" + instance.Dir + "）", "The game path can't contain ! (" + instance.Dir + ")"));
         if (instance.Error is { } error)
             throw new LauncherException(T.Invoke("该版本存在问题：" + error, "This instance is broken: " + error));
-        if (account.Kind == AccountKind.Offline && AccountStore.ValidateOffline(account.Name) is { } usernameError)
+        if (account.Kind == Account.AccountKind.Offline && AccountStore.ValidateOffline(account.Name) is { } usernameError)
             throw new LauncherException(usernameError);
     }
 
@@ -169,7 +169,7 @@ public static class Launcher
         return (int)Math.Max(1.0, memoryGb) * 1024;
     }
 
-    static ulong TotalPhysicalBytes
+    internal static ulong TotalPhysicalBytes
     {
         get
         {

@@ -408,4 +408,82 @@ public static class Modpack
     }
 
     public sealed record ExportResult(int Linked, int Embedded);
+
+    /// <summary>
+    /// Writes the chosen top-level items of the instance as a Modrinth .mrpack. Mods, resource
+    /// packs and shaders that Modrinth knows by hash are listed with their download link; every
+    /// other file is packed under overrides/. The pack is written beside the output and moved
+    /// there only when complete, so a failed or cancelled export leaves no file.
+    /// </summary>
+    public static async Task<ExportResult> Export(McInstance instance, string name, string version, string summary, IReadOnlySet<string> include, string output, Job job)
+    {
+        var ct = job.Token;
+        var root = instance.GameDir;
+        var options = new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint, IgnoreInaccessible = true };
+        var files = include.Order(StringComparer.OrdinalIgnoreCase).SelectMany(item =>
+        {
+            var p = Path.Combine(root, item);
+            return Directory.Exists(p) ? Directory.EnumerateFiles(p, "*", options) : File.Exists(p) ? new[] { p } : Array.Empty<string>();
+        }).Select(f => (Full: f, Rel: Path.GetRelativePath(root, f).Replace('\\', '/'))).ToList();
+
+        job.Enter(T.Invoke("在 Modrinth 上查找文件", "Looking up files on Modrinth"), 0, 2);
+        var linkable = files.Where(f => f.Rel.Split('/') is [ "mods" or "resourcepacks" or "shaderpacks", _ ])
+            .Select(f => (f.Rel, Sha1: Hash.Sha1File(f.Full))).Where(f => f.Sha1 is not null).ToList();
+        Dictionary<string, Json> found;
+        // Without Modrinth the pack is still complete: those files are packed instead of linked.
+        try { found = await Modrinth.VersionsByHash(linkable.Select(f => f.Sha1!).Distinct().ToList(), ct); }
+        catch (Exception e) when (e is not OperationCanceledException) { Log.log("[Modpack] 导出时查询 Modrinth 失败：" + e.Friendly()); found = []; }
+        var linked = new Dictionary<string, Json>();
+        foreach (var (rel, sha1) in linkable)
+        {
+            if (!found.TryGetValue(sha1!, out var v)) continue;
+            var f = v["files"].Array.FirstOrDefault(x => x["hashes"]["sha1"].String == sha1);
+            if (f["url"].String is not { } url || f["hashes"]["sha512"].String is not { } sha512) continue;
+            linked[rel] = Json.From(new Dictionary<string, Json>
+            {
+                ["path"] = Json.Of(rel),
+                ["hashes"] = Json.From(new Dictionary<string, Json> { ["sha1"] = Json.Of(sha1), ["sha512"] = Json.Of(sha512) }),
+                ["downloads"] = Json.From(new[] { Json.Of(url) }),
+                ["fileSize"] = Json.Of(f["size"].Double ?? new FileInfo(Path.Combine(root, rel)).Length),
+            });
+        }
+
+        // The dependency keys are the ones Inspect reads back.
+        var deps = new Dictionary<string, Json> { ["minecraft"] = Json.Of(instance.VanillaVersion) };
+        foreach (var loader in instance.Loaders)
+            if (loader switch { "Fabric" => "fabric-loader", "Quilt" => "quilt-loader", "Forge" => "forge", "NeoForge" => "neoforge", _ => null } is { } key
+                && instance.LoaderVersion(loader) is { } lv)
+                deps[key] = Json.Of(lv);
+        var index = Json.From(new Dictionary<string, Json>
+        {
+            ["formatVersion"] = Json.Of(1), ["game"] = Json.Of("minecraft"), ["versionId"] = Json.Of(version),
+            ["name"] = Json.Of(name), ["summary"] = Json.Of(summary),
+            ["files"] = Json.From(linked.Values.ToList()), ["dependencies"] = Json.From(deps),
+        });
+
+        job.Enter(T.Invoke("打包整合包", "Packing the modpack"), 1, 2);
+        var part = output + ".part";
+        try
+        {
+            int embedded = 0;
+            using (var zip = new System.IO.Compression.ZipArchive(File.Create(part), System.IO.Compression.ZipArchiveMode.Create))
+            {
+                using (var s = zip.CreateEntry("modrinth.index.json").Open()) s.Write(index.Data());
+                foreach (var (full, rel) in files.Where(f => !linked.ContainsKey(f.Rel)))
+                {
+                    ct.ThrowIfCancellationRequested();
+                    System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, full, "overrides/" + rel);
+                    job.FileFraction = (double)++embedded / Math.Max(1, files.Count - linked.Count);
+                }
+            }
+            ct.ThrowIfCancellationRequested();
+            File.Move(part, output, true);
+            return new ExportResult(linked.Count, embedded);
+        }
+        catch
+        {
+            try { File.Delete(part); } catch { }
+            throw;
+        }
+    }
 }

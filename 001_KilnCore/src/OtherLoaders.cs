@@ -55,8 +55,8 @@ public static class OptiFine
         // The mirror is always appended last, so it is tried only after the page's link when one
         // was found.
         urls.Add($"https://bmclapi2.bangbang93.com/optifine/{v.Game}/{v.Type}/{v.Patch}");
-        var item = new DownloadItem(urls[0], Target(mods, v.Filename), Kind: Net.Kind.File) { Urls = urls };
-        await Downloader.Run([item], job, validate: true);
+        var item = new DownloadItem(urls[0], Target(mods, v.Filename), kind: Net.Kind.File) { Urls = urls };
+        await Downloader.Run([item], job, checkHash: true);
     }
 
     /// <summary>The jar's place directly inside mods, whatever folders the listed name carries.</summary>
@@ -102,8 +102,8 @@ public static class LiteLoader
     {
         var item = new DownloadItem(
             "https://bmclapi2.bangbang93.com/liteloader/download?version=" + v.VersionString,
-            Target(mods, v.File), Kind: Net.Kind.File);
-        await Downloader.Run([item], job, validate: true);
+            Target(mods, v.File), kind: Net.Kind.File);
+        await Downloader.Run([item], job, checkHash: true);
     }
 
     /// <summary>The jar's place directly inside mods, whatever folders the listed name carries.</summary>

@@ -111,7 +111,7 @@ public sealed class BuzzyBees : IDotScene
             double y = cy + 6 + Math.Sin(ang * 1.7) * (8 + k * 2) + k * 3;
             // The sprite is flipped according to the sign of the horizontal velocity, so each bee
             // faces the way it moves.
-            b.Blit(Bee(Math.Sin(t * 22 + k) > 0, k % 2 == 0), (int)x, (int)y, dir: -Math.Sin(ang) < 0);
+            b.Blit(Bee(Math.Sin(t * 22 + k) > 0, k % 2 == 0), (int)x, (int)y, flipX: -Math.Sin(ang) < 0);
         }
 
         var ch = new PlayerProps { Held = HeldItem.HoneyBottle };

@@ -48,8 +48,8 @@ public sealed class CavesAndCliffsI : IDotScene
                 if (y == 7 && x >= 3 && x <= 5 || (x == 4 && y >= 6 && y <= 8)) return 0x0A2A2A; // eye
                 if (y == 7 && x >= 12 && x <= 14 || (x == 13 && y >= 6 && y <= 8)) return 0x0A2A2A;
                 // Spot lookup compares tuples by value, so the order of the array does not matter.
-                if (Array.IndexOf(spots, (x, y)) >= 0) return glow ? 0x9FF8E0 : 0x4EC0A8;
-                return (x + y * 3) % 7 == 0 ? 0x24928E : 0x1E8484;
+                if (Array.IndexOf(spots, (x, y)) >= 0) return glow ? 0x9FF8E0u : 0x4EC0A8u;
+                return (x + y * 3) % 7 == 0 ? 0x24928Eu : 0x1E8484u;
             }
             // 4 tentacles hanging from the body, sway on sines
             for (int i = 0; i < tentacles.Length; i++)
@@ -62,7 +62,7 @@ public sealed class CavesAndCliffsI : IDotScene
                 {
                     // f runs 0..1 down rows 16..35; the bottom 15% is the tip that glows.
                     double f = (y - 16) / 19.0;
-                    return f > 0.85 ? (glow ? 0xC8FFE8 : 0x8FF2D2) : f > 0.6 ? 0x5ECCB0 : f > 0.3 ? 0x2EA89A : 0x1E8A8A;
+                    return f > 0.85 ? (glow ? 0xC8FFE8u : 0x8FF2D2u) : f > 0.6 ? 0x5ECCB0u : f > 0.3 ? 0x2EA89Au : 0x1E8A8Au;
                 }
             }
             return null;
@@ -148,7 +148,7 @@ public sealed class CavesAndCliffsI : IDotScene
             for (int y = 0; y < vine; y++)
             {
                 int sway = RoundAway(Math.Sin(t * 0.9 + i) * y * 0.06);
-                b.Set(x0 + sway, y, y % 3 == 0 ? 0x5A8A2A : 0x4A7A22);
+                b.Set(x0 + sway, y, y % 3 == 0 ? 0x5A8A2Au : 0x4A7A22u);
                 // A berry hangs at rows 4, 10, 16 and so on, shown only where the noise passes
                 // 0.4.
                 if (y % 6 == 4 && DotMath.Noise(i, y, 62) > 0.4)
@@ -183,7 +183,7 @@ public sealed class CavesAndCliffsI : IDotScene
         // 26 columns are held back for the sprite's width and 4 for the margin, and the ping-pong
         // factor runs 0→1→0 over the cycle.
         int axX = poolA + 4 + (int)((poolB - poolA + 1 - 26) * (swim ? at * 2 : (1 - at) * 2));
-        b.Blit(Axolotl, axX, ground - 26 + RoundAway(Math.Sin(t * 2.4) * 1), mirror: !swim);
+        b.Blit(Axolotl, axX, ground - 26 + RoundAway(Math.Sin(t * 2.4) * 1), flipX: !swim);
         b.Blit(GlowSquid(t, Math.Sin(t * 1.4) > 0), poolA + (int)((poolB - poolA + 1) * 0.68),
             ground - 3 - RoundAway(Math.Sin(t * 0.8) * 1.5));
 

@@ -42,7 +42,7 @@ public sealed class CavesAndCliffsII : IDotScene
                 return 0xD8D4CC;
             // horns curving up-back
             if (x >= 22 && x <= 24 && ry >= 0 && ry <= 3 || x >= 23 && x <= 25 && ry == 4)
-                return ry < 2 ? 0x6E6E6E : 0x4A4A4A;
+                return ry < 2 ? 0x6E6E6Eu : 0x4A4A4Au;
             return null;
         });
     }
@@ -124,7 +124,7 @@ public sealed class CavesAndCliffsII : IDotScene
         // While charging, the goat hops 0 to 1 rows. The cast truncates, so a value of 2 is
         // reached only at the sine peak.
         int impactS = m >= 2.3 && m <= 2.9 ? (int)(Math.Abs(Math.Sin(m * 20)) * 2) : 0;
-        b.Blit(Goat(headLow), (int)goatX, ground - 1 - (exited ? 6 : 0) - impactS, mirror: m >= 3.4 && m <= 5.5);
+        b.Blit(Goat(headLow), (int)goatX, ground - 1 - (exited ? 6 : 0) - impactS, flipX: m >= 3.4 && m <= 5.5);
         var pose = Player.Idle(t, new PlayerProps(), 8);
         if (m >= 2.85 && m <= 4.2) // hurt, knocked back and lifted by the charge
         {

@@ -1,5 +1,3 @@
-using Kiln.Core.Drawing;
-
 namespace Kiln.Core.DotScene;
 
 /// <summary>

@@ -48,7 +48,7 @@ public sealed class CombatUpdate : IDotScene
                 // is at least 2.
                 int d = y - 7;
                 if (d == 2 && (x == 6 || x == 9)) return 0x1E1E1D;
-                return d == 1 ? 0xE3EAAA : 0xD7E09A;
+                return d == 1 ? 0xE3EAAAu : 0xD7E09Au;
             }
             // Gap columns outside the head stay transparent so the scene shows through.
             return null;
@@ -89,8 +89,8 @@ public sealed class CombatUpdate : IDotScene
                 for (int x = 0; x < size; x++)
                 {
                     bool rim = x == 0 || y == 0 || x == size - 1 || y == size - 1;
-                    b.Set(fx + x, fy + y, rim ? 0x7A4A8A
-                        : DotMath.Noise(fx + x, fy + y, 10) < 0.35 ? 0xF2E6F5 : 0xC8A2D0);
+                    b.Set(fx + x, fy + y, rim ? 0x7A4A8Au
+                        : DotMath.Noise(fx + x, fy + y, 10) < 0.35 ? 0xF2E6F5u : 0xC8A2D0u);
                 }
         }
 
@@ -128,7 +128,7 @@ public sealed class CombatUpdate : IDotScene
         baseY = (int)(ground * 0.12);
         foreach (int rx in new[] { towerX - 15, towerX + 15 })
             for (int rod = 0; rod < 7; rod++)
-                b.Set(rx, baseY - 1 - rod, rod == 6 ? 0xFFFFFF : 0xE8E0D8);
+                b.Set(rx, baseY - 1 - rod, rod == 6 ? 0xFFFFFFu : 0xE8E0D8u);
 
         // stepped purpur ledge with a stem and buds
         int plantX = (int)(b.Cols * 0.72), plantY = (int)(ground * 0.22);
@@ -200,7 +200,7 @@ public sealed class CombatUpdate : IDotScene
             if (Math.Sin(t * 1.5 + i * 2.1) <= 0) continue; // twinkle off
             int sx = (int)(DotMath.Noise(i, 0, 81) * b.Cols);
             int sy = (int)(DotMath.Noise(i, 1, 81) * ground * 0.7);
-            b.Set(sx, sy, i % 4 == 0 ? 0xF2E6F5 : 0x9A86B4);
+            b.Set(sx, sy, i % 4 == 0 ? 0xF2E6F5u : 0x9A86B4u);
         }
 
         // --- ender dragon crossing, right→left over 26 s ---

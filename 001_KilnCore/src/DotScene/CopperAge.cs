@@ -1,5 +1,3 @@
-using Kiln.Core.Drawing;
-
 namespace Kiln.Core.DotScene;
 
 /// <summary>
@@ -242,7 +240,7 @@ public sealed class CopperAge : IDotScene
         b.Blit(Chest(kneeling), gx, ground - 1);               // the target chest, open while he kneels
         // Eyes stay dimmed from the start of the closing beat until the last tone step at 5.7.
         // During the trips they are lit.
-        b.Blit(Golem(Stages[step], glowing && cyc - 20 < 5.7, walk, held), (int)carryX, ground - 1, hFlip: faceLeft);
+        b.Blit(Golem(Stages[step], glowing && cyc - 20 < 5.7, walk, held), (int)carryX, ground - 1, flipX: faceLeft);
         Player.Draw(b, cast.Player, props, pose, playerX, ground - 1, t);
     }
 }

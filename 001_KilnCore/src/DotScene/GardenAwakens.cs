@@ -21,7 +21,7 @@ public sealed class GardenAwakens : IDotScene
     public static Sprite Creaking(bool awake, int step) => new(16, 44, (x, y) =>
     {
         uint[] bark = [0x483C3C, 0x3C3030, 0x544848, 0x302424];
-        uint eye = awake ? 0xFF8A1E : 0x6A4630;
+        uint eye = awake ? 0xFF8A1Eu : 0x6A4630u;
         // tangled twigs
         (int X, int D)[] twigs = [(3, 2), (5, 0), (7, 3), (9, 1), (11, 0), (12, 3)];
         foreach (var (X, D) in twigs)
@@ -207,7 +207,7 @@ public sealed class GardenAwakens : IDotScene
                 // The Sin(pπ) term lifts the path up to 14 rows at its midpoint, making an arc.
                 // The i term spreads the sparks up to 2 rows apart.
                 double sy = ground - 22 + ((hy + 6) - (ground - 22)) * p - Math.Sin(p * Math.PI) * 14 + Math.Sin(i * 2.1) * 2;
-                b.Set((int)sx, (int)sy, i % 3 == 0 ? 0xFFC04A : 0xFF8A1E);
+                b.Set((int)sx, (int)sy, i % 3 == 0 ? 0xFFC04Au : 0xFF8A1Eu);
             }
         }
 

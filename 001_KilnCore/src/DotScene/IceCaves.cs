@@ -154,7 +154,7 @@ public sealed class IceCaves : IDotScene
             // reaching its peak at ph 0.7.
             cue.ArmAngle = ph < 0.7 ? 1.35 + 1.4 * (ph - 0.4) / 0.3 : 2.75 - 1.4 * (ph - 0.7) / 0.3;
         }
-        Player.Draw(b, Frostbite, null, cue, ex, ground - 1, t + 2.0, attack: true);
+        Player.Draw(b, Frostbite, null, cue, ex, ground - 1, t + 2.0, facingRight: true);
 
         // The back-arm throw
         var handX = ex + 18;

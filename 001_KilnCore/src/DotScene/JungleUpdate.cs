@@ -1,5 +1,3 @@
-using Kiln.Core.Block;
-
 namespace Kiln.Core.DotScene;
 
 /// <summary>Jungle scene: an ocelot sneaks up to the player, is fed a raw cod
@@ -287,7 +285,7 @@ public sealed class DesertTrade : IDotScene
         trPose.HeadDip = ph >= 2.6 && ph <= 3.6 ? 1 : 0;
         // Adding 1.7 to t offsets the trader's idle timing from the player's, so the two do not
         // blink or sway in step.
-        Player.Draw(b, VillagerLook, null, trPose, traderGx, ground - 1, t + 1.7, annotate: true);
+        Player.Draw(b, VillagerLook, null, trPose, traderGx, ground - 1, t + 1.7, facingRight: true);
 
         // Emerald out, book back: a parabola between us each cycle.
         double myHand = playerX - 4, myGy = ground - 18;

@@ -273,7 +273,7 @@ public sealed class MountsOfMayhem : IDotScene
         }
 
         // Mirroring while walking out turns the husk to face left.
-        buffer.Blit(husksprite, (int)x, ground - 1, mirror: walking);
+        buffer.Blit(husksprite, (int)x, ground - 1, flipX: walking);
 
         // The rider sits on the husk, bobs with its stride and flinches with
         // it when it is hit.

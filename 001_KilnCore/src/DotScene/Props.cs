@@ -115,7 +115,7 @@ public class HeldItem(Sprite sprite, bool swings = true)
 /// Per-frame pose values for the player; ArmAngle starts slightly off zero so the arm is not held
 /// perfectly straight.
 /// </summary>
-public class PlayerPose
+public record PlayerPose
 {
     public double ArmAngle = 0.06;
     public double ItemTilt;

@@ -212,7 +212,7 @@ public sealed class PvpArena : IDotScene
         var nowX = (int)(b.Cols * 0.40);
         // The mob pose is drawn at nowX and the player's pose at farX, and the crit bursts below
         // use those same positions.
-        Player.Draw(b, cast.Author, props, mob, nowX, ground - 1, t + 0.7, attack: true);
+        Player.Draw(b, cast.Author, props, mob, nowX, ground - 1, t + 0.7, facingRight: true);
         Player.Draw(b, cast.Player, props, now, farX, ground - 1, t);
         // The crits are offset by the phase each hit lands at, 0.95 and 3.25.
         Crits(nowX + 8 + mob.Dx, ground - 22, p - 0.95);

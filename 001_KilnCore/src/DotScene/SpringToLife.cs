@@ -37,7 +37,7 @@ public sealed class SpringToLife : IDotScene
         if (hx is >= 6 and <= 9 && h is >= 0 and <= 5)
         {
             if (h == 2 && hx == 8) return 0x1E1E1D; // eye
-            return h == 0 ? 0xF4D88A : 0xF0C878;
+            return h == 0 ? 0xF4D88Au : 0xF0C878u;
         }
         if (hx is >= 10 and <= 11 && h is 2 or 3) return 0x6A3A2A;
         if (hx == 10 && h is 4 or 5) return 0xD8341F;
@@ -71,7 +71,7 @@ public sealed class SpringToLife : IDotScene
             {
                 // Legs at even indices lift on step 0 and legs at odd indices on step 1.
                 int lift = i % 2 == step ? 1 : 0;
-                if (y >= 9 && y <= 11 - lift) return y == 11 - lift ? 0x8A5A48 : 0xD8BC88;
+                if (y >= 9 && y <= 11 - lift) return y == 11 - lift ? 0x8A5A48u : 0xD8BC88u;
             }
         }
         return null;
@@ -88,12 +88,12 @@ public sealed class SpringToLife : IDotScene
         for (int y = syy - 12; y <= syy + 12; y++)
             for (int x = sx - 12; x <= sx + 12; x++)
                 if (Math.Abs(x - sx) <= 12 && Math.Abs(y - syy) <= 12)
-                    b.Set(x, y, Math.Abs(x - sx) > 9 || Math.Abs(y - syy) > 9 ? 0xFCC86A : 0xFFE89A);
+                    b.Set(x, y, Math.Abs(x - sx) > 9 || Math.Abs(y - syy) > 9 ? 0xFCC86Au : 0xFFE89Au);
         // distant hills
         for (int x = 0; x < b.Cols; x++)
         {
             int h = (int)((Math.Sin(x * 0.025 + 1) * 0.5 + 0.5) * 14 + Noise(x / 7, 0, 2) * 5) + 4;
-            for (int y = ground - h; y < ground; y++) b.Set(x, y, Dither(x, y, 0.5) ? 0x5A4A6A : 0x6A5070);
+            for (int y = ground - h; y < ground; y++) b.Set(x, y, Dither(x, y, 0.5) ? 0x5A4A6Au : 0x6A5070u);
         }
         // garden trees
         double[] posts = [0.05, 0.36, 0.95];
@@ -154,7 +154,7 @@ public sealed class SpringToLife : IDotScene
             int fx = (int)(b.Cols * frac) + 7 + (int)(Math.Sin(t * (0.5 + Noise(i, 0, 41) * 0.6) + i) * (8 + Noise(i, 1, 41) * 14));
             int fy = ground - 6 - (int)(Noise(i, 2, 41) * 34) + (int)(Math.Cos(t * 0.7 + i * 1.3) * 5);
             double blink = Math.Sin(t * (2 + Noise(i, 3, 41) * 2) + i * 2.3);
-            if (blink > 0.1) b.Set(fx, fy, blink > 0.6 ? 0xFCFFA0 : 0xD8F05A);
+            if (blink > 0.1) b.Set(fx, fy, blink > 0.6 ? 0xFCFFA0u : 0xD8F05Au);
             // Only the brightest flashes add two neighbouring dots, making a small cross.
             if (blink > 0.75) { b.Set(fx + 1, fy, 0xE8F870); b.Set(fx, fy - 1, 0xE8F870); }
         }

@@ -211,7 +211,7 @@ public sealed class TheEnd : IDotScene
             if (c == 0) return null;
             return Math.Abs(x + y - band) < 2 ? (uint?)0xC88AF8 : c & 0xFFFFFF;
         });
-        var enchanted = new PlayerProps { Held = new HeldItem(gloss, pixelBlock: true) };
+        var enchanted = new PlayerProps { Held = new HeldItem(gloss, swings: true) };
         Player.Draw(b, cast.Player, enchanted, Player.Idle(t, enchanted, 2), (int)(b.Cols * 0.76), ground - 1, t);
     }
 }

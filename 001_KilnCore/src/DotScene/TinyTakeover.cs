@@ -156,7 +156,7 @@ public sealed class TinyTakeover : IDotScene
             // Negative sine values clamp to 0, so the animal hops only part of the time and rests
             // on the ground otherwise.
             var hop = (int)Math.Max(0, Math.Sin((t * hopRate) + (phase * 5)) * 3);
-            buffer.Blit(sprite, (int)x, ground - 1 - hop, mirror: !right);
+            buffer.Blit(sprite, (int)x, ground - 1 - hop, flipX: !right);
         }
 
         Paint.Clouds(buffer, t, ground / 3, 4, 0xf7f9ff, 0xd5e1fb, 41);
@@ -171,7 +171,7 @@ public sealed class TinyTakeover : IDotScene
             Pup,
             (int)(buffer.Cols * 0.46),
             ground - 1 - (Math.Sin(t * 5) > 0.6 ? 1 : 0),
-            mirror: wagging);
+            flipX: wagging);
 
         // The chick hops over to the hero, waits, then hops back.
         var cycle = Paint.Mod(t, 10);
@@ -206,7 +206,7 @@ public sealed class TinyTakeover : IDotScene
             ? (int)(Math.Abs(Math.Sin(t * 10)) * 3)
             : Math.Sin(t * 4) > 0.8 ? 1 : 0;
         var returning = cycle is >= 7 and <= 8.5;
-        buffer.Blit(Chick, (int)x, ground - 1 - hop, mirror: returning);
+        buffer.Blit(Chick, (int)x, ground - 1 - hop, flipX: returning);
 
         // Sparkles circle the chick while it waits by the hero.
         if (cycle is >= 4.2 and <= 7)

@@ -153,7 +153,7 @@ public sealed class VillageAndPillage : IDotScene
         double dp = rp is >= 1 and <= 1.6 ? Ramp(rp, 1, 1.3) * (1 - Ramp(rp, 1.3, 1.6)) : 0;
         int rx = (int)(b.Cols * 0.04 + dp * 16), step = (int)(t * 4) % 2;
         // On step 0 the sprite is drawn one row higher, so the rider bobs with it.
-        b.Blit(Ravager(step), rx, gy - 1 - (step == 0 ? 1 : 0), dir: false);
+        b.Blit(Ravager(step), rx, gy - 1 - (step == 0 ? 1 : 0), flipX: false);
         // pillager riding the ravager
         Player.Draw(b, PlayerLook.Pillager, new() { Held = HeldItem.Crossbow },
             new() { Sitting = true, ArmAngle = 1.5, ItemTilt = -(1.5 + 0.45) },

@@ -31,19 +31,19 @@ internal static class AccountAvatars {
         try {
             // Only a skin file or a skin-server profile yields a full skin sheet; the avatar
             // service already returns a square face.
-            bool skin = account.Skin?.File is not null || account.Kind == Account.AccountKind.Mojang;
+            bool skin = account.Skin?.File is not null || account.Kind == Account.AccountKind.Yggdrasil;
             using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(15));
             string? file = account.Skin?.File;
             byte[] bytes;
             if (file is not null) bytes = await File.ReadAllBytesAsync(Path.IsPathRooted(file) ? file : Skins.SkinPath(file), timeout.Token);
-            else if (account.Kind == Account.AccountKind.Mojang) {
+            else if (account.Kind == Account.AccountKind.Yggdrasil) {
                 string server = account.Server?.TrimEnd('/') ?? throw new IOException("No skin server.");
                 Json value = (await Net.json([$"{server}/sessionserver/session/minecraft/profile/{Uri.EscapeDataString(account.Uuid)}"], timeout.Token))["properties"].Array.FirstOrDefault(p => p["name"].String == "textures")["value"];
                 Json texture = Json.Parse(Convert.FromBase64String(value.String ?? throw new IOException("No skin texture.")))["textures"]["SKIN"]["url"];
                 string url = texture.String ?? throw new IOException("No skin texture.");
                 // The texture URL is forced to HTTPS before download.
-                bytes = await Net.data([url.Replace("http://", "https://")], token: timeout.Token);
-            } else bytes = await Net.data([$"https://mc-heads.net/avatar/{Uri.EscapeDataString(account.Kind == Account.AccountKind.Microsoft ? account.Uuid : account.Skin?.Premium ?? account.Name)}/64"], token: timeout.Token);
+                bytes = await Net.data([url.Replace("http://", "https://")], ct: timeout.Token);
+            } else bytes = await Net.data([$"https://mc-heads.net/avatar/{Uri.EscapeDataString(account.Kind == Account.AccountKind.Microsoft ? account.Uuid : account.Skin?.Premium ?? account.Name)}/64"], ct: timeout.Token);
             return await Decode(bytes, skin, size);
         } catch { return null; }
     }

@@ -123,7 +123,7 @@ internal sealed class AccountChip : Button
             instance is not null && store.AccountById(instance.Setup.Account) is not null);
     }
 
-    internal void SetAccount(Account? account, bool pinned)
+    internal void SetAccount(Account? account, bool pinned = false)
     {
         // With no account the chip becomes an "Add account" prompt.
         _name.Text = account?.Name ?? Localization.T("添加账号", "Add account");

@@ -135,7 +135,7 @@ static class AccountUiChecks
         try
         {
             account.Name = "A_very_long_player_display_name_for_layout";
-            foreach (var language in new[] { AppLanguage.SimplifiedChinese, AppLanguage.TraditionalChinese, AppLanguage.English })
+            foreach (var language in new[] { AppLanguage.ZhHans, AppLanguage.ZhHant, AppLanguage.En })
             {
                 foreach (var (width, height) in new[] { (920, 620), (1040, 680), (1200, 800) })
                 {

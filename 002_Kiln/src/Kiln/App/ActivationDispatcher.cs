@@ -50,7 +50,7 @@ internal sealed class ActivationDispatcher : IDisposable
         // The window is raised even for empty or unparseable messages, so a plain second start
         // still brings the existing launcher forward.
         SystemIntegration.BringToFront(_window);
-        if (message.Length == 0 || LaunchLink.Parse(message) is not { } request || request.Action == LauncherAction.Normal) return;
+        if (message.Length == 0 || LaunchLink.Parse(message) is not { } request || request.Action == LauncherAction.Show) return;
         // A launch request is rejected here if one is already running, so it never waits in the
         // queue and starts a second game later.
         if (request.Action == LauncherAction.Launch && (_launching || MainWindow.LaunchJob is { State: Job.JobState.Running })) return;
@@ -81,7 +81,7 @@ internal sealed class ActivationDispatcher : IDisposable
                 case LauncherAction.Tasks:
                     _window.NavigateTo("jobs");
                     break;
-                case LauncherAction.GameLog:
+                case LauncherAction.Log:
                     if (MainWindow.Games.FirstOrDefault(g => g.State == GameProcess.GameState.Crashed) is { } game)
                         _window.ShowGameLog(game);
                     break;

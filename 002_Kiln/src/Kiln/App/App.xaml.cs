@@ -55,7 +55,7 @@ public partial class App : Application
             // separate from a normal install.
             var diagnosticId = "Ixletra.Kiln.UI." + Environment.ProcessId + "." + Guid.NewGuid().ToString("N")[..8];
             SystemIntegration.InitializeAppIdentity(diagnosticId);
-            var diagnosticWindow = new MainWindow(createActivationChannel: true);
+            var diagnosticWindow = new MainWindow(diagnostics: true);
             MainAppWindow = diagnosticWindow;
             diagnosticWindow.Activate();
             diagnosticWindow.DispatcherQueue.TryEnqueue(async () =>
@@ -77,7 +77,7 @@ public partial class App : Application
             Log.log("[Activation] " + ex.Friendly());
             // The channel is held by another process that could not be reached. The window only
             // shows the notice and then exits.
-            var errorWindow = new MainWindow(createActivationChannel: true);
+            var errorWindow = new MainWindow(diagnostics: true);
             MainAppWindow = errorWindow;
             errorWindow.SetDiagnosticsRunning(false);
             errorWindow.Activate();
@@ -94,7 +94,7 @@ public partial class App : Application
         // without opening a window.
         if (channel is null) { Exit(); return; }
         _activationChannel = channel;
-        var window = new MainWindow(createActivationChannel: false);
+        var window = new MainWindow(diagnostics: false);
         MainAppWindow = window;
         _activationDispatcher = new ActivationDispatcher(window);
         channel.Listen(received =>

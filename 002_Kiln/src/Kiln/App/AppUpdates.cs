@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 using Kiln.Core;
-using Kiln.Core.Updater;
+using static Kiln.Core.Updater;
 using Microsoft.UI.Xaml.Controls;
 
 namespace Kiln.App;
@@ -147,7 +147,7 @@ internal static class AppUpdates
                 using var ignored = Updater.LaunchReplacement(staged, directory);
                 handedOff = true;
                 job.Stage = "更新已准备，即将重启".T("Update prepared; restarting");
-                job.State = Job.JobState.Completed;
+                job.State = Job.JobState.Success;
                 // Exits so the replacement can overwrite the running program's directory.
                 Microsoft.UI.Xaml.Application.Current.Exit();
             }

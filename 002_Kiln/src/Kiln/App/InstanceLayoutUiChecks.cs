@@ -2,7 +2,7 @@ namespace Kiln.App;
 
 using Kiln.App.Pages;
 using Kiln.Core;
-using Kiln.Core.Modrinth;
+using static Kiln.Core.Modrinth;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
@@ -20,7 +20,7 @@ internal static class InstanceLayoutUiChecks
         {
             // Every language is tried at every size, giving nine passes; each pass reports one
             // success only after all of its checks succeed.
-            foreach (var language in new[] { AppLanguage.ChineseSimplified, AppLanguage.ChineseTraditional, AppLanguage.English })
+            foreach (var language in new[] { AppLanguage.ZhHans, AppLanguage.ZhHant, AppLanguage.En })
             foreach (var (width, height) in new[] { (920, 620), (1040, 680), (1200, 800) })
             {
                 Localizer.Shared.Language = language;

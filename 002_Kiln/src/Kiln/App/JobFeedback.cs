@@ -12,7 +12,7 @@ internal sealed record JobFeedback(string Hint, HintKind Kind, string Title, str
     internal static JobFeedback? From(Job job) => job switch
     {
         { Silent: true } => null,
-        { State: Job.JobState.Done } => new(Localization.T($"{job.Title} 已完成", $"{job.Title} finished"),
+        { State: Job.JobState.Success } => new(Localization.T($"{job.Title} 已完成", $"{job.Title} finished"),
             HintKind.Success, Localization.T("已完成", "Finished"), job.Title),
         { State: Job.JobState.Failed } => new(Localization.T($"{job.Title} 失败：{job.Error}", $"{job.Title} failed: {job.Error}"),
             HintKind.Error, Localization.T($"{job.Title} 失败", $"{job.Title} failed"), job.Error ?? ""),

@@ -15,8 +15,8 @@ public sealed class KilnFileSavePicker
     public async Task<Windows.Storage.StorageFile?> PickSaveFileAsync()
     {
         string[]? targets = await KilnFileBrowser.Pick(
-            multi: false, pickFile: true, pickFolder: false, extensions: FileTypeChoices.Values.SelectMany(v => v).ToList(),
-            suggestedFileName: SuggestedFileName);
+            folders: false, save: true, multiple: false, filters: FileTypeChoices.Values.SelectMany(v => v).ToList(),
+            name: SuggestedFileName);
         // A cancelled pick yields null or an empty array, and both return null.
         if (targets == null || targets.Length == 0) return null;
         // GetFileFromPathAsync needs an existing file, so a new target is first created empty.

@@ -47,7 +47,7 @@ internal static class LaunchCoordinator
             });
             // The newest process goes first in the list.
             if (process != null) MainWindow.Games.Insert(0, process);
-            job.State = Job.JobState.Succeeded;
+            job.State = Job.JobState.Success;
         }
         catch (OperationCanceledException)
         {
@@ -72,17 +72,17 @@ internal static class LaunchCoordinator
         switch (LauncherSettings.Shared.Visibility)
         {
             // The whole launcher exits as soon as the game window appears.
-            case VisibilityMode.OnLaunch: Application.Current.Exit(); break;
-            case VisibilityMode.HideWhileRunning or VisibilityMode.HideUntilCrash: window.AppWindow.Hide(); break;
-            case VisibilityMode.MinimizeWhileRunning: (window.AppWindow.Presenter as Microsoft.UI.Windowing.OverlappedPresenter)?.Minimize(); break;
+            case VisibilityMode.CloseOnStart: Application.Current.Exit(); break;
+            case VisibilityMode.HideAndReopen or VisibilityMode.HideAndClose: window.AppWindow.Hide(); break;
+            case VisibilityMode.Minimize: (window.AppWindow.Presenter as Microsoft.UI.Windowing.OverlappedPresenter)?.Minimize(); break;
         }
     }
 
     static void RestoreVisibility()
     {
-        // HideUntilCrash exits the launcher instead of showing it again.
-        if (LauncherSettings.Shared.Visibility == VisibilityMode.HideUntilCrash) { Application.Current.Exit(); return; }
-        bool shouldShow = LauncherSettings.Shared.Visibility is VisibilityMode.HideWhileRunning or VisibilityMode.MinimizeWhileRunning;
+        // HideAndClose exits the launcher instead of showing it again.
+        if (LauncherSettings.Shared.Visibility == VisibilityMode.HideAndClose) { Application.Current.Exit(); return; }
+        bool shouldShow = LauncherSettings.Shared.Visibility is VisibilityMode.HideAndReopen or VisibilityMode.Minimize;
         if (shouldShow) MainWindow.Current!.AppWindow.Show();
     }
 }

@@ -1,6 +1,7 @@
 using Kiln.App.Pages;
 using Kiln.Core;
-using Kiln.Core.Modrinth;
+using static Kiln.Core.Modrinth;
+using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -366,7 +367,7 @@ public sealed partial class MainWindow : Window
     {
         job.Stage = job.State switch
         {
-            Job.JobState.Done => Localization.T("完成", "Done"),
+            Job.JobState.Success => Localization.T("完成", "Done"),
             Job.JobState.Cancelled => Localization.T("已取消", "Cancelled"),
             _ => Localization.T("失败", "Failed")
         };

@@ -78,7 +78,7 @@ internal static class SettingsUiChecks
         await Show(setup.Section(1));
         var garbageCollector = Named<Grid>("GarbageCollectorChoice");
         Invoke(garbageCollector.Tree().OfType<Button>().Last()); // Generational.
-        check("Performance segments select generational ZGC at the original 28-point height", settings.GcMode == GCMode.Generational &&
+        check("Performance segments select generational ZGC at the original 28-point height", settings.GcMode == GCMode.Zgc &&
             Math.Abs(garbageCollector.ActualHeight - 28) < .5);
 
         await Show(setup.Section(2));
@@ -110,13 +110,13 @@ internal static class SettingsUiChecks
 
         await Show(setup.Section(4));
         var language = Localizer.Shared.Language;
-        var cyrillic = Named<Grid>("LanguageChoice")
+        var english = Named<Grid>("LanguageChoice")
             .Tree().OfType<Button>().Last();
-        Invoke(cyrillic);
+        Invoke(english);
         // The stored setting changes while Localizer.Shared.Language stays as it was, so the
         // running UI's language is left alone.
         check("Diagnostic settings can change language without changing the user's active language",
-            settings.Language == AppLanguage.Russian && Localizer.Shared.Language == language);
+            settings.Language == AppLanguage.En && Localizer.Shared.Language == language);
         check("Clear-cache action is restored beside data and logs",
             Named<Button>("ClearCache").IsEnabled);
 
@@ -127,7 +127,7 @@ internal static class SettingsUiChecks
         var originalSize = window.AppWindow.Size;
         try
         {
-            foreach (var layoutLanguage in new[] { AppLanguage.English, AppLanguage.German, AppLanguage.Russian })
+            foreach (var layoutLanguage in new[] { AppLanguage.ZhHans, AppLanguage.ZhHant, AppLanguage.En })
             {
                 foreach (var targetLayout in new[] { (Width: 920, Height: 620),
                                                      (Width: 1040, Height: 680),

@@ -133,7 +133,7 @@ internal static class UiSmokeTest
         Check("100 cancel/install/reopen cycles without orphan controls", true);
         Check("Window remains responsive after popup cancellation", fixture.IsLoaded && root.Size.Width > 0);
 
-        var firstJob = MainWindow.NewJob("Synthetic install progress", progress: false);
+        var firstJob = MainWindow.NewJob("Synthetic install progress", silent: false);
         firstJob.FileFraction = 0.5;
         window.RefreshJobIndicator();
         ((FrameworkElement)root.Content).UpdateLayout();
@@ -150,11 +150,11 @@ internal static class UiSmokeTest
             .Single(b => b.Name == "SidebarJobFill");
         // With FileFraction at 0.5 the fill is expected to be 17 wide.
         Check("Sidebar switches to an advancing task bar", Math.Abs(indicatorFill.Width - 17) < .1);
-        var concurrentJob = MainWindow.NewJob("Synthetic second install", progress: false);
+        var concurrentJob = MainWindow.NewJob("Synthetic second install", silent: false);
         window.RefreshJobIndicator();
         Check("Sidebar counts concurrent installs", Descendants(root.Content).OfType<TextBlock>()
             .Any(t => t.Text == Localization.T("2 个任务", "2 tasks")));
-        firstJob.State = Job.JobState.Succeeded;
+        firstJob.State = Job.JobState.Success;
         concurrentJob.State = Job.JobState.Failed;
         window.RefreshJobIndicator();
         ((FrameworkElement)root.Content).UpdateLayout();

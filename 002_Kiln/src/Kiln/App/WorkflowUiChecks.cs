@@ -220,7 +220,7 @@ static class WorkflowUiChecks {
         try {
             // Every language is tried at every size, nine combinations in all, because translated
             // labels change button widths and may force wrapping.
-            foreach (var testLanguage in new[] { AppLanguage.Chinese, AppLanguage.English, AppLanguage.Japanese }) {
+            foreach (var testLanguage in new[] { AppLanguage.ZhHans, AppLanguage.ZhHant, AppLanguage.En }) {
                 Localizer.Shared.Language = testLanguage;
                 foreach (var (width, height) in new[] { (920, 620), (1040, 680), (1200, 800) }) {
                     // AppWindow sizes are in physical pixels, so the logical size is multiplied by
@@ -275,7 +275,7 @@ static class WorkflowUiChecks {
         // awaits.
         await ClickDialogButton(Localization.T("取消", "Cancel"));
         check("Cancelling the real install confirmation creates no job",
-            await installCanceled == Pages.ImportPage.InstallResult.Canceled && MainWindow.AllJobs.Count == jobCount);
+            await installCanceled == Pages.ImportPage.InstallResult.Cancelled && MainWindow.AllJobs.Count == jobCount);
 
         // A file that isn't a loadable modpack must be reported as a failure.
         var invalidArchive = Path.Combine(fixtureRoot, "invalid-fixture.zip");

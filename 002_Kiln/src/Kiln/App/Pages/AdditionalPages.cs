@@ -160,14 +160,14 @@ public sealed class JobsPage : Page
         public void Refresh()
         {
             var running = _job.State == Job.JobState.Running;
-            _icon.Glyph = _job.State switch { Job.JobState.Completed => "\uE73E", Job.JobState.Failed => "\uE7BA", Job.JobState.Cancelled => "\uE711", _ => "\uE896" };
+            _icon.Glyph = _job.State switch { Job.JobState.Success => "\uE73E", Job.JobState.Failed => "\uE7BA", Job.JobState.Cancelled => "\uE711", _ => "\uE896" };
             _icon.Name = "TaskIcon";
-            _icon.Foreground = Ui.Brush(_job.State switch { Job.JobState.Completed => "KilnGreen", Job.JobState.Failed => "KilnRed", Job.JobState.Cancelled => "KilnTextTertiary", _ => "KilnAccent" });
+            _icon.Foreground = Ui.Brush(_job.State switch { Job.JobState.Success => "KilnGreen", Job.JobState.Failed => "KilnRed", Job.JobState.Cancelled => "KilnTextTertiary", _ => "KilnAccent" });
             // A non-null Error takes priority over the current Stage text.
             _status.Text = _job.Error ?? _job.Stage;
             // An empty message falls back to a label for the finished state; a running job with no
             // stage keeps an empty status line.
-            if (_status.Text.Length == 0) _status.Text = _job.State == Job.JobState.Failed ? Localization.T("失败", "Failed") : _job.State == Job.JobState.Cancelled ? Localization.T("已取消", "Cancelled") : _job.State == Job.JobState.Completed ? Localization.T("已完成", "Completed") : "";
+            if (_status.Text.Length == 0) _status.Text = _job.State == Job.JobState.Failed ? Localization.T("失败", "Failed") : _job.State == Job.JobState.Cancelled ? Localization.T("已取消", "Cancelled") : _job.State == Job.JobState.Success ? Localization.T("已完成", "Completed") : "";
             _status.Foreground = _detail.Foreground = Ui.Brush(_job.State == Job.JobState.Failed ? "KilnRed" : "KilnTextSecondary");
             // Speed is appended only when positive, so a stalled or finished job shows just the
             // file text, and nothing at all once it stops running.
@@ -193,7 +193,7 @@ public sealed class AboutPage : Page
     {
         // The Uri is built only when clicked, so a malformed url throws at click time, not while
         // the page is built.
-        var b = Ui.Button(title, (_, _) => Launcher.LaunchUriAsync(new Uri(url)));
+        var b = Ui.Button(title, (_, _) => Windows.System.Launcher.LaunchUriAsync(new Uri(url)));
         b.Width = 100;
         b.VerticalAlignment = VerticalAlignment.Center;
         // Content is replaced with a non-wrapping TextBlock so long titles stay on one line inside

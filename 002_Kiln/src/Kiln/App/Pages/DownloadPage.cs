@@ -1,6 +1,6 @@
 using System;
 using Kiln.Core;
-using Kiln.Core.Modrinth;
+using static Kiln.Core.Modrinth;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 

@@ -279,7 +279,7 @@ public sealed class GameDownloadPage : UserControl
                 // Only a completed install becomes the selected instance. A cancelled or failed
                 // one leaves the previous selection.
                 LauncherSettings.Shared.SelectedInstance = instanceName;
-                job.State = Job.JobState.Succeeded;
+                job.State = Job.JobState.Success;
                 error.Text = T("安装完成", "Installed");
             }
             catch (OperationCanceledException)

@@ -29,7 +29,7 @@ public sealed class HomePage : Page
     readonly TextBlock _playStatus = Ui.Text("", 11);
     readonly Border _playFill = new() { Background = Solid(0x3D8B2F), HorizontalAlignment = HorizontalAlignment.Left };
     readonly Button _playButton = new() { Width = 230, Height = 52, Padding = new Thickness(0) };
-    readonly AccountChip _accountButton = Ui.AccountButton(showAdd: true);
+    readonly AccountChip _accountButton = Ui.AccountButton(onImage: true);
     readonly Grid _notes = new() { ColumnSpacing = 20 };
     readonly TextBlock _notesStatus = Ui.Text("", 12);
     readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(200) };
@@ -110,7 +110,7 @@ public sealed class HomePage : Page
     void Reload()
     {
         var all = InstanceScanner.Scan(LauncherSettings.Shared.MinecraftFolder)
-            .Where(i => i.Kind != McInstance.Category.Server).ToList();
+            .Where(i => i.Kind != McInstance.Category.Error).ToList();
         // A stored selection that no longer matches any install falls back to the first scanned
         // install. With no installs, _selected stays null and the play button offers the download
         // page.

@@ -74,7 +74,7 @@ public static class ImportPage
                 try
                 {
                     await Task.Run(() => Kiln.Core.LauncherImport.Run(item.Candidate, item.Name, folder, job));
-                    job.State = Kiln.Core.Job.JobState.Succeeded;
+                    job.State = Kiln.Core.Job.JobState.Success;
                 }
                 catch (OperationCanceledException) { job.State = Kiln.Core.Job.JobState.Cancelled; }
                 catch (Exception ex) { job.Fail(ex.Friendly()); }
@@ -136,7 +136,7 @@ public static class ImportPage
             var needed = await Task.Run(() => Kiln.Core.Modpack.Install(archive, name, instances, job));
             // The new instance becomes the selected one before the job is marked succeeded.
             LauncherSettings.Shared.SelectedInstance = name;
-            job.State = Kiln.Core.Job.JobState.Succeeded;
+            job.State = Kiln.Core.Job.JobState.Success;
             await ManualDownloads(root, needed);
             return InstallResult.Installed;
         }

@@ -51,7 +51,7 @@ public sealed class InstanceDetailPage : Page {
                 s.SaveInstanceSetup(update, inst.Dir);
                 // The icon's texture is made ready before the page is rebuilt, so the new icon can
                 // be drawn by the redraw.
-                await BlockTextures.Shared.Ensure(picked);
+                await BlockTextures.Shared.Ensure([picked]);
                 // The whole detail page is rebuilt rather than patched, so every section reads the
                 // setup that was just saved.
                 UpdateDetail();
@@ -204,7 +204,7 @@ public sealed class InstanceDetailPage : Page {
                 var update = inst.Setup;
                 update.Icon = string.IsNullOrEmpty(picked) ? null : picked;
                 s.SaveInstanceSetup(update, inst.Dir);
-                await BlockTextures.Shared.Ensure(picked);
+                await BlockTextures.Shared.Ensure([picked]);
                 UpdateDetail();
             });
             var iconRow = Ui.Row(icon, BlockIconControl.For(inst.Icon, 40));

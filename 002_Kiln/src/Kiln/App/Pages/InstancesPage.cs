@@ -114,10 +114,10 @@ public sealed class InstancesPage : Page
             var title = group.Key switch
             {
                 McInstance.Category.Modded => T("装有 Mod 加载器", "With a mod loader"),
-                McInstance.Category.Vanilla => T("原版", "Vanilla"),
+                McInstance.Category.Release => T("原版", "Vanilla"),
                 McInstance.Category.Snapshot => T("快照", "Snapshots"),
-                McInstance.Category.OldAlpha => T("远古版本", "Old alpha and beta"),
-                McInstance.Category.AprilFools => T("愚人节版本", "April Fools"),
+                McInstance.Category.Old => T("远古版本", "Old alpha and beta"),
+                McInstance.Category.AprilFool => T("愚人节版本", "April Fools"),
                 _ => T("无法识别", "Unrecognized")
             };
             var heading = Ui.Text($"{title}  {group.Count()}", 12, Microsoft.UI.Text.FontWeights.SemiBold);
@@ -197,7 +197,7 @@ public sealed class InstancesPage : Page
             menu.Items.Add(item);
         }
         Item(T("版本设置", "Instance settings"), () => MainWindow.Current.ShowInstance(instance));
-        Item(T("打开文件夹", "Open folder"), () => _ = Launcher.LaunchFolderPathAsync(instance.GameDir));
+        Item(T("打开文件夹", "Open folder"), () => _ = Windows.System.Launcher.LaunchFolderPathAsync(instance.GameDir));
         Item(T("复制启动链接", "Copy launch link"), () => SystemIntegration.CopyLaunchLink(instance));
         Item(T("创建桌面快捷方式", "Create desktop shortcut"), () => SystemIntegration.CreateShortcut(instance));
         Item(T("删除…", "Delete…"), async () =>

@@ -178,7 +178,7 @@ internal sealed class LauncherImportForm : UserControl
             Grid.SetColumn(kind, 2);
             // The folder is checked again on click because a temporary folder may already have
             // been released or removed.
-            var open = Ui.Button("", async (_, _) => { if (Directory.Exists(candidate.ContentDir)) await Launcher.LaunchFolderPathAsync(candidate.ContentDir); });
+            var open = Ui.Button("", async (_, _) => { if (Directory.Exists(candidate.ContentDir)) await Windows.System.Launcher.LaunchFolderPathAsync(candidate.ContentDir); });
             open.Content = new FontIcon { Glyph = "\uE8B7", FontSize = 13 };
             open.Padding = new(4);
             ToolTipService.SetToolTip(open, T("打开文件夹", "Open folder"));

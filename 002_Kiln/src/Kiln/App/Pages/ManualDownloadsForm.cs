@@ -1,5 +1,5 @@
 using Kiln.Core;
-using Kiln.Core.Modpack;
+using static Kiln.Core.Modpack;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

@@ -362,7 +362,7 @@ public sealed class ModManager : UserControl
                 job.Token.ThrowIfCancellationRequested();
                 await ModIndex.Apply(update, job);
             }
-            job.State = Job.JobState.Succeeded;
+            job.State = Job.JobState.Success;
             // Re-check after a success so applied updates leave the list and the new versions
             // show.
             await Reload(true);

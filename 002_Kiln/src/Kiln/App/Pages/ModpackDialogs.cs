@@ -149,7 +149,7 @@ internal sealed class ModpackInstallForm : UserControl
         tags.Spacing = 6;
         // Without a loader the second tag reads "Vanilla"; the format tag uses the enum member's
         // name.
-        foreach (var text in new[] { "Minecraft " + info.GameVersion, info.Loader is { } l ? l.Name + " " + l.Version : T("原版", "Vanilla"),
+        foreach (var text in new[] { "Minecraft " + info.GameVersion, info.Loader is { } l ? l.Kind + " " + l.Version : T("原版", "Vanilla"),
             T($"{info.FileCount} 个文件", $"{info.FileCount} files"), info.FormatKind.ToString() })
             tags.Children.Add(new Border { Padding = new(5, 3, 5, 3), Background = Ui.Brush("KilnPanelSecondary"), BorderBrush = Ui.Brush("KilnStroke"),
                 BorderThickness = new(1), Child = Ui.Text(text, 10.5) });
@@ -234,7 +234,7 @@ internal static class ModpackDialogs
                 // the background export never touches the TextBoxes or the live set that checkbox
                 // handlers keep changing.
                 var name = form.PackName; var version = form.Version; var summary = form.Summary; var include = form.Selected.ToHashSet(StringComparer.OrdinalIgnoreCase);
-                var job = MainWindow.NewJob(T("导出整合包 " + name, "Export modpack " + name), cancellable: true);
+                var job = MainWindow.NewJob(T("导出整合包 " + name, "Export modpack " + name), silent: true);
                 try
                 {
                     // Returns how many files were linked and how many were embedded; both counts
@@ -242,11 +242,11 @@ internal static class ModpackDialogs
                     var result = await Task.Run(() => Modpack.Export(instance, name, version, summary, include, output, job));
                     // Success is marked before the info dialog is awaited, so the job's state does
                     // not depend on the user closing that dialog.
-                    job.State = Job.JobState.Succeeded;
+                    job.State = Job.JobState.Success;
                     await App.ShowInfo(App.MainAppWindow, T($"已导出：{result.Linked} 个文件引用 Modrinth，{result.Embedded} 个文件已打包。",
                         $"Exported: {result.Linked} files linked from Modrinth, {result.Embedded} packed."));
                 }
-                catch (OperationCanceledException) { job.State = Job.JobState.Canceled; }
+                catch (OperationCanceledException) { job.State = Job.JobState.Cancelled; }
                 catch (Exception ex) { job.Fail(ex.Friendly()); await Ui.ShowError(root, ex); }
                 break;
             }

@@ -490,7 +490,7 @@ public sealed class SetupPage : Page
                 Ui.Setting(T("CurseForge API 密钥", "CurseForge API key"), apiKey,
                     T("可选。留空使用社区公共代理；填写官方密钥后使用官方接口。", "Optional. Uses the public community proxy when empty, or the official API with your key.")),
                 Ui.Setting("", EqualActions(testConnection, Ui.Button(T("申请官方密钥", "Apply for an API key"), (_, _) =>
-                    _ = Launcher.LaunchUriAsync(new Uri("https://support.curseforge.com/support/solutions/articles/9000208346-about-the-curseforge-api-and-how-to-apply-for-a-key"))), 320)),
+                    _ = Windows.System.Launcher.LaunchUriAsync(new Uri("https://support.curseforge.com/support/solutions/articles/9000208346-about-the-curseforge-api-and-how-to-apply-for-a-key"))), 320)),
                 connectionStatus));
     }
 
@@ -498,10 +498,10 @@ public sealed class SetupPage : Page
     {
         // Any language other than the two Chinese variants shows as English.
         var language = Ui.Segmented(Ui.Combo(new[] { "简体中文", "繁體中文", "English" },
-            _s.Language switch { AppLanguage.SimplifiedChinese => 0, AppLanguage.TraditionalChinese => 1, _ => 2 },
+            _s.Language switch { AppLanguage.ZhHans => 0, AppLanguage.ZhHant => 1, _ => 2 },
             i =>
             {
-                _s.Language = i switch { 0 => AppLanguage.SimplifiedChinese, 1 => AppLanguage.TraditionalChinese, _ => AppLanguage.English };
+                _s.Language = i switch { 0 => AppLanguage.ZhHans, 1 => AppLanguage.ZhHant, _ => AppLanguage.En };
                 // The refresh is queued instead of run inline, so the language combo's own change
                 // handling finishes before the main window rebuilds its pages.
                 if (Live)
@@ -599,5 +599,5 @@ public sealed class SetupPage : Page
         return grid;
     }
 
-    static Button Open(string title, string path) => Ui.Button(title, async (_, _) => await Launcher.LaunchFolderPathAsync(path));
+    static Button Open(string title, string path) => Ui.Button(title, async (_, _) => await Windows.System.Launcher.LaunchFolderPathAsync(path));
 }

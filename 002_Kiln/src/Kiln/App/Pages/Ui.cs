@@ -226,7 +226,7 @@ internal static class Ui
         return n;
     }
     // A themed text prompt in the project's dialog chrome. Returns (submitted, text).
-    public static async Task<(bool, string)> Prompt(XamlRoot root, string title, string placeholder, string initial = "")
+    public static async Task<(bool ok, string value)> Prompt(XamlRoot root, string title, string placeholder, string initial = "")
     {
         var input = new TextBox { Text = initial, PlaceholderText = placeholder };
         var r = await new KilnDialog
@@ -337,7 +337,7 @@ internal static class Ui
     /// Only stores the index. A Tabs grid that is already built does not react; the value is read
     /// the next time a grid with this key is built.
     /// </summary>
-    public static void SelectTab(string key, int index) => TabSelections[key] = index;
+    public static void SelectTab(string key, int index = 0) => TabSelections[key] = index;
     public static Microsoft.UI.Xaml.Controls.Grid Tabs(
         string title, params (string, Func<UIElement>)[] tabs) => Tabs(title, title, tabs);
     /// <summary>
