@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Kiln.Core;
 using Windows.Graphics.Imaging;
 using WinRT;
@@ -93,7 +94,7 @@ public sealed class BlockTextures
     {
         // Only non-custom instances whose client jar exists on disk count, newest release first;
         // extraction reads only _jars[0], so the newest jar supplies every texture.
-        _jars = [.. instances.Where(i => i.Kind != McInstance.Category.Custom).OrderByDescending(i => i.ReleaseTime)
+        _jars = [.. instances.Where(i => i.Kind != McInstance.Category.Modded).OrderByDescending(i => i.ReleaseTime)
                               .Select(i => i.ClientJar).Where(File.Exists)];
         var kinds = Specs.Keys.ToList();
         // plus every icon an instance ACTUALLY uses
