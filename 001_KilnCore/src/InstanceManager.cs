@@ -93,8 +93,9 @@ public static class InstanceManager
         RenameContents(dest, instance.Name, newName);
         var setup = LauncherSettings.Shared.InstanceSetupOf(dest);
         // The copy starts unplayed, so it doesn't take over the original's place in last-played
-        // order.
+        // order nor show the original's play time.
         setup.LastPlayed = null;
+        setup.PlayTime = null;
         LauncherSettings.Shared.SaveInstanceSetup(setup, dest);
     }
 
@@ -169,7 +170,7 @@ public static class InstanceManager
         var parent = Path.GetDirectoryName(world.Url)!;
         using var zip = ZipFile.Open(output, ZipArchiveMode.Create);
         foreach (var file in Directory.EnumerateFiles(world.Url, "*", SearchOption.AllDirectories))
-            zip.CreateEntryFromFile(file, Path.GetRelativePath(parent, file));
+            zip.CreateEntryFromFile(file, Path.GetRelativePath(parent, file).Replace('\\', '/'));
     }
 
     /// <summary>Import a world archive into an instance. Returns the save folder name.</summary>

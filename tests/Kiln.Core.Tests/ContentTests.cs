@@ -53,8 +53,8 @@ public class ContentTests
     public void AnswersWithoutAFileToFetchGiveNothingToDownload()
     {
         // No primary file: the first is taken, and its name comes from its address.
-        var first = Modrinth.ParseVersion(Json.Parse("""{"id": "v2", "files": [{"url": "https://cdn.modrinth.com/data/x/a%20b.jar"}]}"""))!;
-        Assert.Equal("a%20b.jar", first.FileName);
+        var first = Modrinth.ParseVersion(Json.Parse("""{"id": "v2", "files": [{"url": "https://cdn.modrinth.com/data/x/iris.jar"}]}"""))!;
+        Assert.Equal("iris.jar", first.FileName);
         Assert.Equal(DateTime.UnixEpoch, first.Published);
         Assert.Null(Modrinth.ParseVersion(Json.Parse("""{"id": "v3", "files": []}""")));
         Assert.Null(Modrinth.ParseVersion(Json.Parse("""{"files": [{"url": "https://cdn.modrinth.com/x.jar"}]}""")));

@@ -85,6 +85,22 @@ public class InstallTests
     }
 
     [Fact]
+    public async Task AnInstanceInheritingAnInstalledVersionGetsItsOwnCopyOfTheGame()
+    {
+        using var server = new LocalServer();
+        var folder = TestEnvironment.NewFolder("game");
+        await Installer.Install(ServeVersion(server, "1.12.2"), "1.12.2", null, folder, new Job("install"));
+        Directory.CreateDirectory(Path.Combine(folder, "versions", "Tweaked"));
+        File.WriteAllText(Path.Combine(folder, "versions", "Tweaked", "Tweaked.json"), """{"id": "Tweaked", "inheritsFrom": "1.12.2"}""");
+        var requests = server.Requests.Count;
+
+        await Installer.CompleteFiles(new McInstance(folder, "Tweaked"), new Job("complete"));
+
+        Assert.Equal("client of 1.12.2", File.ReadAllText(Path.Combine(folder, "versions", "Tweaked", "Tweaked.jar")));
+        Assert.Equal(requests, server.Requests.Count);
+    }
+
+    [Fact]
     public async Task AFileWhoseHashIsWrongIsRefusedAndTheOldCopyKept()
     {
         using var server = new LocalServer().Add("/mod.jar", "tampered");

@@ -98,7 +98,7 @@ public class InstanceTests
         Directory.CreateDirectory(Path.Combine(old.Dir, "Old-natives"));
         Directory.CreateDirectory(Path.Combine(old.Dir, ".kiln"));
         File.WriteAllText(Path.Combine(old.Dir, ".kiln", "classes.jsa"), "cds");
-        LauncherSettings.Shared.SaveInstanceSetup(new() { MemoryGB = 3, LastPlayed = DateTime.UtcNow }, old.Dir);
+        LauncherSettings.Shared.SaveInstanceSetup(new() { MemoryGB = 3, LastPlayed = DateTime.UtcNow, PlayTime = 7200 }, old.Dir);
         var selected = LauncherSettings.Shared.SelectedInstance;
         LauncherSettings.Shared.SelectedInstance = "Old";
         try
@@ -118,8 +118,9 @@ public class InstanceTests
         InstanceManager.Duplicate(renamed, "Copy");
         var copy = new McInstance(folder, "Copy");
         Assert.Equal(("Copy", 3d), (copy.Json["id"].String, copy.Setup.MemoryGB));
-        Assert.Null(copy.Setup.LastPlayed);
-        Assert.NotNull(renamed.Setup.LastPlayed);
+        // The copy starts unplayed.
+        Assert.Equal((null, null), (copy.Setup.LastPlayed, copy.Setup.PlayTime));
+        Assert.Equal(7200, renamed.Setup.PlayTime);
         Assert.Throws<LauncherException>(() => InstanceManager.Duplicate(renamed, "Copy"));
     }
 

@@ -18,9 +18,9 @@ public static class DotScenes
     private static readonly IDotScene Fallback = new Plains();
 
     /// <summary>
-    /// The scene of the update the version belongs to: the newest scene id not above it in the
-    /// same line (1.x, 26.x). "1.20.4" and "1.20-pre1" get 1.20's scene; snapshots ("24w14a"),
-    /// old alphas and betas and versions before any scene get Plains.
+    /// The scene of the update the version belongs to: the newest scene id not above it with the
+    /// same first number (1.x, 26.x). "1.20.4" and "1.20-pre1" get 1.20's scene; snapshots
+    /// ("24w14a"), alphas and betas, and versions of no line with scenes ("2.0") get Plains.
     /// </summary>
     public static IDotScene SceneFor(string vanillaVersion)
     {

@@ -92,7 +92,7 @@ public sealed class BlockTextures
     /// the UI thread — and idempotent, so re-entry skips the work.</summary>
     public async Task Load(IReadOnlyList<McInstance> instances)
     {
-        // Only non-custom instances whose client jar exists on disk count, newest release first;
+        // Only unmodded instances whose client jar exists on disk count, newest release first;
         // extraction reads only _jars[0], so the newest jar supplies every texture.
         _jars = [.. instances.Where(i => i.Kind != McInstance.Category.Modded).OrderByDescending(i => i.ReleaseTime)
                               .Select(i => i.ClientJar).Where(File.Exists)];
