@@ -14,27 +14,16 @@ internal static class HintUiChecks
     {
         var overlay = window.Content.Tree().OfType<HintOverlay>().Single();
         bool Shown(string text) => overlay.Tree().OfType<TextBlock>().Any(t => t.Text == text);
-        // Polls for up to the given time, about once a frame, so fades and queued hints can land.
-        async Task<bool> Eventually(Func<bool> condition, double seconds = 3)
-        {
-            var elapsed = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition() && elapsed.Elapsed < TimeSpan.FromSeconds(seconds))
-            {
-                await Task.Delay(16);
-                window.Content.UpdateLayout();
-            }
-            return condition();
-        }
 
         Hint.Show("Hint fixture: saved", HintKind.Success);
         check("Success hint shows its text and check mark at the bottom without taking clicks",
-            await Eventually(() => Shown("Hint fixture: saved")) && !overlay.IsHitTestVisible &&
+            await window.Eventually(() => Shown("Hint fixture: saved")) && !overlay.IsHitTestVisible &&
             overlay.VerticalAlignment == VerticalAlignment.Bottom &&
             overlay.Tree().OfType<FontIcon>().Any(i => i.Glyph == "\uE73E"));
 
         // Jobs report from worker threads; the window has to take the hint onto its own thread.
         await Task.Run(() => Hint.Show("Hint fixture: from a worker", HintKind.Info));
-        check("Hint sent from a background thread reaches the window", await Eventually(() => Shown("Hint fixture: from a worker")));
+        check("Hint sent from a background thread reaches the window", await window.Eventually(() => Shown("Hint fixture: from a worker")));
 
         Hint.Show("Hint fixture: failed", HintKind.Error);
         Hint.Show("Hint fixture: second", HintKind.Success);
@@ -46,9 +35,9 @@ internal static class HintUiChecks
 
         // Other hints go after 3 seconds and a 180 ms fade; the error stays for 6.
         await Task.Delay(3000);
-        var othersGone = await Eventually(() => !Shown("Hint fixture: second") && !Shown("Hint fixture: third"), 2);
+        var othersGone = await window.Eventually(() => !Shown("Hint fixture: second") && !Shown("Hint fixture: third"), 2);
         check("Error hint outlasts the others, then clears as well",
-            othersGone && Shown("Hint fixture: failed") && await Eventually(() => !overlay.Tree().OfType<TextBlock>().Any(), 4));
+            othersGone && Shown("Hint fixture: failed") && await window.Eventually(() => !overlay.Tree().OfType<TextBlock>().Any(), 4));
 
         // A diagnostics window hands every completion to JobCompleted but shows no hint itself.
         var feedback = new Dictionary<Job, JobFeedback?>();
@@ -63,7 +52,7 @@ internal static class HintUiChecks
             failed.Fail("Disk full");
             silent.State = Job.JobState.Success;
             check("Finished, failed and silent tasks give their feedback without a hint in diagnostics",
-                await Eventually(() => feedback.Count == 3) &&
+                await window.Eventually(() => feedback.Count == 3) &&
                 feedback[done] is { Kind: HintKind.Success } success && success.Hint == Localization.T("Hint fixture job 已完成", "Hint fixture job finished") &&
                 feedback[failed] is { Kind: HintKind.Error, Body: "Disk full" } && feedback[silent] is null &&
                 !overlay.Tree().OfType<TextBlock>().Any());

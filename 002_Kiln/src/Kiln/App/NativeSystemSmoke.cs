@@ -41,17 +41,6 @@ internal static class NativeSystemSmoke
             File.WriteAllText(reportPath, JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true }));
             if (!passed) throw new InvalidOperationException(name);
         }
-        // Polls about every 50 ms for up to five seconds, for the shell to catch up.
-        async Task<bool> Eventually(Func<bool> condition)
-        {
-            var elapsed = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition() && elapsed.Elapsed < TimeSpan.FromSeconds(5))
-            {
-                await Task.Delay(50);
-                window.Content.UpdateLayout();
-            }
-            return condition();
-        }
 
         var exe = Environment.ProcessPath!;
         var notifications = SystemIntegration.Notifications!;
@@ -104,7 +93,7 @@ internal static class NativeSystemSmoke
                     identity?.GetValue("CustomActivator") as string == DesktopNotifications.Activator.ToString("B"), shortcut);
             // Show returns null when the user has turned notifications off.
             Check("Toast reaches the notification center under the identity",
-                toast is not null && await Eventually(() => ToastNotificationManager.History.GetHistory(appId).Any(t => t.Tag == toast.Tag)),
+                toast is not null && await window.Eventually(() => ToastNotificationManager.History.GetHistory(appId).Any(t => t.Tag == toast.Tag), 5),
                 toast is null ? "Notifications are turned off for Kiln in Windows settings" : null);
 
             if (waitForClick)
@@ -116,7 +105,7 @@ internal static class NativeSystemSmoke
                 });
                 var message = await clicked.Task.WaitAsync(TimeSpan.FromMinutes(2));
                 Check("Clicking the toast opens Kiln's task page through kiln://tasks", message == "kiln://tasks" &&
-                    await Eventually(() => window.Content.Tree().OfType<Pages.JobsPage>().Any(page => page.IsLoaded)));
+                    await window.Eventually(() => window.Content.Tree().OfType<Pages.JobsPage>().Any(page => page.IsLoaded), 5));
             }
 
             await ShortcutUiChecks.Run(new McInstance(fixtureRoot, "System fixture"), fixtureRoot, (name, passed) => Check(name, passed));

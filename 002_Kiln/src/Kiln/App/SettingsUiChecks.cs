@@ -235,4 +235,19 @@ internal static class SettingsUiChecks
             foreach (var descendant in child.Tree()) yield return descendant;
         }
     }
+
+    /// <summary>
+    /// Polls until <paramref name="condition"/> holds or <paramref name="seconds"/> pass, laying
+    /// the window out between tries so that timers and bindings can catch up.
+    /// </summary>
+    internal static async Task<bool> Eventually(this Window window, Func<bool> condition, double seconds = 3)
+    {
+        var elapsed = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition() && elapsed.Elapsed < TimeSpan.FromSeconds(seconds))
+        {
+            await Task.Delay(30);
+            window.Content.UpdateLayout();
+        }
+        return condition();
+    }
 }

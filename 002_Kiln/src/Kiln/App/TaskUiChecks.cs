@@ -30,17 +30,6 @@ internal static class TaskUiChecks
 
     internal static async Task Run(MainWindow window, string fixtureRoot, Action<string, bool> check)
     {
-        // The page polls the jobs every 500 ms, so each state is awaited for up to three seconds.
-        async Task<bool> Eventually(Func<bool> condition)
-        {
-            var elapsed = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition() && elapsed.Elapsed < TimeSpan.FromSeconds(3))
-            {
-                await Task.Delay(50);
-                window.Content.UpdateLayout();
-            }
-            return condition();
-        }
         T Named<T>(DependencyObject parent, string name) where T : FrameworkElement =>
             parent.Tree().OfType<T>().Single(e => e.Name == name);
         // Rows are found by the job id they carry, since every row names its parts the same.
@@ -51,7 +40,7 @@ internal static class TaskUiChecks
         var page = new JobsPage();
         window.ShowDiagnostics(new Border { Padding = new Thickness(28, 48, 28, 24), Child = page });
         check("Task page without tasks shows its empty state and no clear button",
-            await Eventually(() => page.IsLoaded) && MainWindow.AllJobs.Count == 0 &&
+            await window.Eventually(() => page.IsLoaded) && MainWindow.AllJobs.Count == 0 &&
             Named<StackPanel>(page, "EmptyTasks").Visibility == Visibility.Visible &&
             Named<Button>(page, "ClearFinishedTasks").Visibility == Visibility.Collapsed);
 
@@ -62,7 +51,7 @@ internal static class TaskUiChecks
         download.FileText = "12 / 40";
         download.Speed = 2 * 1024 * 1024;
         check("Running task shows its stage, percentage, bar, speed and cancel button",
-            await Eventually(() => Row(download) is { } row && Named<TextBlock>(row, "TaskPercent").Text == "37%") &&
+            await window.Eventually(() => Row(download) is { } row && Named<TextBlock>(row, "TaskPercent").Text == "37%") &&
             Row(download) is { } running &&
             Named<TextBlock>(running, "TaskStatus").Text == "Downloading libraries" &&
             Math.Abs(Named<ProgressBar>(running, "TaskProgress").Value - 0.375) < 0.001 &&
@@ -75,7 +64,7 @@ internal static class TaskUiChecks
         // The job's own work ends on the token and reports Cancelled, as an install does.
         download.State = Job.JobState.Cancelled;
         check("Cancel asks the job to stop, and the stopped row drops its bar and button",
-            cancelRequested && await Eventually(() =>
+            cancelRequested && await window.Eventually(() =>
                 Named<TextBlock>(Row(download)!, "TaskStatus").Text == Localization.T("已取消", "Cancelled") &&
                 Named<ProgressBar>(Row(download)!, "TaskProgress").Visibility == Visibility.Collapsed &&
                 Named<Button>(Row(download)!, "CancelTask").Visibility == Visibility.Collapsed &&
@@ -84,12 +73,12 @@ internal static class TaskUiChecks
         var install = MainWindow.NewJob("Task fixture install");
         install.Fail("Disk full");
         check("Failed task shows its error with the failure icon",
-            await Eventually(() => Row(install) is { } row && Named<TextBlock>(row, "TaskStatus").Text == "Disk full") &&
+            await window.Eventually(() => Row(install) is { } row && Named<TextBlock>(row, "TaskStatus").Text == "Disk full") &&
             Named<FontIcon>(Row(install)!, "TaskIcon").Glyph == "\uE7BA" &&
             Named<Button>(page, "ClearFinishedTasks").Visibility == Visibility.Visible);
 
         var still = MainWindow.NewJob("Task fixture still running");
-        await Eventually(() => Row(still) is not null);
+        await window.Eventually(() => Row(still) is not null);
         SettingsUiChecks.Invoke(Named<Button>(page, "ClearFinishedTasks"));
         window.Content.UpdateLayout();
         check("Clearing finished tasks keeps the running one",
