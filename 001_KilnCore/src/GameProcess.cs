@@ -23,7 +23,8 @@ public sealed class GameProcess(string instanceName)
     public string? LogFilePath { get; set; }
     public Process? Process { get; set; }
     /// <summary>A new process is already running; the window watch moves it on to Visible.</summary>
-    public GameState State { get; set; } = GameState.Running;
+    public GameState State { get => (GameState)_state; set => _state = (int)value; }
+    int _state = (int)GameState.Running;
     /// <summary>Set by <see cref="Kill"/>, so the non-zero exit that follows isn't counted a crash.</summary>
     public bool Killed { get; private set; }
 
@@ -75,8 +76,9 @@ public sealed class GameProcess(string instanceName)
     /// <summary>The game's window has appeared.</summary>
     public void WindowReady(Action<GameProcess>? onWindow)
     {
-        if (State == GameState.Running)
-            State = GameState.Visible;
+        // The exit handler may record Exited or Crashed on another thread at the same moment; that
+        // state must not be overwritten.
+        Interlocked.CompareExchange(ref _state, (int)GameState.Visible, (int)GameState.Running);
         onWindow?.Invoke(this);
     }
 }

@@ -99,7 +99,7 @@ public static class InstanceManager
         LauncherSettings.Shared.SaveInstanceSetup(setup, dest);
     }
 
-    private static void CopyDirectory(string src, string dest)
+    internal static void CopyDirectory(string src, string dest)
     {
         // Files that already exist in dest are overwritten, and subfolders are copied recursively.
         Directory.CreateDirectory(dest);

@@ -21,11 +21,13 @@ public static class JavaManager
         }
 
         var need = instance.JavaMajor;
-        // The exact major version goes first, then the nearest newer one: mods are tested against
-        // the version the game asks for.
+        var custom = LauncherSettings.Shared.CustomJavas;
+        // The Javas added in settings go first; then the exact major version, then the nearest
+        // newer one: mods are tested against the version the game asks for.
         var found = (await Search())
             .Where(j => j.Compatible(need) && j.Arch == instance.PreferredArch)
-            .OrderBy(j => j.Major != need)
+            .OrderBy(j => !custom.Contains(j.Path, StringComparer.OrdinalIgnoreCase))
+            .ThenBy(j => j.Major != need)
             .ThenBy(j => j.Major)
             .FirstOrDefault();
         if (found != null) return found;

@@ -158,7 +158,7 @@ public static class LauncherImport
         var finished = false;
         try
         {
-            await InstallGame(candidate, name, folder, job);
+            await Modpack.InstallGame(candidate.GameVersion, candidate.Loader, name, folder, job);
             var instance = new McInstance(folder, name);
             var setup = instance.Setup;
             // The copied mods and worlds belong to this instance alone.
@@ -171,7 +171,7 @@ public static class LauncherImport
                 job.Token.ThrowIfCancellationRequested();
                 var from = Path.Combine(candidate.ContentDir, entry);
                 if (File.Exists(from)) File.Copy(from, Path.Combine(instance.Dir, entry), true);
-                else if (Directory.Exists(from)) CopyDirectory(from, Path.Combine(instance.Dir, entry));
+                else if (Directory.Exists(from)) InstanceManager.CopyDirectory(from, Path.Combine(instance.Dir, entry));
             }
             finished = true;
         }
@@ -180,36 +180,6 @@ public static class LauncherImport
             if (!finished) try { Directory.Delete(dir, true); } catch { }
             ReleaseTemporary(candidate);
         }
-    }
-
-    static async Task InstallGame(Candidate candidate, string name, string folder, Job job)
-    {
-        var installed = new McInstance(folder, candidate.GameVersion);
-        // A game version already in the folder needs no version list: the installers only fetch
-        // the vanilla JSON when it is missing, so its address is never read.
-        var game = installed.Raw.Exists
-            ? new RemoteVersion(candidate.GameVersion, installed.Type, "", "", installed.ReleaseTime)
-            : await VersionManifest.Find(candidate.GameVersion);
-        switch (candidate.Loader)
-        {
-            case ("Forge" or "NeoForge", var version) loader:
-                var kind = loader.Kind == "Forge" ? ForgeKind.Forge : ForgeKind.NeoForge;
-                await ForgeInstaller.Install(kind, await Modpack.MavenVersion(kind, version, game.Id), game, name, folder, job);
-                break;
-            case ("Fabric" or "Quilt", var version) loader:
-                await Installer.Install(game, name, (loader.Kind == "Fabric" ? ModLoaderKind.Fabric : ModLoaderKind.Quilt, version), folder, job);
-                break;
-            default:
-                await Installer.Install(game, name, null, folder, job);
-                break;
-        }
-    }
-
-    static void CopyDirectory(string from, string to)
-    {
-        Directory.CreateDirectory(to);
-        foreach (var file in Directory.EnumerateFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
-        foreach (var sub in Directory.EnumerateDirectories(from)) CopyDirectory(sub, Path.Combine(to, Path.GetFileName(sub)));
     }
 
     static string[] Folders(string path)

@@ -8,7 +8,7 @@ namespace Kiln.Core;
 /// <summary>
 /// A small Yggdrasil server on 127.0.0.1 that only knows the offline players registered with it,
 /// so authlib-injector can show their skins in game. It answers the root's metadata, the session
-/// profile with a signed textures property, name look-ups and the skin PNGs.
+/// profile with a signed textures property and the skin PNGs.
 /// </summary>
 public sealed class SkinServer
 {
@@ -57,7 +57,7 @@ public sealed class SkinServer
     /// <summary>Adds or replaces an offline player; <paramref name="file"/> is the skin PNG, or null for the default skin.</summary>
     public void Register(string uuid, string name, string? file, bool slim)
     {
-        var hash = file != null && File.Exists(file) ? Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file))).ToLowerInvariant() : null;
+        var hash = file != null ? Hash.Sha256File(file) : null;
         lock (_gate) _players[Plain(uuid)] = new Player(uuid, name, hash == null ? null : file, hash, slim);
     }
 
@@ -108,25 +108,17 @@ public sealed class SkinServer
             head.Add(one[0]);
         }
 
-        var lines = Encoding.ASCII.GetString(head.ToArray()).Split("\r\n");
-        var requestLine = lines[0].Split(' ');
+        var requestLine = Encoding.ASCII.GetString(head.ToArray()).Split("\r\n")[0].Split(' ');
         if (requestLine.Length < 2) return;
-        var length = lines.Select(l => l.Split(':', 2))
-            .Where(p => p.Length == 2 && p[0].Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
-            .Select(p => int.TryParse(p[1].Trim(), out var n) ? n : 0).FirstOrDefault();
-        var body = new byte[Math.Clamp(length, 0, 1 << 20)];
-        var read = 0;
-        while (read < body.Length && await stream.ReadAsync(body.AsMemory(read)).ConfigureAwait(false) is var n and > 0)
-            read += n;
 
-        var (status, type, content) = Answer(requestLine[0], requestLine[1].Split('?')[0], body);
+        var (status, type, content) = Answer(requestLine[0], requestLine[1].Split('?')[0]);
         var header = $"HTTP/1.1 {status} {(status == 200 ? "OK" : status == 204 ? "No Content" : "Not Found")}\r\n" +
                      $"Content-Type: {type}\r\nContent-Length: {content.Length}\r\nConnection: close\r\n\r\n";
         await stream.WriteAsync(Encoding.ASCII.GetBytes(header)).ConfigureAwait(false);
         await stream.WriteAsync(content).ConfigureAwait(false);
     }
 
-    (int Status, string Type, byte[] Content) Answer(string method, string path, byte[] body)
+    (int Status, string Type, byte[] Content) Answer(string method, string path)
     {
         const string json = "application/json; charset=utf-8";
         (int, string, byte[]) NotFound() => (404, json, []);
@@ -141,19 +133,6 @@ public sealed class SkinServer
         // authlib-injector strips the root and asks as Mojang's session server is asked.
         if (method == "GET" && parts is ["sessionserver", "session", "minecraft", "profile", var id])
             return Find(id) is { } player ? (200, json, Profile(player).Data(pretty: false)) : (204, json, []);
-        if (method == "POST" && parts is ["api", "profiles", "minecraft"])
-        {
-            var names = (Json.TryParse(body) ?? Json.Null).Array.Select(n => n.String).OfType<string>()
-                .ToHashSet(StringComparer.OrdinalIgnoreCase);
-            List<Player> found;
-            lock (_gate) found = _players.Values.Where(p => names.Contains(p.Name)).ToList();
-            return (200, json, Json.From(found.Select(p => Json.From(new Dictionary<string, Json>
-            {
-                ["id"] = Json.Of(Plain(p.Uuid)),
-                ["name"] = Json.Of(p.Name),
-            })).ToList()).Data(pretty: false));
-        }
-
         if (method == "GET" && parts is ["textures", var hash])
         {
             Player? owner;

@@ -128,7 +128,7 @@ public static class Updater
         {
             var zip = Path.Combine(root, Path.GetFileName(release.FileName));
             job.Enter(T.Invoke("下载更新", "Downloading the update"), 0, 2);
-            await Downloader.Run([new DownloadItem(release.DownloadUrl, zip, size: release.Size)], job, checkHash: false);
+            await Downloader.Run([new DownloadItem(release.DownloadUrl, zip, size: release.Size)], job);
             if (new FileInfo(zip).Length != release.Size ||
                 !string.Equals(Hash.Sha256File(zip), release.Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new LauncherException(T.Invoke("更新文件校验失败，已放弃更新。", "The update failed verification and was not installed."));

@@ -75,13 +75,15 @@ public class DotSceneTests
     [Fact]
     public void RenderScalesEachDotAndShowsTheBackgroundWhereEmpty()
     {
-        var b = new DotBuffer(2, 1);
+        var b = new DotBuffer(3, 1);
         b.Px[0] = 0xFF123456;
+        b.Px[2] = 0xFF000000; // painted black, not empty
         var px = DotRenderer.Render(b, 3, 0xABCDEF);
-        Assert.Equal(6 * 3 * 4, px.Length);
-        byte[] Pixel(int x, int y) => px.AsSpan((y * 6 + x) * 4, 4).ToArray();
+        Assert.Equal(9 * 3 * 4, px.Length);
+        byte[] Pixel(int x, int y) => px.AsSpan((y * 9 + x) * 4, 4).ToArray();
         Assert.Equal(new byte[] { 0x56, 0x34, 0x12, 255 }, Pixel(2, 2));
         Assert.Equal(new byte[] { 0xEF, 0xCD, 0xAB, 255 }, Pixel(3, 1));
+        Assert.Equal(new byte[] { 0, 0, 0, 255 }, Pixel(8, 2));
     }
 
     [Fact]

@@ -78,7 +78,9 @@ public class ImportTests
         Write(source, ".minecraft/saves/World/level.dat");
         var candidate = Inspect(source)!;
 
-        await LauncherImport.Run(candidate, "Mine", folder, new Job("import"));
+        // The version list names 1.20.1; its JSON is already in the folder, so nothing is fetched.
+        await ModpackTests.WithVersionList([new RemoteVersion("1.20.1", "release", "", "", DateTime.UnixEpoch)],
+            () => LauncherImport.Run(candidate, "Mine", folder, new Job("import")));
         var dir = Path.Combine(folder, "versions", "Mine");
         Assert.True(File.Exists(Path.Combine(dir, "mods", "a.jar")));
         Assert.True(File.Exists(Path.Combine(dir, "saves", "World", "level.dat")));

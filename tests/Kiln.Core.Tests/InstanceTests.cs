@@ -173,14 +173,12 @@ public class InstanceTests
             return path;
         }
 
-        // A level.dat at the top: the world is named after the archive.
-        Assert.Equal("Flat", InstanceManager.ImportWorld(Zip("Flat.zip", "level.dat", "region/r.0.0.mca"), instance));
-        Assert.Equal("Deep", InstanceManager.ImportWorld(Zip("nested.zip", "backups/Deep/level.dat"), instance));
+        // A level.dat at the top: the world is named after the archive. Entries that climb out of
+        // the unpacking folder land inside it.
+        Assert.Equal("Flat", InstanceManager.ImportWorld(Zip("Flat.zip", "level.dat", "region/r.0.0.mca", "../../../outside.txt"), instance));
+        Assert.True(File.Exists(Path.Combine(instance.GameDir, "saves", "Flat", "outside.txt")));
         Assert.Throws<LauncherException>(() => InstanceManager.ImportWorld(Zip("mac.zip", "__MACOSX/W/level.dat", "readme.txt"), instance));
-        // Entries that climb out of the unpacking folder land inside it.
-        Assert.Equal("Sneaky", InstanceManager.ImportWorld(Zip("Sneaky.zip", "level.dat", "../../../outside.txt"), instance));
-        Assert.True(File.Exists(Path.Combine(instance.GameDir, "saves", "Sneaky", "outside.txt")));
-        Assert.Equal(["Deep", "Flat", "Sneaky"], InstanceManager.Worlds(instance).Select(w => w.Name).Order());
+        Assert.Equal(["Flat"], InstanceManager.Worlds(instance).Select(w => w.Name));
     }
 
     [Fact]

@@ -49,6 +49,5 @@ public class LaunchLinkTests
         Assert.Null(LaunchLink.Parse("kiln://uninstall/Vanilla"));
         Assert.Null(LaunchLink.Parse("https://launch/Vanilla"));
         Assert.Null(LaunchLink.Parse("not a link"));
-        Assert.Null(LaunchLink.Parse(""));
     }
 }

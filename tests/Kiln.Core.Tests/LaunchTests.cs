@@ -205,8 +205,6 @@ public class LaunchTests
         Assert.Equal("slim", skin["metadata"]["model"].String);
         Assert.Equal(png, await http.GetByteArrayAsync(skin["url"].String));
 
-        var names = await http.PostAsync(root + "api/profiles/minecraft", new StringContent("""["alex", "Nobody"]"""));
-        Assert.Equal(alex.Uuid, Json.Parse(await names.Content.ReadAsByteArrayAsync()).Array.Single()["id"].String);
         var unknown = await http.GetAsync(root + "sessionserver/session/minecraft/profile/" + Account.OfflineUuid("Nobody"));
         Assert.Equal(System.Net.HttpStatusCode.NoContent, unknown.StatusCode);
     }

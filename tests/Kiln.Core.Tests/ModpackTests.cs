@@ -23,7 +23,7 @@ public class ModpackTests
     /// The version list as the launcher holds it once fetched in a session (the official list is
     /// at a fixed host), with the given versions in it.
     /// </summary>
-    static async Task WithVersionList(RemoteVersion[] versions, Func<Task> run)
+    internal static async Task WithVersionList(RemoteVersion[] versions, Func<Task> run)
     {
         var cache = typeof(VersionManifest).GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static)!;
         var before = cache.GetValue(null);

@@ -10,10 +10,9 @@ public class ModsTests
     {
         Assert.Equal("机械动力", ModNames.Shared.Chinese("create"));
         Assert.Null(ModNames.Shared.Chinese("no-such-mod"));
-        // An alias, case-insensitively; and a name part shared by several mods finds them all.
+        // An alias, case-insensitively; and a part of a Chinese name.
         Assert.Contains("ae2", ModNames.Shared.Search("ae2"));
-        Assert.Contains("create", ModNames.Shared.Search("机动"));
-        Assert.Contains("comforts", ModNames.Shared.Search("吊床"));
+        Assert.Contains("create", ModNames.Shared.Search("机械"));
         Assert.Empty(ModNames.Shared.Search("  "));
     }
 

@@ -5,7 +5,8 @@ public static class DotRenderer
 {
     /// <summary>
     /// BGRA bytes, opaque, of (Cols·cellPx) × (Rows·cellPx) pixels, each dot a cellPx square;
-    /// empty (0) dots show the background. The top byte some writers set is ignored.
+    /// empty (0) dots show the background. The top byte some writers set is dropped only after
+    /// that test, so black written as 0xFF000000 stays black.
     /// </summary>
     public static byte[] Render(DotBuffer b, int cellPx, uint background)
     {
@@ -14,8 +15,8 @@ public static class DotRenderer
         for (int y = 0; y < b.Rows * cellPx; y++)
             for (int x = 0; x < w; x++)
             {
-                uint c = b.Px[y / cellPx * b.Cols + x / cellPx] & 0xFFFFFF;
-                if (c == 0) c = background;
+                uint d = b.Px[y / cellPx * b.Cols + x / cellPx];
+                uint c = d == 0 ? background : d & 0xFFFFFF;
                 int o = (y * w + x) * 4;
                 px[o] = (byte)c; px[o + 1] = (byte)(c >> 8); px[o + 2] = (byte)(c >> 16); px[o + 3] = 255;
             }

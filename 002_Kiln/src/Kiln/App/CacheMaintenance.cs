@@ -7,7 +7,7 @@ internal static class CacheMaintenance
     internal static void EnsureIdle(IEnumerable<Job> jobs, IEnumerable<GameProcess> games)
     {
         if (jobs.Any(j => j.State == Job.JobState.Running) ||
-            games.Any(g => g.State is GameProcess.GameState.Idle or GameProcess.GameState.Running))
+            games.Any(g => g.State is GameProcess.GameState.Idle or GameProcess.GameState.Running or GameProcess.GameState.Visible))
             throw new LauncherException(
                 "请先结束正在运行的任务和游戏，再清理缓存。".T("Finish running tasks and games before clearing the cache."));
     }

@@ -44,7 +44,8 @@ internal sealed class TaskbarProgress : IDisposable
     [ComImport, Guid("56FDF344-FD6D-11D0-958A-006097C9A090")]
     private class TaskbarList { }
 
-    /// <summary>Only the methods up to SetProgressState are declared; the vtable order is what counts.</summary>
+    /// <summary>COM interop can't inherit interfaces, so ITaskbarList's and ITaskbarList2's methods
+    /// come first, in vtable order.</summary>
     [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("EA1AFB91-9E28-4B86-90E9-9E9F8A5EEFAF")]
     private interface ITaskbarList3
     {
@@ -56,5 +57,15 @@ internal sealed class TaskbarProgress : IDisposable
         void MarkFullscreenWindow(nint hwnd, [MarshalAs(UnmanagedType.Bool)] bool fullscreen);
         void SetProgressValue(nint hwnd, ulong completed, ulong total);
         void SetProgressState(nint hwnd, int state);
+        void RegisterTab(nint tab, nint mdi);
+        void UnregisterTab(nint tab);
+        void SetTabOrder(nint tab, nint insertBefore);
+        void SetTabActive(nint tab, nint mdi, uint reserved);
+        void ThumbBarAddButtons(nint hwnd, uint count, nint buttons);
+        void ThumbBarUpdateButtons(nint hwnd, uint count, nint buttons);
+        void ThumbBarSetImageList(nint hwnd, nint imageList);
+        void SetOverlayIcon(nint hwnd, nint icon, [MarshalAs(UnmanagedType.LPWStr)] string? description);
+        void SetThumbnailTooltip(nint hwnd, [MarshalAs(UnmanagedType.LPWStr)] string? tip);
+        void SetThumbnailClip(nint hwnd, nint clip);
     }
 }

@@ -81,7 +81,7 @@ public sealed class GameLogPage : Page
 
     private void Refresh()
     {
-        _stop.Visibility = _game.State is GameProcess.GameState.Starting or GameProcess.GameState.Running ? Visibility.Visible : Visibility.Collapsed;
+        _stop.Visibility = _game.State is GameProcess.GameState.Starting or GameProcess.GameState.Running or GameProcess.GameState.Visible ? Visibility.Visible : Visibility.Collapsed;
         var current = _game.LineRevision;
         // Nothing changed since the last pass, so the list is left as it is; the stop button state
         // above is still updated every tick.

@@ -510,7 +510,7 @@ public sealed class HomePage : Page
             var state = game.State switch
             {
                 GameProcess.GameState.Starting => Localization.T("正在等待游戏窗口", "Waiting for game window"),
-                GameProcess.GameState.Running => Localization.T("运行中", "Running"),
+                GameProcess.GameState.Running or GameProcess.GameState.Visible => Localization.T("运行中", "Running"),
                 GameProcess.GameState.Exited => Localization.T("已退出", "Exited"),
                 _ => Localization.T($"崩溃了，退出码 {game.ExitCode ?? -1}", $"Crashed, exit code {game.ExitCode ?? -1}"),
             };
@@ -521,7 +521,7 @@ public sealed class HomePage : Page
             var text = Ui.Col(detail, status);
             text.Spacing = 2;
             // Killing a finished game is meaningless, so the exited row omits the control entirely rather than rendering an inert button.
-            var active = game.State is GameProcess.GameState.Starting or GameProcess.GameState.Running;
+            var active = game.State is GameProcess.GameState.Starting or GameProcess.GameState.Running or GameProcess.GameState.Visible;
             var dismiss = Ui.Button("×", (_, _) => { _dismissed.Add(game.Id); UpdateProgress(); });
             dismiss.Name = $"DismissGame_{game.Id:N}";
             ToolTipService.SetToolTip(dismiss, Localization.T("隐藏这条记录（不结束游戏）", "Hide this session (keep game running)"));

@@ -66,7 +66,7 @@ public sealed class ModManager : UserControl
         Button[] actions =
         {
             Ui.Button(T("添加…", "Add…"), async (_, _) => await AddFiles()),
-            Ui.Button(T("下载 Mod", "Download mods"), (_, _) => MainWindow.Current.NavigateTo("mods")),
+            Ui.Button(T("下载 Mod", "Download mods"), (_, _) => { LauncherSettings.Shared.SelectedInstance = _instance.Name; MainWindow.Current.NavigateTo("mods"); }),
             Ui.Button(T("检查更新", "Check updates"), async (_, _) => await Reload(true)),
             Ui.Button(T("全部更新", "Update all"), async (_, _) => await ApplyUpdates([.. _updates.Values])),
             Ui.Button(T("打开文件夹", "Open folder"), async (_, _) =>
