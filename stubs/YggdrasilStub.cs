@@ -4,7 +4,6 @@
 // refresh, from the accounts a test registers. It keeps no passwords beyond the test and is not an
 // authentication server: no signing, no sessions for the game, no persistence.
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -29,13 +28,7 @@ public sealed class YggdrasilStub : IDisposable
 
     public YggdrasilStub()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Root = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(Root + "/");
-        _listener.Start();
+        Root = Kiln.Core.Tests.LocalServer.Listen(_listener);
         _ = Task.Run(Serve);
     }
 

@@ -42,14 +42,21 @@ sealed class LocalServer : IDisposable
 
     public LocalServer()
     {
+        Root = Listen(_listener);
+        _ = Task.Run(Serve);
+    }
+
+    /// <summary>Starts <paramref name="listener"/> on a free port of 127.0.0.1 and returns its root address.</summary>
+    internal static string Listen(HttpListener listener)
+    {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        Root = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(Root + "/");
-        _listener.Start();
-        _ = Task.Run(Serve);
+        var root = $"http://127.0.0.1:{port}";
+        listener.Prefixes.Add(root + "/");
+        listener.Start();
+        return root;
     }
 
     public string Url(string path) => Root + path;
