@@ -1,6 +1,7 @@
 // Stand-in for the Minecraft client in the launch tests: the version JSON names GameStub as its
 // main class. It prints each argument on its own line, then exits with code 0; "--exit N" makes it
-// exit with N (a crash), and "--wait" keeps it running until it is killed.
+// exit with N (a crash), and "--wait" keeps it running for 120 s, long enough to be killed, then
+// exits.
 public class GameStub {
     public static void main(String[] args) throws Exception {
         int code = 0;

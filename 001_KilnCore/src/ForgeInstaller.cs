@@ -77,7 +77,7 @@ public static class ForgeInstaller
         // 先补齐原版游戏本体：
         // 模组安装器会假定基础版 jar / 资源 / 原版库已经就绪，
         // 不能只写一个 version json 就指望后续启动时自愈。
-        await Installer.CompleteFiles(vanilla, job, 0, InstallStages, quick: true);
+        await Installer.CompleteFiles(vanilla, job, 0, InstallStages);
 
         job.Enter(T.Invoke($"下载 {kind.Id()} 安装器", $"Downloading the {kind.Id()} installer"), 3, InstallStages);
         var installer = Path.Combine(Paths.Cache, $"{kind.Id().ToLowerInvariant()}-{version}-installer.jar");

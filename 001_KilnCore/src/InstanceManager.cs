@@ -76,7 +76,7 @@ public static class InstanceManager
         // The folder is moved first, so the renames below run inside dest while the files there
         // still carry the old name.
         Directory.Move(instance.Dir, dest);
-        RenameContents(dest, instance.Name, newName);
+        RenameContents(dest, instance.Name, newName, instance.VanillaVersion);
         // The selection follows the rename, so the launcher does not keep pointing at a folder
         // that no longer exists.
         if (LauncherSettings.Shared.SelectedInstance == instance.Name)
@@ -90,12 +90,11 @@ public static class InstanceManager
         if (ValidateName(newName, instance.Folder) is { } invalid) throw new LauncherException(invalid);
         var dest = Path.Combine(instance.Folder, "versions", newName);
         CopyDirectory(instance.Dir, dest);
-        RenameContents(dest, instance.Name, newName);
+        RenameContents(dest, instance.Name, newName, instance.VanillaVersion);
         var setup = LauncherSettings.Shared.InstanceSetupOf(dest);
         // The copy starts unplayed, so it doesn't take over the original's place in last-played
-        // order nor show the original's play time.
+        // order.
         setup.LastPlayed = null;
-        setup.PlayTime = null;
         LauncherSettings.Shared.SaveInstanceSetup(setup, dest);
     }
 
@@ -111,13 +110,13 @@ public static class InstanceManager
 
     /// <summary>Rename the json, jar, natives and AOT cache to match a folder name, and
     /// fix the id inside.</summary>
-    private static void RenameContents(string dir, string old, string @new)
+    private static void RenameContents(string dir, string old, string @new, string vanilla)
     {
         var jsonPath = Path.Combine(dir, old + ".json");
         var newJson = Path.Combine(dir, @new + ".json");
-        // The parsed object is copied before only "id" is replaced, so every other key is written
-        // back unchanged.
-        var json = new Dictionary<string, Json>(Json.Parse(File.ReadAllBytes(jsonPath)).Object!) { ["id"] = Json.Of(@new) };
+        // The parsed object is copied before "id" is replaced, so every other key is written back
+        // unchanged; clientVersion keeps the game version, which a plain vanilla json takes from its id.
+        var json = new Dictionary<string, Json>(Json.Parse(File.ReadAllBytes(jsonPath)).Object!) { ["id"] = Json.Of(@new), ["clientVersion"] = Json.Of(vanilla) };
         // The new json is written before the old one is deleted, so a failed write leaves the
         // original file in place.
         File.WriteAllBytes(newJson, Json.From(json).Data(true));

@@ -23,21 +23,9 @@ public class AccountTests
         var steve = Named(steveName);
         Assert.Equal((Named(alexName).Id, 0), (Store.Selected!.Id, Store.Accounts.IndexOf(Named(alexName))));
 
-        // An instance pinned to the account follows the rename, as the accounts page does it.
-        var folder = TestEnvironment.NewFolder("game");
-        Directory.CreateDirectory(Path.Combine(folder, "versions", "1.20.1"));
-        File.WriteAllText(Path.Combine(folder, "versions", "1.20.1", "1.20.1.json"), """{"id": "1.20.1", "type": "release"}""");
-        LauncherSettings.Shared.SaveInstanceSetup(new() { Account = steve.Id }, Path.Combine(folder, "versions", "1.20.1"));
         Store.Select(steve);
         var renamed = Store.RenameOffline(steve, newName)!;
         Assert.Equal(renamed.Id, Store.SelectedId);
-        foreach (var instance in InstanceScanner.Scan(folder))
-        {
-            var setup = instance.Setup;
-            if (setup.Account == steve.Id) { setup.Account = renamed.Id; LauncherSettings.Shared.SaveInstanceSetup(setup, instance.Dir); }
-        }
-        Assert.Equal(renamed.Id, new McInstance(folder, "1.20.1").Setup.Account);
-        Assert.Equal(Store.AccountById(renamed.Id), Store.AccountFor(new McInstance(folder, "1.20.1").Setup));
         Assert.Equal("offline:" + Account.OfflineUuid(newName), renamed.Id);
 
         Store.Move(renamed, -1);

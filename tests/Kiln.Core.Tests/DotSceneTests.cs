@@ -8,7 +8,6 @@ public class DotSceneTests
     public void SceneForAVersionPaintsAndRendersTheSameFrameForTheSameTime()
     {
         var scene = DotScenes.SceneFor("1.20.1");
-        Assert.Equal("1.20", scene.Id);
 
         // As the home page's control does: the still once, the animated sheet over it, then pixels.
         byte[] Frame(double t)

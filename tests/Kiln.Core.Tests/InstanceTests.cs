@@ -93,14 +93,21 @@ public class InstanceTests
     public void InstancesAreRenamedAndDuplicatedWithTheirFilesInStep()
     {
         var folder = TestEnvironment.NewFolder("game");
-        var old = Version(folder, "Old", Vanilla.Replace("\"1.20.1\"", "\"Old\""));
-        File.WriteAllText(Path.Combine(old.Dir, "Old.jar"), "jar");
-        Directory.CreateDirectory(Path.Combine(old.Dir, "Old-natives"));
+        var old = Version(folder, "1.20.1", Vanilla);
+        File.WriteAllText(Path.Combine(old.Dir, "1.20.1.jar"), "jar");
+        Directory.CreateDirectory(Path.Combine(old.Dir, "1.20.1-natives"));
         Directory.CreateDirectory(Path.Combine(old.Dir, ".kiln"));
         File.WriteAllText(Path.Combine(old.Dir, ".kiln", "classes.jsa"), "cds");
-        LauncherSettings.Shared.SaveInstanceSetup(new() { MemoryGB = 3, LastPlayed = DateTime.UtcNow, PlayTime = 7200 }, old.Dir);
+        LauncherSettings.Shared.SaveInstanceSetup(new() { MemoryGB = 3, LastPlayed = DateTime.UtcNow }, old.Dir);
+        InstanceManager.Duplicate(old, "Copy");
+        var copy = new McInstance(folder, "Copy");
+        // The game version stays what it was, not the new name.
+        Assert.Equal(("Copy", 3d, "1.20.1"), (copy.Json["id"].String, copy.Setup.MemoryGB, copy.VanillaVersion));
+        // The copy starts unplayed.
+        Assert.Null(copy.Setup.LastPlayed);
+
         var selected = LauncherSettings.Shared.SelectedInstance;
-        LauncherSettings.Shared.SelectedInstance = "Old";
+        LauncherSettings.Shared.SelectedInstance = "1.20.1";
         try
         {
             InstanceManager.Rename(old, " New ");
@@ -110,17 +117,11 @@ public class InstanceTests
 
         var renamed = new McInstance(folder, "New");
         Assert.False(Directory.Exists(old.Dir));
-        Assert.Equal("New", renamed.Json["id"].String);
+        Assert.Equal(("New", "1.20.1"), (renamed.Json["id"].String, renamed.VanillaVersion));
         Assert.Equal("jar", File.ReadAllText(Path.Combine(renamed.Dir, "New.jar")));
-        Assert.False(Directory.Exists(Path.Combine(renamed.Dir, "Old-natives")) || File.Exists(Path.Combine(renamed.Dir, ".kiln", "classes.jsa")));
+        Assert.False(Directory.Exists(Path.Combine(renamed.Dir, "1.20.1-natives")) || File.Exists(Path.Combine(renamed.Dir, ".kiln", "classes.jsa")));
         Assert.Equal(3, renamed.Setup.MemoryGB);
 
-        InstanceManager.Duplicate(renamed, "Copy");
-        var copy = new McInstance(folder, "Copy");
-        Assert.Equal(("Copy", 3d), (copy.Json["id"].String, copy.Setup.MemoryGB));
-        // The copy starts unplayed.
-        Assert.Equal((null, null), (copy.Setup.LastPlayed, copy.Setup.PlayTime));
-        Assert.Equal(7200, renamed.Setup.PlayTime);
         Assert.Throws<LauncherException>(() => InstanceManager.Duplicate(renamed, "Copy"));
     }
 

@@ -112,12 +112,14 @@ public class LaunchTests
             var script = Path.Combine(TestEnvironment.NewFolder("script"), "launch.bat");
             options.ExportScript = script;
             Assert.Null(await Launcher.Launch(instance, Steve, options, new Job("Export"), new LaunchCallbacks { OnExit = _ => Assert.Fail("started") }));
-            return File.ReadAllText(script);
+            // Read as bytes, so a byte-order mark, which cmd.exe would run as part of the first
+            // command, stays in the text.
+            return Encoding.UTF8.GetString(File.ReadAllBytes(script));
         }
 
         var instance = NewInstance();
         var demo = await Export(instance, new LaunchOptions { Demo = true });
-        Assert.StartsWith("@echo off\r\n", demo);
+        Assert.StartsWith("@echo off\r\n", demo, StringComparison.Ordinal);
         Assert.Contains($"cd /d \"{instance.GameDir}\"\r\n\"{Java}\" ", demo);
         Assert.Contains("\"GameStub\" \"--username\" \"Steve\"", demo);
         Assert.Contains("\"--demo\"", demo);

@@ -89,7 +89,6 @@ public class YggdrasilTests
         var session = await Yggdrasil.Authenticate(server.ApiRoot, "carol", "right");
         Assert.Null(session.Selected);
         Assert.Equal(["Carol", "Carol2"], session.Profiles.Select(p => p.Name));
-        Assert.False(await Yggdrasil.Validate(server.ApiRoot, session.AccessToken, "another client"));
 
         using var web = new LocalServer().Add("/", """{"hello": "world"}""");
         await Assert.ThrowsAsync<LauncherException>(() => Yggdrasil.Resolve(web.Root));

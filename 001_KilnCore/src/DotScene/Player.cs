@@ -103,7 +103,7 @@ public static class Player
         var pose = new PlayerPose();
         // Mod keeps u in [0, 15) even when t + phase is negative. Figures with different phases
         // therefore never gesture in step.
-        double u = Paint.Mod(t + phase, 15);
+        double u = Mod(t + phase, 15);
         pose.ArmAngle = 0.06 + Math.Sin(t * 1.1) * 0.07;
         if (props.Held is { } item && u >= 2 && u <= 5.6)
         {
@@ -127,8 +127,13 @@ public static class Player
         return pose;
     }
 
+    /// <summary>
+    /// C# % keeps the dividend's sign. This form wraps negatives instead: Mod(-1, 15) = 14.
+    /// </summary>
+    private static double Mod(double a, double b) => (a % b + b) % b;
+
     /// Everything the avatar carries. Optional props are drawn only when set.
-    public static void Draw(DotBuffer b, PlayerLook look, PlayerProps? props, PlayerPose pose,
+    public static void Draw(DotBuffer b, PlayerLook look, PlayerProps props, PlayerPose pose,
                             int x, int feet, double t, bool facingRight = false, int? seatedFloor = null)
     {
         // Null props are treated as no props. The look is swapped for its armored version before
@@ -246,7 +251,7 @@ public static class Player
 
         // Roughly every four seconds the eyes close briefly. The look supplies the
         // closed-eye pixel rows; one without them simply never blinks.
-        bool blinking = Paint.Mod(t + 1.3, 4.3) < 0.16;
+        bool blinking = Mod(t + 1.3, 4.3) < 0.16;
         int headY = bodyBottom - 12 + pose.HeadDip + (pose.Sneaking ? 2 : 0);
         // Falls back to the open face when the look has no blink rows.
         Sprite face = blinking ? look.HeadFrontBlink ?? look.HeadFront : look.HeadFront;

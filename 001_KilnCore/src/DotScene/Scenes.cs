@@ -303,8 +303,13 @@ public class Plains : IDotScene
     {
         var ground = (int)(b.Rows * 0.6);
 
-        // Ten equal bands: the top half, the next three tenths, the last two tenths.
-        Paint.Sky(b, ground, 0x6E98EC, 0x6E98EC, 0x6E98EC, 0x6E98EC, 0x6E98EC, 0x86AAF2, 0x86AAF2, 0x86AAF2, 0xA5C1F6, 0xA5C1F6);
+        for (var y = 0; y < ground; y++)
+        {
+            var t = (double)y / ground;
+            var c = t < 0.5 ? 0x6E98ECu : t < 0.8 ? 0x86AAF2u : 0xA5C1F6u;
+            for (var x = 0; x < b.Cols; x++)
+                b.Set(x, y, DotMath.Noise(x, y, 1) < 0.04 ? DotMath.Shade(c, 1.06) : c);
+        }
 
         // Distant hills.
         for (var i = 0; i < b.Cols; i++)
@@ -314,8 +319,22 @@ public class Plains : IDotScene
                 b.Set(i, y, DotMath.Pick(new uint[] { 0x5F8C4E, 0x547F45, 0x6A9757 }, i, y, 3));
         }
 
-        Paint.Strata(b, ground, new uint[] { 0x5DA03F, 0x6DB34A, 0x4F8F35 }, 3,
-            new uint[] { 0x8A5A33, 0x6F4627, 0x9B6B3F, 0x7C4F2C }, 45, new uint[] { 0x7F7F7F, 0x6E6E6E, 0x8C8C8C }, 4);
+        for (var y = ground; y < b.Rows; y++)
+        {
+            // Ground darkens linearly with depth to 40% brightness at the bottom edge.
+            var depth = Math.Max(0.4, 1 - (double)(y - ground) / (b.Rows - ground) * 0.6);
+            for (var x = 0; x < b.Cols; x++)
+            {
+                uint c;
+                if (y - ground < 3 || (y - ground < 6 && DotMath.Noise(x, y, 4) < 0.4))
+                    c = DotMath.Pick(new uint[] { 0x5DA03F, 0x6DB34A, 0x4F8F35 }, x, y, 5);
+                else if (y - ground < 48)
+                    c = DotMath.Pick(new uint[] { 0x8A5A33, 0x6F4627, 0x9B6B3F, 0x7C4F2C }, x, y, 6);
+                else
+                    c = DotMath.Pick(new uint[] { 0x7F7F7F, 0x6E6E6E, 0x8C8C8C }, x, y, 7);
+                b.Set(x, y, DotMath.Shade(c, depth));
+            }
+        }
 
         var sunX = (int)(b.Cols * 0.22);
         b.Fill(sunX, ground - 40, 4, 40, 0x6B5133);
@@ -328,7 +347,18 @@ public class Plains : IDotScene
     public void PaintDynamic(DotBuffer b, double t, SceneCast cast)
     {
         var ground = (int)(b.Rows * 0.6);
-        Paint.Clouds(b, t, ground * 0.35, 5, 0xF4F7FF, 0xD5E1FB, 41);
+        for (var i = 0; i < 5; i++)
+        {
+            var w = 24 + (int)(DotMath.Noise(i, 0, 41) * 30);
+            var y = 6 + (int)(DotMath.Noise(i, 1, 41) * ground * 0.35);
+            var span = (double)b.Cols + w;
+            // The cloud moves right to left across a span of screen width plus cloud width, so it
+            // fully leaves the screen before it wraps; the noise offset spreads the clouds out.
+            var x = (int)(span - Paint.Mod(t * (2 + DotMath.Noise(i, 2, 41) * 2) + DotMath.Noise(i, 3, 41) * span, span)) - w;
+            b.Fill(x, y, w, 4, 0xF4F7FF);
+            b.Fill(x + 6, y - 3, Math.Max(4, w - 14), 3, 0xF4F7FF);
+            for (var k = 0; k < w; k += 2) b.Set(x + k, y + 4, 0xD5E1FB);
+        }
         // No held item is passed, so the player in the plains scene has empty hands.
         Player.Draw(b, cast.Player, null, Player.Idle(t, new PlayerProps(), 0), (int)(b.Cols * 0.76), ground - 1, t);
     }

@@ -91,7 +91,7 @@ internal static class AppUpdates
 
     internal static void EnsureIdle(IEnumerable<GameProcess> games)
     {
-        // Idle counts as busy here as well as Running.
+        // Idle and Visible count as busy here as well as Running.
         if (games.Any(g => g.State is GameProcess.GameState.Idle or GameProcess.GameState.Running or GameProcess.GameState.Visible))
             throw new LauncherException("请先退出正在运行的游戏，再更新启动器。".T("Quit the running game before updating the launcher."));
     }

@@ -110,9 +110,9 @@ internal static class SettingsUiChecks
 
         await Show(setup.Section(4));
         var language = Localizer.Shared.Language;
-        var english = Named<Grid>("LanguageChoice")
+        var cyrillic = Named<Grid>("LanguageChoice")
             .Tree().OfType<Button>().Last();
-        Invoke(english);
+        Invoke(cyrillic);
         // The stored setting changes while Localizer.Shared.Language stays as it was, so the
         // running UI's language is left alone.
         check("Diagnostic settings can change language without changing the user's active language",

@@ -11,7 +11,9 @@ internal sealed class TaskbarProgress : IDisposable
     private const int NoProgress = 0, Normal = 2;
     private readonly nint _hwnd;
     private ITaskbarList3? _taskbar;
-    private JobProgress? _shown;
+    // The button starts with no progress, so the first no-jobs update, which can come before the
+    // window has its button, is not sent to the shell.
+    private JobProgress _shown;
 
     /// <summary>Throws when the shell has no taskbar (HrInit fails), so the caller can go without.</summary>
     internal TaskbarProgress(nint hwnd)

@@ -441,6 +441,9 @@ public sealed class AccountsPage : Page
                     // Cancelling the profile choice ends the whole flow without adding an account.
                     if (await pick.ShowAsync() != ContentDialogResult.Primary) break;
                     profile = session.Profiles[list.SelectedIndex];
+                    // The token from authenticate is bound to no profile; refreshing with the pick
+                    // binds it to the chosen one.
+                    session = await Yggdrasil.Refresh(root, session.AccessToken, session.ClientToken, profile);
                 }
                 // Covers a session that returns exactly one profile and no selected one; with no
                 // profiles left, the error below asks the user to retry in the form.

@@ -234,7 +234,7 @@ internal static class ModpackDialogs
                 // the background export never touches the TextBoxes or the live set that checkbox
                 // handlers keep changing.
                 var name = form.PackName; var version = form.Version; var summary = form.Summary; var include = form.Selected.ToHashSet(StringComparer.OrdinalIgnoreCase);
-                var job = MainWindow.NewJob(T("导出整合包 " + name, "Export modpack " + name), silent: true);
+                var job = MainWindow.NewJob(T("导出整合包 " + name, "Export modpack " + name));
                 try
                 {
                     // Returns how many files were linked and how many were embedded; both counts
