@@ -55,9 +55,9 @@ public sealed class CavesAndCliffsII : IDotScene
         Paint.Sky(b, ground, new uint[] { 0x5B87E0, 0x7FA6F2, 0xA5C1F6, 0xD2E0FA });
 
         // --- mountain: three ranges drawn far to near, zigzag ridges with
-        // snow caps; the two nearer ranges are dithered toward the sky ---
+        // snow caps; the two farther ranges are dithered toward the sky ---
         double[] peaks = { 0.55, 0.72, 0.9 };
-        for (int i = 2; i >= 0; i--) // far → near
+        for (int i = 0; i < 3; i++) // far → near
         {
             // amp is 0.55, 0.7 or 0.85, so the far range gets 45% sky dither and the middle range
             // 30%; the near range (i == 2) is not dithered.
