@@ -222,8 +222,8 @@ public static class ForgeInstaller
                             cp.Add(Path.Combine(libraries, cp2));
                         }
                     }
-                    // The classpath is joined with ';', the Windows path separator.
-                    string cpath = string.Join(";", cp);
+                    // The classpath is joined with the platform's path separator.
+                    string cpath = string.Join(Path.PathSeparator, cp);
                     var args = p["args"].Array.Select(a => a.String).Where(s => s is not null)
                         .Cast<string>().Select(ResolveArgument).ToList();
                     await RunProcessor(java.Path, cpath, main, args, work, job.Token);
