@@ -194,7 +194,7 @@ public static class InstanceManager
             var final = name; int n = 2;
             // Clashing names get a counter: "MyWorld", then "MyWorld (2)", then "MyWorld (3)".
             while (Directory.Exists(Path.Combine(saves, name))) { name = $"{final} ({n})"; n++; }
-            Directory.Move(root, Path.Combine(saves, name));
+            CopyDirectory(root, Path.Combine(saves, name));
             return name;
         }
         finally { try { Directory.Delete(temp, recursive: true); } catch { } }
