@@ -179,7 +179,14 @@ public readonly struct Json : IEquatable<Json>
     public override bool Equals(object? obj) => obj is Json other && Equals(other);
 
     public override int GetHashCode() =>
-        _e.ValueKind == JsonValueKind.Undefined ? 0 : _e.GetRawText().GetHashCode(StringComparison.Ordinal);
+        _e.ValueKind == JsonValueKind.Undefined ? 0 : Hash(_e);
+
+    private static int Hash(JsonElement e) => e.ValueKind switch
+    {
+        JsonValueKind.String => HashCode.Combine(e.ValueKind, e.GetString()),
+        JsonValueKind.Array => e.EnumerateArray().Aggregate((int)e.ValueKind, (h, x) => HashCode.Combine(h, Hash(x))),
+        _ => e.ValueKind.GetHashCode()
+    };
 
     public override string ToString() => Encoding.UTF8.GetString(Data(pretty: false));
 }
