@@ -72,9 +72,12 @@ public sealed class LauncherSettings
         if (_file is not null && System.IO.File.Exists(_file))
         {
             // A missing, unreadable or non-object file leaves parsed null, so every getter falls
-            // back to its default. The next Set then overwrites the file with only the keys
-            // written since.
+            // back to its default. An existing file that could not be read is first copied to a
+            // .bak sibling before the next Set overwrites it with only the keys written since; if
+            // that copy fails, this instance never writes the file.
             try { parsed = JsonNode.Parse(System.IO.File.ReadAllText(_file)) as JsonObject; } catch { }
+            if (parsed is null)
+                try { System.IO.File.Copy(_file, _file + ".bak", overwrite: true); } catch { _file = null; }
         }
         // Unknown keys read from the file stay in _store and are written back on every Save, so
         // fields this class does not model survive a round trip.

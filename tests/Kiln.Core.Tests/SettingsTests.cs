@@ -51,6 +51,8 @@ public class SettingsTests
         File.WriteAllText(SettingsFile, "{ damaged");
         var damaged = NextStart();
         Assert.Equal(64, damaged.DownloadThreads);
+        // The unreadable file is kept aside before the migration writes over it.
+        Assert.Equal("{ damaged", File.ReadAllText(SettingsFile + ".bak"));
         damaged.CustomInfo = "after repair";
         Assert.Equal("after repair", NextStart().CustomInfo);
     }
