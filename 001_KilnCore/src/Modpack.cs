@@ -118,7 +118,7 @@ public static class Modpack
                 foreach (var ov in info.FormatKind == Format.Modrinth
                     ? ["overrides", "client-overrides"]
                     : (IEnumerable<string>)[info.Manifest["overrides"].String ?? "overrides"])
-                    Merge(Path.Combine(tmp, ov), gameDir);
+                    if (SafePath(ov, tmp) is { } ovDir) Merge(ovDir, gameDir);
             }
             finally { try { Directory.Delete(tmp, true); } catch { } }
 
