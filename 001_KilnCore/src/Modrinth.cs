@@ -96,13 +96,13 @@ public static class Modrinth
             if (!string.IsNullOrEmpty(gameVersion) && !p["game_versions"].Array.Select(g => g.String).Contains(gameVersion)) continue;
             // 与搜索一致地走宽松筛选（例如 quilt 也接受 fabric 生态模组）
             if (allowed != null && ldr.All(l => !allowed.Contains(l))) continue;
-            bySlug[slug] = new Project { Id = id, Slug = slug, TitleText = p["title"].String ?? slug,
+            bySlug[slug] = bySlug[id] = new Project { Id = id, Slug = slug, TitleText = p["title"].String ?? slug,
                 Description = p["description"].String ?? "", IconUrl = p["icon_url"].String,
                 Downloads = p["downloads"].Int ?? 0,
                 Categories = p["categories"].Array.Select(c => c.String ?? "").Where(s => s.Length > 0).Concat(ldr).ToList() };
         }
         // The output follows the caller's order. An input appears only if it equals a returned
-        // slug, and a repeated input appears again each time.
+        // slug or id, and a repeated input appears again each time.
         return slugs.Where(bySlug.ContainsKey).Select(s => bySlug[s]).ToList();  // 保留传入顺序
     }
 
