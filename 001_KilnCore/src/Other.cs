@@ -6,7 +6,7 @@ namespace Kiln.Core;
 public static class Zip
 {
     /// <summary>
-    /// Unpacks a whole archive. Empty, . and .. segments and a leading drive are dropped from each
+    /// Unpacks a whole archive. Empty, . and .. segments and drive roots are dropped from each
     /// entry name, so no entry lands outside dest.
     /// </summary>
     public static void ExtractAll(string archive, string dest)
@@ -36,7 +36,7 @@ public static class Zip
     /// <summary>The destination only when the name can't leave it.</summary>
     private static string? SafePath(string dest, string name)
     {
-        var parts = name.Split('/', '\\').Where(s => s.Length > 0 && s != "." && s != "..").ToList();
+        var parts = name.Split('/', '\\').Select(s => s[(Path.GetPathRoot(s)?.Length ?? 0)..]).Where(s => s.Length > 0 && s != "." && s != "..").ToList();
         if (parts.Count == 0) return null;
         // A first segment like "C:" is a drive, dropped so Path.Combine can't treat the rest as
         // rooted.
