@@ -36,8 +36,10 @@ internal static class LaunchCoordinator
                 {
                     window.DispatcherQueue.TryEnqueue(async () =>
                     {
-                        // This runs on every exit, whether or not the game crashed.
-                        RestoreVisibility();
+                        // This runs on every exit; after a crash a launcher set to quit after exit is
+                        // shown instead, so the crash notice below can be read.
+                        if (process.State == GameProcess.GameState.Crashed && LauncherSettings.Shared.Visibility == VisibilityMode.HideAndClose) window.AppWindow.Show();
+                        else RestoreVisibility();
                         if (process.State != GameProcess.GameState.Crashed) return;
                         SystemIntegration.Notify("Kiln", Localization.T(instance.Name + " 崩溃了", instance.Name + " crashed"), "log");
                         var finding = CrashAnalyzer.Analyze(process.Lines, instance.GameDir);
