@@ -313,11 +313,11 @@ public sealed class InstanceDetailPage : Page {
 
     /// <summary>“打开文件夹”按钮。</summary>
     private static Button OpenFolderButton(string dir)
-        => Ui.Button(Localization.T("打开文件夹", "Open folder"), (_, _) => {
+        => Ui.Button(Localization.T("打开文件夹", "Open folder"), async (_, _) => {
             // The folder is created first so the shell can open it even before the game has made
-            // it. Errors here are swallowed.
-            try { Directory.CreateDirectory(dir); Windows.System.Launcher.LaunchUriAsync(new Uri(dir)); }
-            catch { }
+            // it. Errors here are logged.
+            try { Directory.CreateDirectory(dir); await Windows.System.Launcher.LaunchFolderPathAsync(dir); }
+            catch (Exception ex) { Log.log($"[OpenFolder] {ex.Friendly()}"); }
         });
 
     /// <summary>直接进入存档启动。</summary>
