@@ -11,12 +11,13 @@ static class TestEnvironment
 
     // Paths reads the application-data folders once, on first use; on Linux .NET takes them from
     // the XDG variables, so pointing those at a temporary root before any test runs is enough.
+    // .NET gives an empty path for a folder that does not exist, so both are created.
     [ModuleInitializer]
     internal static void Init()
     {
         Directory.CreateDirectory(Root);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
     }
 
