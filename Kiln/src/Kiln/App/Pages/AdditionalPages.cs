@@ -122,27 +122,27 @@ public sealed class JobsPage : Page
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.Children.Add(_icon);
 
-            var grid2 = new Grid();
-            grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var titleRow = new Grid();
+            titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             _percent.Name = "TaskPercent";
             _percent.Foreground = Ui.Brush("KilnAccent");
             _progress.Name = "TaskProgress";
             _status.Name = "TaskStatus";
-            grid2.Children.Add(Ui.Text(job.Title, 13, Microsoft.UI.Text.FontWeights.SemiBold));
+            titleRow.Children.Add(Ui.Text(job.Title, 13, Microsoft.UI.Text.FontWeights.SemiBold));
             Grid.SetColumn(_percent, 1);
-            grid2.Children.Add(_percent);
+            titleRow.Children.Add(_percent);
 
-            var grid3 = new Grid { ColumnSpacing = 10 };
-            grid3.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            grid3.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var statusRow = new Grid { ColumnSpacing = 10 };
+            statusRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            statusRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             _status.MaxLines = 2;
             _status.TextTrimming = TextTrimming.CharacterEllipsis;
-            grid3.Children.Add(_status);
+            statusRow.Children.Add(_status);
             Grid.SetColumn(_detail, 1);
-            grid3.Children.Add(_detail);
+            statusRow.Children.Add(_detail);
 
-            var body = Ui.Col([grid2, _progress, grid3]);
+            var body = Ui.Col([titleRow, _progress, statusRow]);
             body.Spacing = 5;
             Grid.SetColumn(body, 1);
             grid.Children.Add(body);
@@ -244,9 +244,9 @@ public sealed class AboutPage : Page
             system,
             Ui.Text(T("作者：SyviZa", "By SyviZa"), 12, FontWeights.Medium)]);
         info.Spacing = 3; Grid.SetColumn(info, 1); header.Children.Add(info);
-        var storeLink = Link("GitHub", "https://github.com/Ixletra/Kiln-Windows");
-        storeLink.Margin = new Thickness(0, 0, 10, 0);
-        Grid.SetColumn(storeLink, 2); header.Children.Add(storeLink);
+        var githubLink = Link("GitHub", "https://github.com/Ixletra/Kiln-Windows");
+        githubLink.Margin = new Thickness(0, 0, 10, 0);
+        Grid.SetColumn(githubLink, 2); header.Children.Add(githubLink);
 
         // Credits
         var credits = Ui.Col([

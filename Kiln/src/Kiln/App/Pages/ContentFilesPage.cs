@@ -117,27 +117,27 @@ public sealed class ContentFilesPage : UserControl
             var menu = new MenuFlyout();
             // Every menu action goes through here, so any exception becomes an error dialog
             // instead of escaping the click handler.
-            void Add2(string title, Func<Task> clicked, bool enabled = true)
+            void AddMenuItem(string title, Func<Task> clicked, bool enabled = true)
             {
                 var item = new MenuFlyoutItem { Text = title, IsEnabled = enabled };
                 item.Click += async (_, _) => { try { await clicked(); } catch (Exception exception) { await Ui.ShowError(XamlRoot, exception); } };
                 menu.Items.Add(item);
             }
-            Add2(T("打开", "Open"), async () =>
+            AddMenuItem(T("打开", "Open"), async () =>
             {
                 if (directory) { await global::Windows.System.Launcher.LaunchFolderPathAsync(file); return; }
                 await global::Windows.System.Launcher.LaunchFileAsync(await global::Windows.Storage.StorageFile.GetFileFromPathAsync(file));
             });
-            Add2(T("另存为…", "Save as…"), async () =>
+            AddMenuItem(T("另存为…", "Save as…"), async () =>
             {
                 if (directory) { return; }
                 var picker = new KilnFileSavePicker { SuggestedFileName = Path.GetFileNameWithoutExtension(name), FileTypeChoices = { { "File", new List<string> { Path.GetExtension(name) } } } };
                 if (await picker.PickSaveFileAsync() is { } destination) { File.Copy(file, destination.Path, true); }
             }, !directory);
-            Add2(T("在文件资源管理器中显示", "Show in File Explorer"), async () => await InstanceCardUi.Reveal(file));
+            AddMenuItem(T("在文件资源管理器中显示", "Show in File Explorer"), async () => await InstanceCardUi.Reveal(file));
             menu.Items.Add(new MenuFlyoutSeparator());
             // Reload after recycling removes the row, because the list is rebuilt from disk.
-            Add2(T("移到回收站", "Move to Recycle Bin"), () => { Recycle.Delete(file); Reload(); return Task.CompletedTask; });
+            AddMenuItem(T("移到回收站", "Move to Recycle Bin"), () => { Recycle.Delete(file); Reload(); return Task.CompletedTask; });
 
             var line = Ui.Text(Path.GetFileNameWithoutExtension(name), 13, Microsoft.UI.Text.FontWeights.Medium);
             line.MaxLines = 1; line.TextTrimming = TextTrimming.CharacterEllipsis;

@@ -132,8 +132,8 @@ public static class ImportPage
             var name = form.InstanceName!;
             job = MainWindow.NewJob(T($"安装 {info.Name}", $"Install {info.Name}"));
             MainWindow.Current.NavigateTo("jobs");
-            var instances = LauncherSettings.Shared.MinecraftFolder;
-            var needed = await Task.Run(() => Kiln.Core.Modpack.Install(archive, name, instances, job));
+            var folder = LauncherSettings.Shared.MinecraftFolder;
+            var needed = await Task.Run(() => Kiln.Core.Modpack.Install(archive, name, folder, job));
             // The new instance becomes the selected one before the job is marked succeeded.
             LauncherSettings.Shared.SelectedInstance = name;
             job.State = Kiln.Core.Job.JobState.Success;
@@ -163,7 +163,7 @@ public static class ImportPage
         // The collection can find that nothing is left to fetch, and then no dialog is shown.
         if (needed.Count == 0) return;
         var form = new ManualDownloadsForm(needed);
-        var done = new KilnDialog
+        var dialog = new KilnDialog
         {
             XamlRoot = root,
             Title = T("还差这些文件", "These still need you"),
@@ -174,13 +174,13 @@ public static class ImportPage
             CloseButtonText = T("稍后再说", "Later")
         };
         // The close button reads "Done" once nothing remains, otherwise "Later".
-        form.Changed += () => done.CloseButtonText = form.RemainingCount == 0 ? T("完成", "Done") : T("稍后再说", "Later");
-        done.Closing += form.Stop;
+        form.Changed += () => dialog.CloseButtonText = form.RemainingCount == 0 ? T("完成", "Done") : T("稍后再说", "Later");
+        dialog.Closing += form.Stop;
         // The dialog is started before form.Start so the form only runs while the dialog is open.
         // Stop is called both on Closing and in finally.
-        var purchase = done.ShowAsync();
+        var shown = dialog.ShowAsync();
         form.Start();
-        try { await purchase; }
+        try { await shown; }
         finally { form.Stop(); }
     }
 }
@@ -190,14 +190,14 @@ internal static class InstanceCardUi
     /// Open the parent folder in the system file manager with the given folder or file selected.
     internal static async Task Reveal(string path)
     {
-        var package = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(path)!);
+        var parent = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(path)!);
         var options = new Windows.System.FolderLauncherOptions();
         // A folder and a file must be fetched through different storage APIs before they can be
         // selected.
         options.ItemsToSelect.Add(Directory.Exists(path)
             ? await Windows.Storage.StorageFolder.GetFolderFromPathAsync(path)
             : await Windows.Storage.StorageFile.GetFileFromPathAsync(path));
-        await Windows.System.Launcher.LaunchFolderAsync(package, options);
+        await Windows.System.Launcher.LaunchFolderAsync(parent, options);
     }
 
     /// A compact icon-only button with a tooltip and an accessible name.
