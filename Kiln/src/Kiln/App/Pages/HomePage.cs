@@ -504,8 +504,7 @@ public sealed class HomePage : Page
         _running.Children.Clear();
         foreach (var game in shown)
         {
-            var logLabel = Localization.T("查看日志", "View log");
-            var log = Ui.Button(logLabel, (_, _) => MainWindow.Current.ShowGameLog(game));
+            var log = Ui.Button(Localization.T("查看日志", "View log"), (_, _) => MainWindow.Current.ShowGameLog(game));
             var kill = Ui.Button(Localization.T("结束", "Stop"), (_, _) => game.Kill());
             var state = game.State switch
             {

@@ -305,10 +305,9 @@ public sealed class InstanceDetailPage : Page {
 
         // Only the settings section reaches here, because overview and worlds return earlier. The
         // card title is picked from the section.
-        var fallback = new ScrollViewer { Content = Ui.Card(
+        return new ScrollViewer { Content = Ui.Card(
             section == "settings" ? T("版本设置", "Instance settings")
             : section == "worlds" ? T("存档", "Worlds") : T("概览", "Overview"), _detail) };
-        return fallback;
     }
 
     /// <summary>“打开文件夹”按钮。</summary>

@@ -125,8 +125,7 @@ internal static class SkinEditor
         {
             try
             {
-                LoginResult login = await AccountStore.Shared.Login(account);
-                token = login.AccessToken;
+                token = (await AccountStore.Shared.Login(account)).AccessToken;
                 profile = await Skins.Profile(token);
                 foreach (Skins.Cape capeItem in profile.Capes)
                 {

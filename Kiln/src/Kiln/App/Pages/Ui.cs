@@ -69,9 +69,9 @@ internal static class Ui
             block.FontSize = value;
         }
 
-        if (weight is { } value2)
+        if (weight is { } fontWeight)
         {
-            block.FontWeight = value2;
+            block.FontWeight = fontWeight;
         }
 
         return block;
@@ -130,8 +130,7 @@ internal static class Ui
                 new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }
             },
         };
-        var gutter = Text(label, 13);
-        var labels = Col(gutter);
+        var labels = Col(Text(label, 13));
         labels.Spacing = 3;
         labels.Padding = new Thickness(0, 5, 0, 0);
         // A null, empty or whitespace tooltip adds no second line, so the label column stays a
