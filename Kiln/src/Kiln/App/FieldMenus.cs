@@ -13,8 +13,8 @@ public static class FieldMenus
 {
     public static readonly DependencyProperty EnabledProperty =
         DependencyProperty.RegisterAttached("Enabled", typeof(bool), typeof(FieldMenus), new(false, Changed));
-    public static bool GetEnabled(DependencyObject value) => (bool)value.GetValue(EnabledProperty);
-    public static void SetEnabled(DependencyObject value, bool enabled) => value.SetValue(EnabledProperty, enabled);
+    public static bool GetEnabled(DependencyObject element) => (bool)element.GetValue(EnabledProperty);
+    public static void SetEnabled(DependencyObject element, bool enabled) => element.SetValue(EnabledProperty, enabled);
 
     private static void Changed(DependencyObject owner, DependencyPropertyChangedEventArgs args)
     {

@@ -163,17 +163,17 @@ public sealed class BlockIconControl : UserControl
                 int sx = Math.Min(sw - 1, (int)(u * sw));
                 int sy = Math.Min(sh - 1, (int)(v * sh));
                 int s = (sy * sw + sx) * 4;
-                byte r = src[s], g = src[s + 1], b2 = src[s + 2];
+                byte blue = src[s], green = src[s + 1], red = src[s + 2];
                 // Top face 0, left 0.2, right 0.4: a 200 channel becomes 160 on the left face and
                 // 120 on the right. Alpha is never shaded.
                 if (shade > 0)
                 {
-                    r = (byte)(r * (1 - shade));
-                    g = (byte)(g * (1 - shade));
-                    b2 = (byte)(b2 * (1 - shade));
+                    blue = (byte)(blue * (1 - shade));
+                    green = (byte)(green * (1 - shade));
+                    red = (byte)(red * (1 - shade));
                 }
                 int o = (py * size + px) * 4;
-                pixels[o] = r; pixels[o + 1] = g; pixels[o + 2] = b2; pixels[o + 3] = src[s + 3];
+                pixels[o] = blue; pixels[o + 1] = green; pixels[o + 2] = red; pixels[o + 3] = src[s + 3];
             }
         }
 
@@ -262,11 +262,11 @@ public sealed class BlockIconControl : UserControl
         // Point on the left face: u runs along its top edge, v down its side.
         Point OnLeft(double u, double v)
         {
-            double idx = geo.Left.X + (geo.Center.X - geo.Left.X) * u;
-            double idy = geo.Left.Y + (geo.Center.Y - geo.Left.Y) * u;
+            double topX = geo.Left.X + (geo.Center.X - geo.Left.X) * u;
+            double topY = geo.Left.Y + (geo.Center.Y - geo.Left.Y) * u;
             // Interpolates between the left face's top and bottom edges, which slope in parallel,
             // so v = 0 is the top edge and v = 1 the bottom.
-            return new Point(idx, idy + (geo.LeftBottom.Y + (geo.Bottom.Y - geo.LeftBottom.Y) * u - idy) * v);
+            return new Point(topX, topY + (geo.LeftBottom.Y + (geo.Bottom.Y - geo.LeftBottom.Y) * u - topY) * v);
         }
         var (topColor, leftColor, rightColor, shieldColor) = Palette(kind);
 
@@ -289,14 +289,13 @@ public sealed class BlockIconControl : UserControl
         }
         if (shieldColor is not null)
         {
-            var shieldColor217 = shieldColor.Value;
             // A diamond inset on the top face, 0.32 of the way in vertically and 0.552
             // horizontally, alpha 217.
             var north = new Point(geo.Center.X, geo.Top.Y + (geo.Center.Y - geo.Top.Y) * 0.32);
             var east = new Point(geo.Center.X + (geo.Right.X - geo.Center.X) * 0.552, geo.Left.Y);
             var south = new Point(geo.Center.X, geo.Center.Y - (geo.Center.Y - geo.Top.Y) * 0.32);
             var west = new Point(geo.Center.X - (geo.Center.X - geo.Left.X) * 0.552, geo.Left.Y);
-            faces.Add(new FaceShape(shieldColor217, 217, north, east, south, west));
+            faces.Add(new FaceShape(shieldColor.Value, 217, north, east, south, west));
         }
         if (kind is "Kiln")
         {

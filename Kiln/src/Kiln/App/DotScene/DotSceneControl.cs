@@ -101,7 +101,7 @@ public sealed class DotSceneControl : UserControl
             {
                 // The magic has TWO edges: where a band ARRIVES (spirit cyan)
                 // and where it LEAVES (ash magenta). Tints only.
-                void Tint(int edgeX, byte p, byte all, byte and)      { if (edgeX < 0 || edgeX >= W) return; for (int dy = band.Y * s; dy < (band.Y + band.H) * s && dy < rows * s; dy++) { int i = dy * stride + edgeX * 4; pixels[i] = (byte)Math.Min(255, pixels[i] + and); pixels[i+1] = (byte)Math.Min(255, pixels[i+1] + all); pixels[i+2] = (byte)Math.Min(255, pixels[i+2] + p); } }
+                void Tint(int edgeX, byte red, byte green, byte blue)      { if (edgeX < 0 || edgeX >= W) return; for (int dy = band.Y * s; dy < (band.Y + band.H) * s && dy < rows * s; dy++) { int i = dy * stride + edgeX * 4; pixels[i] = (byte)Math.Min(255, pixels[i] + blue); pixels[i+1] = (byte)Math.Min(255, pixels[i+1] + green); pixels[i+2] = (byte)Math.Min(255, pixels[i+2] + red); } }
                 // Shifts read from a copy so a band does not sample pixels it has already moved.
                 var src = (byte[])pixels.Clone();
                 // band.Y and band.H count dots, like Dx, so they are scaled by s to pixel rows.

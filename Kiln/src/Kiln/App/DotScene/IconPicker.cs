@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Page = Kiln.App.Pages.Ui;
+using Ui = Kiln.App.Pages.Ui;
 using Media = Microsoft.UI.Xaml.Media;
 namespace Kiln.App.DotScene;
 /// Opens the item icon picker with search/block-kind input.
@@ -30,8 +30,8 @@ public static class IconPicker
         var head = new Grid();
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        head.Children.Add(Page.Text(Kiln.Core.Localization.T("选择图标", "Choose an icon"), 13, Microsoft.UI.Text.FontWeights.SemiBold));
-        var reset = Page.Button(Kiln.Core.Localization.T("恢复默认", "Use default"), (_, _) => { done.TrySetResult(""); popup.IsOpen = false; });
+        head.Children.Add(Ui.Text(Kiln.Core.Localization.T("选择图标", "Choose an icon"), 13, Microsoft.UI.Text.FontWeights.SemiBold));
+        var reset = Ui.Button(Kiln.Core.Localization.T("恢复默认", "Use default"), (_, _) => { done.TrySetResult(""); popup.IsOpen = false; });
         Grid.SetColumn(reset, 1); head.Children.Add(reset);
         panel.Children.Add(head);
 
@@ -65,13 +65,13 @@ public static class IconPicker
         }
         panel.Children.Add(grid);
         if (!BlockTextures.Shared.HasTextures)
-            panel.Children.Add(Page.Text(Kiln.Core.Localization.T(
+            panel.Children.Add(Ui.Text(Kiln.Core.Localization.T(
                 "安装任意一个 1.13 或更新版本后，这里会显示游戏里的方块材质。",
                 "Install any version from 1.13 on to see in-game block textures here."), 11.5));
 
         // Any other block, by its texture name.
         var input = new TextBox { PlaceholderText = Kiln.Core.Localization.T("材质名，例如 diamond_ore", "Texture name, e.g. diamond_ore"), MinWidth = 0 };
-        var error = Page.Text("", 11.5);
+        var error = Ui.Text("", 11.5);
         async Task Use()
         {
             // Input is normalised to a lowercase bare name with spaces as underscores, so
@@ -88,11 +88,11 @@ public static class IconPicker
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         row.Children.Add(input);
-        var useBtn = Page.Button(Kiln.Core.Localization.T("使用", "Use"), async (_, _) => await Use());
+        var useBtn = Ui.Button(Kiln.Core.Localization.T("使用", "Use"), async (_, _) => await Use());
         Grid.SetColumn(useBtn, 1); row.Children.Add(useBtn);
         // Marking Enter handled keeps the key from reaching other handlers after Use runs.
         input.KeyDown += async (_, args) => { if (args.Key == Windows.System.VirtualKey.Enter) { args.Handled = true; await Use(); } };
-        panel.Children.Add(Page.Text(Kiln.Core.Localization.T("其他方块", "Another block"), 12, Microsoft.UI.Text.FontWeights.Medium));
+        panel.Children.Add(Ui.Text(Kiln.Core.Localization.T("其他方块", "Another block"), 12, Microsoft.UI.Text.FontWeights.Medium));
         panel.Children.Add(row);
         panel.Children.Add(error);
 
