@@ -77,7 +77,7 @@ static class AccountUiChecks
         var account = new Account { Name = "Pixel_Player", Uuid = Account.OfflineUuid("Pixel_Player"),
             Kind = Account.AccountKind.Offline, Skin = new Account.OfflineSkin { File = avatarPath }, NeedsLogin = true };
         var chip = new AccountChip(true);
-        var disabledChip = new AccountChip(false);
+        var pageChip = new AccountChip(false);
         var scene = new StackPanel
         {
             Spacing = 20,
@@ -85,23 +85,23 @@ static class AccountUiChecks
             Background = Pages.Ui.Brush("KilnPanel")
         };
         scene.Children.Add(chip);
-        scene.Children.Add(disabledChip);
+        scene.Children.Add(pageChip);
         window.ShowDiagnostics(scene);
         // The short delay lets the chips apply their templates. Without it, the named parts
         // searched for below may not be in the visual tree yet.
         await Task.Delay(60);
         scene.UpdateLayout();
-        var name = Descendants(disabledChip).OfType<TextBlock>().Single(t => t.Name == "AccountName");
+        var name = Descendants(pageChip).OfType<TextBlock>().Single(t => t.Name == "AccountName");
         check("Signed-out account chip retains avatar, label and chevron",
             name.Text == Localization.T("添加账号", "Add account") &&
-            Descendants(disabledChip).OfType<AccountAvatar>().Single().ActualWidth == 22 &&
-            Descendants(disabledChip).OfType<FontIcon>().Any(f => f.Name == "AccountChevron"));
+            Descendants(pageChip).OfType<AccountAvatar>().Single().ActualWidth == 22 &&
+            Descendants(pageChip).OfType<FontIcon>().Any(f => f.Name == "AccountChevron"));
         chip.SetAccount(account, true);
-        disabledChip.SetAccount(account, true);
+        pageChip.SetAccount(account, true);
         // Avatars decode asynchronously. Waiting on every ImageReady keeps the WriteableBitmap
         // check from seeing an empty Image.
         await Task.WhenAll(Descendants(chip).OfType<AccountAvatar>().Select(a => a.ImageReady)
-            .Concat(Descendants(disabledChip).OfType<AccountAvatar>().Select(a => a.ImageReady)));
+            .Concat(Descendants(pageChip).OfType<AccountAvatar>().Select(a => a.ImageReady)));
         scene.UpdateLayout();
         check("Signed-in chip shows a skin face, player name, pin and expired marker",
             Descendants(chip).OfType<Image>().Any(i => i.Source is WriteableBitmap) &&
@@ -109,9 +109,9 @@ static class AccountUiChecks
             Descendants(chip).OfType<FontIcon>().Single(f => f.Name == "AccountPinned").Visibility == Visibility.Visible &&
             Descendants(chip).OfType<Border>().Single(b => b.Name == "AccountNeedsLogin").Visibility == Visibility.Visible);
         check("Scene and page account chips share 32pt height and right edge",
-            chip.ActualHeight == 32 && disabledChip.ActualHeight == 32 &&
+            chip.ActualHeight == 32 && pageChip.ActualHeight == 32 &&
             Math.Abs(chip.TransformToVisual(scene).TransformPoint(new Windows.Foundation.Point(chip.ActualWidth, 0)).X -
-                disabledChip.TransformToVisual(scene).TransformPoint(new Windows.Foundation.Point(disabledChip.ActualWidth, 0)).X) < 0.5);
+                pageChip.TransformToVisual(scene).TransformPoint(new Windows.Foundation.Point(pageChip.ActualWidth, 0)).X) < 0.5);
         check("Scene account chip uses original white text and 45 percent black glass",
             chip.Foreground is SolidColorBrush foreground && foreground.Color == Microsoft.UI.Colors.White &&
             chip.Background is SolidColorBrush background && background.Color.A == 115 && background.Color.R == 0 &&
@@ -164,7 +164,7 @@ static class AccountUiChecks
                             new Windows.Foundation.Point(0, element.ActualHeight / 2)).Y;
                     // This compares vertical centres within half a pixel, not horizontal
                     // positions.
-                    bool AlignedRight (FrameworkElement e) => Math.Abs(CenterY(e) - CenterY(headerChip)) < .5;
+                    bool CenteredWithChip (FrameworkElement e) => Math.Abs(CenterY(e) - CenterY(headerChip)) < .5;
                     var row = Descendants(header).OfType<StackPanel>().Single(p => p.Name == "PageHeaderActions").Children
                         .OfType<FrameworkElement>().ToArray();
                     // The chip must end exactly at the header's right edge.
@@ -172,7 +172,7 @@ static class AccountUiChecks
                     var avatar = Descendants(headerChip).OfType<AccountAvatar>().Single();
                     var headerName = Descendants(headerChip).OfType<TextBlock>().Single(t => t.Name == "AccountName");
                     check($"Version header keeps actions, avatar and ID on one row at {width}x{height} ({language})",
-                        row.All(AlignedRight) && Math.Abs(rightEdge - header.ActualWidth) < .5 &&
+                        row.All(CenteredWithChip) && Math.Abs(rightEdge - header.ActualWidth) < .5 &&
                         Math.Abs(CenterY(avatar) - CenterY(headerName)) < .5 && headerChip.ActualHeight == 32);
                 }
             }

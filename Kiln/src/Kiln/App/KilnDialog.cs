@@ -175,10 +175,10 @@ public sealed class KilnDialog
         }
         if (!string.IsNullOrEmpty(SecondaryButtonText))
         {
-            var cancel = Ui.Button(SecondaryButtonText, (_, _) => Finish(ContentDialogResult.Secondary));
-            cancel.IsEnabled = IsSecondaryButtonEnabled;
-            actionStack.Children.Add(cancel);
-            _secondaryButton = cancel;
+            var secondary = Ui.Button(SecondaryButtonText, (_, _) => Finish(ContentDialogResult.Secondary));
+            secondary.IsEnabled = IsSecondaryButtonEnabled;
+            actionStack.Children.Add(secondary);
+            _secondaryButton = secondary;
         }
         if (!string.IsNullOrEmpty(PrimaryButtonText))
         {

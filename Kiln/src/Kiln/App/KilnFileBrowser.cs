@@ -94,14 +94,14 @@ internal static class KilnFileBrowser
             }
             catch (Exception ex) { status.Text = ex.Friendly(); }
         }
-        var quick = new Grid { ColumnSpacing = 8 };
-        quick.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        quick.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var pathBar = new Grid { ColumnSpacing = 8 };
+        pathBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        pathBar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // At a drive root GetParent returns null, so "up" reloads the same folder.
-        quick.Children.Add(Ui.Button("↑", (_, _) => Go(Directory.GetParent(current)?.FullName ?? current)));
+        pathBar.Children.Add(Ui.Button("↑", (_, _) => Go(Directory.GetParent(current)?.FullName ?? current)));
         Grid.SetColumn(path, 1);
-        quick.Children.Add(path);
-        body.Children.Add(quick);
+        pathBar.Children.Add(path);
+        body.Children.Add(pathBar);
         var shortcuts = Ui.Row();
         foreach (var folder in new[] { (Localization.T("用户目录", "Home"), Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)), (Localization.T("桌面", "Desktop"), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)), (Localization.T("下载", "Downloads"), Paths.Downloads) })
             shortcuts.Children.Add(Ui.Button(folder.Item1, (_, _) => Go(folder.Item2)));

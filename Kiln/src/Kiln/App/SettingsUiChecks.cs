@@ -110,9 +110,9 @@ internal static class SettingsUiChecks
 
         await Show(setup.Section(4));
         var language = Localizer.Shared.Language;
-        var cyrillic = Named<Grid>("LanguageChoice")
+        var english = Named<Grid>("LanguageChoice")
             .Tree().OfType<Button>().Last();
-        Invoke(cyrillic);
+        Invoke(english);
         // The stored setting changes while Localizer.Shared.Language stays as it was, so the
         // running UI's language is left alone.
         check("Diagnostic settings can change language without changing the user's active language",
@@ -143,10 +143,10 @@ internal static class SettingsUiChecks
                                                           (int)(targetLayout.Height * rasterisationScale)));
                     // A fresh page per language and size rebuilds the rows in the new language and
                     // measures them from their initial state.
-                    var normalisedPage = new SetupPage(settings, [java]);
+                    var freshPage = new SetupPage(settings, [java]);
                     for (var sectionIndex = 0; sectionIndex < 5; sectionIndex++)
                     {
-                        await Show(normalisedPage.Section(sectionIndex));
+                        await Show(freshPage.Section(sectionIndex));
                         var page = window.Content.Tree().OfType<ScrollViewer>().First(s => s.Content is StackPanel);
                         foreach (var row in page.Tree().OfType<Grid>().Where(g => g.Name == "SettingRow" &&
                                  g.Visibility == Visibility.Visible).ToArray())

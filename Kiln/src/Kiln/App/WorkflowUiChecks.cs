@@ -21,7 +21,7 @@ static class WorkflowUiChecks {
             // Poll for up to three seconds in 20 ms steps because the dialog is opened by an
             // unawaited call and its button appears only after layout.
             while (timeout.Elapsed < TimeSpan.FromSeconds(3)) {
-                ((UIElement)root.Content).UpdateLayout();
+                root.Content.UpdateLayout();
                 var sheet = Descendants(root.Content).OfType<Grid>()
                     .FirstOrDefault(g => g.Name == "KilnModalOverlay");
                 var button = sheet == null ? null : Descendants(sheet).OfType<Button>()
@@ -47,7 +47,7 @@ static class WorkflowUiChecks {
                 // Give the dialog time to populate and open its overlay before the tree is
                 // searched; Single throws if the overlay or surface is absent or duplicated.
                 await Task.Delay(50);
-                ((UIElement)root.Content).UpdateLayout();
+                root.Content.UpdateLayout();
                 var overlay = Descendants(root.Content).OfType<Grid>()
                     .Single(g => g.Name == "KilnModalOverlay");
                 var surface = Descendants(overlay).OfType<Grid>()
@@ -92,7 +92,7 @@ static class WorkflowUiChecks {
         var export = new Pages.ModpackExportForm("Workflow fixture", items);
         window.ShowDiagnostics(export);
         await Task.Delay(100);
-        ((UIElement)export).UpdateLayout();
+        export.UpdateLayout();
         // Default export selection must include config, which this test makes sure exists, and
         // must leave screenshots out.
         check("Export UI keeps screenshots opt-in", export.Selected.Contains("config") && !export.Selected.Contains("screenshots"));
@@ -126,7 +126,7 @@ static class WorkflowUiChecks {
         var launcherImport = new Pages.LauncherImportForm(candidates, new[] { sourceA });
         window.ShowDiagnostics(launcherImport);
         await Task.Delay(100);
-        ((UIElement)launcherImport).UpdateLayout();
+        launcherImport.UpdateLayout();
         // Source A is passed as already imported and the unsupported candidate must render a
         // disabled checkbox.
         check("Import UI marks imported and unsupported sources", Descendants(launcherImport).OfType<TextBlock>()
@@ -180,9 +180,9 @@ static class WorkflowUiChecks {
         try {
             // Surface a synchronous show failure before the checks run.
             if (shown.IsFaulted) await shown;
-            ((UIElement)root.Content).UpdateLayout();
+            root.Content.UpdateLayout();
             await Task.Delay(100);
-            ((UIElement)manual).UpdateLayout();
+            manual.UpdateLayout();
             await manual.RefreshAsync();
             // Automatic polling must discover this file without a click.
             File.WriteAllText(Path.Combine(downloads, "sample-a.jar"), "fixture");
@@ -235,14 +235,14 @@ static class WorkflowUiChecks {
                         Content = sheet, PreferredWidth = 520, SheetLayout = true,
                         PrimaryButtonText = Localization.T("导出…", "Export…"),
                         CloseButtonText = Localization.T("取消", "Cancel") });
-                    var imop = new Pages.LauncherImportForm(candidates, new[] { sourceA });
+                    var importForm = new Pages.LauncherImportForm(candidates, new[] { sourceA });
                     await AssertDialogFooterInBounds(new KilnDialog {
                         XamlRoot = root, Title = Localization.T("从其他启动器导入", "Import from other launchers"),
-                        Content = imop, LeadingContent = imop.ChooseButton, PreferredWidth = 560, SheetLayout = true,
+                        Content = importForm, LeadingContent = importForm.ChooseButton, PreferredWidth = 560, SheetLayout = true,
                         PrimaryButtonText = Localization.T("导入（1）", "Import (1)"),
                         CloseButtonText = Localization.T("取消", "Cancel") });
                     // Each import form is stopped before the next loop pass creates a new one.
-                    await imop.Stop();
+                    await importForm.Stop();
                     var index = new Modpack.Info(Modpack.Format.Modrinth, "Example modpack", "2.0",
                         "A sample modpack", "1.21.1", ("Fabric", "0.16.0"), 48, Json.Null);
                     await AssertDialogFooterInBounds(new KilnDialog {
