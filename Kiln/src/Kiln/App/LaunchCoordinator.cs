@@ -84,7 +84,6 @@ internal static class LaunchCoordinator
     {
         // HideAndClose exits the launcher instead of showing it again.
         if (LauncherSettings.Shared.Visibility == VisibilityMode.HideAndClose) { Application.Current.Exit(); return; }
-        bool shouldShow = LauncherSettings.Shared.Visibility is VisibilityMode.HideAndReopen or VisibilityMode.Minimize;
-        if (shouldShow) MainWindow.Current!.AppWindow.Show();
+        if (LauncherSettings.Shared.Visibility is VisibilityMode.HideAndReopen or VisibilityMode.Minimize) MainWindow.Current!.AppWindow.Show();
     }
 }
