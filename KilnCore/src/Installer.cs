@@ -14,12 +14,11 @@ public static class Installer
 
         // 需要继承或改名时，先把原版 JSON 落进实例文件夹
         string metaDir = Path.Combine(folder, "versions", version.Id);
-        // Despite the name this is a local file path, not a URL.
-        string vanillaJsonUrl = Path.Combine(metaDir, version.Id + ".json");
+        string vanillaJsonPath = Path.Combine(metaDir, version.Id + ".json");
         // The vanilla JSON is only needed separately when a loader profile inherits from it or a
         // renamed copy is made from it; an existing file is reused.
-        if ((loader != null || name != version.Id) && !File.Exists(vanillaJsonUrl))
-            await DownloadVanillaJson(version, vanillaJsonUrl);
+        if ((loader != null || name != version.Id) && !File.Exists(vanillaJsonPath))
+            await DownloadVanillaJson(version, vanillaJsonPath);
 
         string targetDir = Path.Combine(folder, "versions", name);
         // Refuses to overwrite an instance that already has a description file; the vanilla
@@ -49,7 +48,7 @@ public static class Installer
         else
         {
             // 自定义名原版：把描述里的 id 换成名，clientVersion 标注原版
-            byte[] data = File.ReadAllBytes(vanillaJsonUrl);
+            byte[] data = File.ReadAllBytes(vanillaJsonPath);
             // Reads the vanilla JSON written above, which the renamed-vanilla case always triggers
             // because name differs from version.Id.
             Json j = Json.Parse(data);
@@ -74,8 +73,8 @@ public static class Installer
         if (LauncherSettings.Shared.GameLanguageAuto) WriteGameLanguage(instance);
     }
 
-    static async Task DownloadVanillaJson(RemoteVersion version, string url) =>
-        await Downloader.Fetch(new DownloadItem(version.Url, url, version.Sha1, null, Net.Kind.VersionList));
+    static async Task DownloadVanillaJson(RemoteVersion version, string destination) =>
+        await Downloader.Fetch(new DownloadItem(version.Url, destination, version.Sha1, null, Net.Kind.VersionList));
 
     /// <summary>按启动器语言写游戏选项 lang（仅在选项文件不存在时；2016-11 之前的版本把地区部分写成大写）</summary>
     public static void WriteGameLanguage(McInstance instance)

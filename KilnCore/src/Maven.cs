@@ -13,13 +13,13 @@ public static class Maven
         var seg = name.Split(':');
         // Names with fewer than three segments return null.
         if (seg.Length < 3) return null;
-        string first = seg[0].Replace('.', '/'), second = seg[1], third = seg[2];
+        string groupPath = seg[0].Replace('.', '/'), artifact = seg[1], version = seg[2];
         string cls = seg.Length >= 4 ? seg[3] : null;
         // An explicit classifier overrides a fourth segment, for example "a.b:c:1:x" gives
         // a/b/c/1/c-1-x.jar.
         if (classifier != null) cls = classifier;
-        string file = second + "-" + third + (cls != null ? "-" + cls : "") + "." + ext;
-        return $"{first}/{second}/{third}/{file}";
+        string file = artifact + "-" + version + (cls != null ? "-" + cls : "") + "." + ext;
+        return $"{groupPath}/{artifact}/{version}/{file}";
     }
 
     /// <summary>不区分版本（category:artifact[:classifier]）</summary>

@@ -12,8 +12,8 @@ public static class Paths
         if (System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name != "Kiln.SelfTest")
             return null;
         var args = Environment.GetCommandLineArgs();
-        var mode = Array.IndexOf(args, "--game-smoke-worker");
-        if (mode < 0) return null;
+        var flagIndex = Array.IndexOf(args, "--game-smoke-worker");
+        if (flagIndex < 0) return null;
         var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(
             Environment.GetEnvironmentVariable("KILN_DIAGNOSTIC_ROOT")
                 ?? throw new InvalidOperationException("Missing isolated game data root")));
@@ -21,7 +21,7 @@ public static class Paths
         // The root must equal the path passed after the flag, be named with the fixed prefix plus
         // a 32-digit GUID, contain the marker file and not be a reparse point; otherwise startup
         // fails.
-        if (mode + 1 >= args.Length || !Path.GetFullPath(args[mode + 1]).Equals(root, StringComparison.OrdinalIgnoreCase) ||
+        if (flagIndex + 1 >= args.Length || !Path.GetFullPath(args[flagIndex + 1]).Equals(root, StringComparison.OrdinalIgnoreCase) ||
             !leaf.StartsWith("kiln-game-smoke-", StringComparison.Ordinal) ||
             !Guid.TryParseExact(leaf["kiln-game-smoke-".Length..], "N", out _) ||
             !File.Exists(Path.Combine(root, ".kiln-game-smoke")) ||

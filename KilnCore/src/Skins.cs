@@ -35,7 +35,7 @@ public static class Skins
     }
 
     /// <summary>Imports a skin from a PNG file. (Overload: by path.)</summary>
-    public static string ImportSkin(string url) => ImportSkin(File.ReadAllBytes(url));
+    public static string ImportSkin(string path) => ImportSkin(File.ReadAllBytes(path));
 
     /// <summary>Imports a skin by bytes and returns its file reference (a content
     /// hash with a .png extension).</summary>
