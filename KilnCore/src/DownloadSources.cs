@@ -138,7 +138,7 @@ public static class CurseForge
     {
         // Entries with no id or slug are skipped rather than failing the whole page.
         if (m["id"].Int is not long id || m["slug"].String is not string slug) return null;
-        var project = new Modrinth.Project
+        return new Modrinth.Project
         {
             Id = $"cf-{id}", Slug = slug,
             TitleText = m["name"].String ?? slug,
@@ -149,7 +149,6 @@ public static class CurseForge
             SourceKind = Modrinth.Source.CurseForge,
             PageUrl = m["links"]["websiteUrl"].String
         };
-        return project;
     }
 
     /// Latest files (= versions) for a project, optionally narrowed to a game version / loader.

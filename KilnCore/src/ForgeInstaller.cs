@@ -64,7 +64,7 @@ public static class ForgeInstaller
     public static async Task Install(ForgeKind kind, string version, RemoteVersion game, string name,
         string folder, Job job)
     {
-        CancellationToken ct = job.Token; ct.ThrowIfCancellationRequested();
+        job.Token.ThrowIfCancellationRequested();
         string libraries = Path.Combine(folder, "libraries");
         job.Enter(T.Invoke($"准备原版 {game.Id}", $"Preparing vanilla {game.Id}"), 0, InstallStages);
         string vjson = Path.Combine(folder, "versions", game.Id, game.Id + ".json");
@@ -198,7 +198,7 @@ public static class ForgeInstaller
             JavaInfo java = await JavaManager.Select(vanilla, job);
             for (int i = 0; i < processors.Count; i++)
             {
-                CancellationToken ct2 = job.Token; ct2.ThrowIfCancellationRequested();
+                job.Token.ThrowIfCancellationRequested();
                 job.Enter(T.Invoke($"运行安装处理器 {i + 1}/{processors.Count}", $"Running processor {i + 1}/{processors.Count}"), 5, InstallStages);
                 // Progress within stage 5 advances one processor at a time, so 2 of 4 done shows
                 // 0.5.

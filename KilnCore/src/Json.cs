@@ -50,9 +50,8 @@ public readonly struct Json : IEquatable<Json>
             writer.WriteStartObject();
             foreach (var (key, value) in obj)
             {
-                (var k, var v) = (key, value);
-                writer.WritePropertyName(k);
-                WriteValue(writer, v);
+                writer.WritePropertyName(key);
+                WriteValue(writer, value);
             }
             writer.WriteEndObject();
         }

@@ -70,12 +70,12 @@ public sealed class McInstance : IEquatable<McInstance> {
             } else if (key == "arguments") {
                 var parentArgs = parent["arguments"];
                 var args = new Dictionary<string, Json>(parentArgs.Object);
-                foreach ((var pk2, var pv2) in val.Object) {
+                foreach ((var listName, var childList) in val.Object) {
                     // Parent arguments come first for each list such as game or jvm, and the
                     // child's entries are appended after them.
-                    var list = new List<Json>(args.TryGetValue(pk2, out var ev) ? ev.Array : Array.Empty<Json>());
-                    list.AddRange(pv2.Array);
-                    args[pk2] = Json.From(list);
+                    var list = new List<Json>(args.TryGetValue(listName, out var ev) ? ev.Array : Array.Empty<Json>());
+                    list.AddRange(childList.Array);
+                    args[listName] = Json.From(list);
                 }
                 out_[key] = Json.From(args);
             } else if (key != "inheritsFrom") {
@@ -95,7 +95,7 @@ public sealed class McInstance : IEquatable<McInstance> {
     /// Falls back to the Unix epoch when neither date parses, which puts such versions last in a
     /// newest-first sort.
     /// </summary>
-    public DateTime ReleaseTime => VersionManifest.ParseDate(Json["releaseTime"].String ?? Json["time"].String ?? "") ?? new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    public DateTime ReleaseTime => VersionManifest.ParseDate(Json["releaseTime"].String ?? Json["time"].String ?? "") ?? DateTime.UnixEpoch;
     public string Type => Json["type"].String ?? "release";
 
     public bool SupportsQuickPlay => ReleaseTime > new DateTime(2023, 4, 4, 0, 0, 0, DateTimeKind.Utc);
@@ -269,7 +269,7 @@ public sealed class McInstance : IEquatable<McInstance> {
         string libDir = Path.Combine(Folder, "libraries");
 
         // Keeps the first library seen for each key, which after merging is the child's entry.
-        void addD(McLibrary lib, string key) { if (seen.Add(key)) result.Add(lib); }
+        void AddOnce(McLibrary lib, string key) { if (seen.Add(key)) result.Add(lib); }
 
         McLibrary? make(string name, Json art, Json lib) {
             string? path = art["path"].String ?? Maven.Path(name, null);
@@ -298,7 +298,7 @@ public sealed class McInstance : IEquatable<McInstance> {
             if (lib["name"].String is not { } name) continue;
             if (lib["rules"].Exists && !ctx.Check(lib["rules"])) continue;
             if (lib["natives"].Exists) {
-                if (lib["downloads"]["artifact"].Exists && make(name, lib["downloads"]["artifact"], lib) is { } main) addD(main, Maven.Key(name));
+                if (lib["downloads"]["artifact"].Exists && make(name, lib["downloads"]["artifact"], lib) is { } main) AddOnce(main, Maven.Key(name));
                 if (lib["natives"]["windows"].String is { } rawClassifier) {
                     // ${arch} expands to 32 on x86 and 64 on everything else.
                     string classifier = rawClassifier.Replace("${arch}", ctx.Arch == "x86" ? "32" : "64");
@@ -314,12 +314,12 @@ public sealed class McInstance : IEquatable<McInstance> {
                     };
                     // The classifier is part of the key, so a native download does not replace the
                     // main artifact of the same library.
-                    addD(nat, Maven.Key(name) + ":" + classifier);
+                    AddOnce(nat, Maven.Key(name) + ":" + classifier);
                 }
                 // A natives entry never goes on to the plain-artifact path below.
                 continue;
             }
-            if (make(name, lib["downloads"]["artifact"], lib) is { } lb) addD(lb, Maven.Key(name));
+            if (make(name, lib["downloads"]["artifact"], lib) is { } lb) AddOnce(lb, Maven.Key(name));
         }
         return result;
     }

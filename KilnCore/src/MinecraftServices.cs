@@ -144,7 +144,7 @@ public static class MinecraftServices
             // The expiry is read as milliseconds since the Unix epoch, so 86400000 becomes
             // 1970-01-02 UTC. A missing value stays null, which the Ban record treats as
             // permanent.
-            var e = (double?)mp["expires"].Double;
+            var e = mp["expires"].Double;
             // The readable reasonMessage is preferred, and the raw reason code is used only when
             // it is absent.
             ban = new Ban(e is { } ms ? DateTime.UnixEpoch.AddMilliseconds(ms) : null, mp["reasonMessage"].String ?? mp["reason"].String);

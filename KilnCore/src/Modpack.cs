@@ -387,22 +387,22 @@ public static class Modpack
             if (Excluded.Contains(n) || n.EndsWith(".log", StringComparison.OrdinalIgnoreCase) || n.StartsWith('.')) return [];
             // In an isolated instance the game directory also holds the version's own json, jar
             // and natives, which aren't pack content.
-            if (instance.Isolated && n is var _n && (_n == instance.Name + ".json" || _n == instance.Name + ".jar" || _n == instance.Name + "-natives")) return [];
+            if (instance.Isolated && (n == instance.Name + ".json" || n == instance.Name + ".jar" || n == instance.Name + "-natives")) return [];
             var p = Path.Combine(dir, n);
-            var dirF = Directory.Exists(p) && !File.Exists(p);
+            var isDirectory = Directory.Exists(p) && !File.Exists(p);
             // Personal entries are listed but not pre-selected.
-            return new[] { new ExportItem(n, SizeOf(p), dirF, !Personal.Contains(n)) };
+            return new[] { new ExportItem(n, SizeOf(p), isDirectory, !Personal.Contains(n)) };
         }).OrderBy(i => i.IsDirectory ? 0 : 1).ThenBy(i => i.Path.ToLowerInvariant()).ToList();
     }
 
-    static long SizeOf(string url)
+    static long SizeOf(string path)
     {
         try
         {
-            if (File.Exists(url)) return new FileInfo(url).Length;
+            if (File.Exists(path)) return new FileInfo(path).Length;
             // Reparse points are skipped so linked folders aren't counted twice or followed in a
             // loop. An unreadable entry counts as 0.
-            return Directory.EnumerateFiles(url, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint, IgnoreInaccessible = true }).Sum(f => new FileInfo(f).Length);
+            return Directory.EnumerateFiles(path, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint, IgnoreInaccessible = true }).Sum(f => new FileInfo(f).Length);
         }
         catch { return 0; }
     }

@@ -139,7 +139,7 @@ public static class Modrinth
             Loaders = v["loaders"].Array.Select(l => l.String ?? "").Where(s => s.Length > 0).ToList(),
             FileUrl = url, FileName = f["filename"].String ?? (Uri.TryCreate(url, UriKind.Absolute, out Uri? u) ? u.Segments[^1] : id),
             Sha1 = f["hashes"]["sha1"].String, Size = (long?)f["size"].Double,
-            Published = ParseDate(v["date_published"].String) ?? new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc),
+            Published = ParseDate(v["date_published"].String) ?? DateTime.UnixEpoch,
             ProjectId = v["project_id"].String ?? "",
         };
         // Only required and optional dependencies are kept; other types and entries without
@@ -152,7 +152,7 @@ public static class Modrinth
     }
 
     private static DateTime? ParseDate(string? s) => string.IsNullOrEmpty(s) ? null
-        : System.DateTimeOffset.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ? (DateTime?)d.UtcDateTime : null;
+        : System.DateTimeOffset.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ? d.UtcDateTime : null;
 
     /// <summary>一次批量请求 sha1→版本 文件映射。</summary>
     public static async Task<Dictionary<string, Json>> VersionsByHash(IReadOnlyList<string> sha1s, CancellationToken ct = default)
