@@ -114,7 +114,7 @@ public sealed class BuzzyBees : IDotScene
             b.Blit(Bee(Math.Sin(t * 22 + k) > 0, k % 2 == 0), (int)x, (int)y, flipX: -Math.Sin(ang) < 0);
         }
 
-        var ch = new PlayerProps { Held = HeldItem.HoneyBottle };
-        Player.Draw(b, cast.Player, ch, Player.Idle(t, ch, 10), (int)(b.Cols * 0.7), gy - 1, t);
+        var props = new PlayerProps { Held = HeldItem.HoneyBottle };
+        Player.Draw(b, cast.Player, props, Player.Idle(t, props, 10), (int)(b.Cols * 0.7), gy - 1, t);
     }
 }

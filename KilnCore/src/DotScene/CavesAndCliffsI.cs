@@ -117,10 +117,10 @@ public sealed class CavesAndCliffsI : IDotScene
                     b.Set(x, y, DotMath.DitherRamp(new uint[] { 0x2E6A8A, 0x24587A, 0x1A4466 }, (y - shelfY) / 36.0, x, y));
         }
         // moss mounds, the first flecked with pink petals
-        double[] rings = { 0.5, 0.88 };
-        for (int i = 0; i < rings.Length; i++)
+        double[] mounds = { 0.5, 0.88 };
+        for (int i = 0; i < mounds.Length; i++)
         {
-            int px = (int)(b.Cols * rings[i]), baseY = ground - 1;
+            int px = (int)(b.Cols * mounds[i]), baseY = ground - 1;
             for (int y = 0; y < 12; y++)
                 for (int x = -9; x <= 9; x++)
                 {

@@ -33,7 +33,7 @@ public sealed class ChangedTheWorld : IDotScene
     public static (double X, double Y) RodTip(int x, int feet, PlayerPose pose)
     {
         // Rod length from the sprite height; the tip sits 2 rows short of the sprite end.
-        var size = FishingRod.Sprite.Height; var armX = 36.0;
+        var size = FishingRod.Sprite.Height; double armX = Player.CanvasX;
         var px = armX - 1.5 - System.Math.Sin(pose.ArmAngle) * 10.5;
         var py = 37.0 + System.Math.Cos(pose.ArmAngle) * 10.5;
         // 0.45 is a fixed extra angle added to the arm angle before the pose tilt.
@@ -44,7 +44,7 @@ public sealed class ChangedTheWorld : IDotScene
 
     public void PaintStatic(DotBuffer b)
     {
-        var ground = (int)(b.Rows * 0.66);
+        var ground = Ground(b);
         Sky(b, ground, new uint[] { 0x5B87E0, 0x6F98EC, 0x86AAF2, 0xA5C1F6, 0xE8D8C0 });
         var grass = new uint[] { 0xB8622E, 0xD07A3A, 0xE8D8C8, 0xA8502A, 0xD8A84A, 0x9A4A2E, 0xC08A6A, 0xB8622E, 0x8A5A42, 0xD07A3A };
         for (var x = 0; x < b.Cols; x++)
@@ -76,7 +76,7 @@ public sealed class ChangedTheWorld : IDotScene
 
     public void PaintDynamic(DotBuffer b, double t, SceneCast cast)
     {
-        var ground = (int)(b.Rows * 0.66);
+        var ground = Ground(b);
         Clouds(b, t, ground / 3, 3, 0xF7F9FF, 0xD5E1FB, 0x29);
         for (var i = 0; i < 10; i++)                                       // glints on the water
         {

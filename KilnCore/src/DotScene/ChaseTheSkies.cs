@@ -1,7 +1,7 @@
 namespace Kiln.Core.DotScene;
 
 /// <summary>
-/// Motion picture #4. **1.21.6 "Chase the Skies"**: the Happy Ghast, a floating
+/// **1.21.6 "Chase the Skies"**: the Happy Ghast, a floating
 /// pale cloud animal with a face, harness straps and swaying tentacles. A Ghastling
 /// bobs along beside it, and the player rides on a saddle on the ghast's back.
 ///
@@ -116,18 +116,18 @@ public sealed class ChaseTheSkies : IDotScene
 
     public void PaintStatic(DotBuffer b)
     {
-        int hillTop = CloudTop(b);
+        int cloudTop = CloudTop(b);
         Paint.Sky(b, b.Rows, [0x3A6ED8, 0x5288E6, 0x74A4F0, 0xA0C4F8, 0xD4E6FC]);
 
         // A cloud bank along the bottom, with a bright rim and dithered underside.
         for (int x = 0; x < b.Cols; x++)
         {
-            // Two sine swells plus noise give a bump height of roughly 0 to 14 rows above hillTop.
+            // Two sine swells plus noise give a bump height of roughly 0 to 14 rows above cloudTop.
             int swell = (int)(Math.Abs(Math.Sin(x * 0.07)) * 7 + Math.Abs(Math.Sin(x * 0.19 + 1)) * 4
                         + DotMath.Noise(x / 5, 0, 54) * 3);
-            for (int y = hillTop - swell; y < b.Rows; y++)
+            for (int y = cloudTop - swell; y < b.Rows; y++)
             {
-                int d = y - (hillTop - swell);
+                int d = y - (cloudTop - swell);
                 // The top 2 rows are a white rim, the next 6 are light, and the rest is dithered.
                 uint c = d < 2 ? 0xFFFFFFu : d < 8 ? 0xEEF4FEu : (DotMath.Dither(x, y, 0.5) ? 0xD4E2F8u : 0xE2ECFAu);
                 b.Set(x, y, c);
@@ -168,7 +168,7 @@ public sealed class ChaseTheSkies : IDotScene
         // The player rides on the saddle, now and then shifting along it and
         // raising an arm.
         double cyc = Paint.Mod(t, 10);
-        int rideBob = ghastY - 3;
+        int saddleY = ghastY - 3;
         var rider = Player.Idle(t, new(), 2.0);
         // Ramps up over 1.6–2.4 and back over 4.2–5.2, shifting the rider up to 8 pixels left.
         double lean = DotMath.Ramp(cyc, 1.6, 2.4) * (1 - DotMath.Ramp(cyc, 4.2, 5.2));
@@ -184,7 +184,7 @@ public sealed class ChaseTheSkies : IDotScene
 
         // The second figure gets hit, is knocked off, and later drops back in.
         var author = Player.Idle(t, new(), 9.0);
-        double ax = ghastX + 14, ay = rideBob;
+        double ax = ghastX + 14, ay = saddleY;
         // Timeline within the 10 s loop: hit and falling from 2.75 to 6.5, gone until 8.2, then
         // dropping back in until 10.
         if (cyc is >= 2.75 and <= 6.5)
@@ -194,22 +194,22 @@ public sealed class ChaseTheSkies : IDotScene
             author.Hurt = Math.Max(0, 1 - h / 0.3);
             author.ArmAngle = 2.6 + Math.Sin(t * 18) * 0.4;
             // Parabola that rises briefly, then falls. By h=3.75 it is about 495 rows below
-            // rideBob and 150 pixels left, off-screen.
-            ax -= h * 40; ay = rideBob - 18 * h + 40 * h * h;   // knocked sideways and falling
+            // saddleY and 150 pixels left, off-screen.
+            ax -= h * 40; ay = saddleY - 18 * h + 40 * h * h;   // knocked sideways and falling
         }
         else if (cyc > 8.2)                              // drops back onto the saddle and bounces
         {
             double h = cyc - 8.2;
             // Falls linearly from 40 above the top edge onto the saddle over 0.6 s, then bounces
             // up to 3 pixels, fading out over 0.8 s.
-            ay = h < 0.6 ? rideBob - (1 - h / 0.6) * (rideBob + 40)
-                         : rideBob - Math.Abs(Math.Sin((h - 0.6) * 9)) * 3 * Math.Max(0, 1 - (h - 0.6) / 0.8);
+            ay = h < 0.6 ? saddleY - (1 - h / 0.6) * (saddleY + 40)
+                         : saddleY - Math.Abs(Math.Sin((h - 0.6) * 9)) * 3 * Math.Max(0, 1 - (h - 0.6) / 0.8);
         }
         else if (cyc > 6.5) ay = -100;                  // gone
 
         // Skipped when far above or below the screen. The second figure is drawn before the rider,
         // so the rider stays in front.
         if (ay > -60 && ay < b.Rows + 40) Player.Draw(b, cast.Author, null, author, (int)ax, (int)ay, t, true);
-        Player.Draw(b, cast.Player, null, rider, ghastX + 40, rideBob, t);
+        Player.Draw(b, cast.Player, null, rider, ghastX + 40, saddleY, t);
     }
 }

@@ -231,8 +231,8 @@ public sealed class CombatUpdate : IDotScene
         // Parks the shulker left of the tower's third tier, whose x-shift puts it 2 columns right;
         // this mirrors the tower geometry in PaintStatic, so changing one means changing the
         // other.
-        int slimeX = (int)(b.Cols * 0.44) - 17 - 3 - 4, slimeY = topY + slotY * 2 - 1;
-        b.Blit(Shulker(open), slimeX, slimeY);
+        int shulkerX = (int)(b.Cols * 0.44) - 17 - 3 - 4, shulkerY = topY + slotY * 2 - 1;
+        b.Blit(Shulker(open), shulkerX, shulkerY);
 
         // --- player on a figure-eight path with a wind trail behind ---
         double ca = t * 0.32;
@@ -253,8 +253,8 @@ public sealed class CombatUpdate : IDotScene
         {
             // The bullet starts 8 columns in and 8 rows above the shulker and lerps toward the
             // player's current position, so it follows the player as it moves.
-            double px = slimeX + 8 + (targetX - (slimeX + 8)) * burstPhase;
-            double py = slimeY - 8 + (targetY - (slimeY - 8)) * burstPhase + Math.Sin(burstPhase * 14) * 3;
+            double px = shulkerX + 8 + (targetX - (shulkerX + 8)) * burstPhase;
+            double py = shulkerY - 8 + (targetY - (shulkerY - 8)) * burstPhase + Math.Sin(burstPhase * 14) * 3;
             foreach (var (dx, dy, c) in new[] { (0, 0, 0xFFFFFFu), (1, 0, 0xF5E6A8u), (0, 1, 0xF5E6A8u), (1, 1, 0xFFFFFFu) })
                 b.Set((int)px + dx, (int)py + dy, c);
             for (int i = 1; i <= 4; i++)

@@ -1,7 +1,7 @@
 namespace Kiln.Core.DotScene;
 
 /// <summary>
-/// Motion picture #5. **1.21.9 "The Copper Age."** A Copper Golem walks back and
+/// **1.21.9 "The Copper Age."** A Copper Golem walks back and
 /// forth between two chests, carrying one item at a time. On the last trip he
 /// walks further on while the player, in full copper armour and holding a copper
 /// axe, steps closer and raises his arms, sending sparks up in arcs; the golem's
@@ -190,9 +190,9 @@ public sealed class CopperAge : IDotScene
         if (!glowing)
         {
             // Indexed by carryStep, which is only 0..3 inside this branch.
-            uint[] wood = [0xD8D8D8, 0xF5D74A, 0x4AEDD9, 0xE08A6C];
+            uint[] cargo = [0xD8D8D8, 0xF5D74A, 0x4AEDD9, 0xE08A6C];
             // 2.2 s walking out, 0.6 s kneeling and 2.2 s walking back make up the full 5 s trip.
-            if (atStep < 2.2) { carryX = fromX + (toX - fromX) * atStep / 2.2; held = wood[carryStep]; walk = (int)(t * 5) % 2; }
+            if (atStep < 2.2) { carryX = fromX + (toX - fromX) * atStep / 2.2; held = cargo[carryStep]; walk = (int)(t * 5) % 2; }
             else if (atStep < 2.8) { carryX = toX; kneeling = true; }
             else if (carryStep == 3) { carryX = toX + (farX - toX) * Math.Min(1, (atStep - 2.8) / 1.6); walk = atStep < 4.4 ? (int)(t * 5) % 2 : 0; }
             else { carryX = toX - (toX - fromX) * (atStep - 2.8) / 2.2; faceLeft = true; walk = (int)(t * 5) % 2; }

@@ -61,7 +61,7 @@ public class DotBuffer
         double cos = Math.Cos(angle), sin = Math.Sin(angle);
         // The bounding box of the turned sprite, from its four corners.
         double minX = double.MaxValue, maxX = double.MinValue, minY = double.MaxValue, maxY = double.MinValue;
-        foreach (var (u, v) in new[] { (0.0, 0.0), (s.Width, 0.0), (0.0, s.Height), ((double)s.Width, (double)s.Height) })
+        foreach (var (u, v) in new[] { (0.0, 0.0), (s.Width, 0.0), (0.0, s.Height), (s.Width, s.Height) })
         {
             double px = x + (u - pivot.X) * cos - (v - pivot.Y) * sin, py = y + (u - pivot.X) * sin + (v - pivot.Y) * cos;
             minX = Math.Min(minX, px); maxX = Math.Max(maxX, px); minY = Math.Min(minY, py); maxY = Math.Max(maxY, py);

@@ -85,7 +85,7 @@ public sealed class Exploration : IDotScene
 
     public void PaintStatic(DotBuffer b)
     {
-        var ground = (int)(b.Rows * 0.66);
+        var ground = Ground(b);
         Sky(b, ground, new uint[] { 0x2A3050, 0x3A4A6A, 0x5A6A88, 0x8A94A8 });
         for (var x = 0; x < b.Cols; x++)                                // dark forest backdrop
         {
@@ -93,32 +93,32 @@ public sealed class Exploration : IDotScene
             for (var y = ground - depth; y < ground; y++)
                 b.Set(x, y, DotMath.Dither(x, y, 0.5) ? 0x1E3018u : 0x223A1Cu);
         }
-        var inkX = (int)(b.Cols * 0.02);                                  // dark wooden wall
-        const int inkW = 96;
-        var inkTop = ground - 66;
-        for (var y = inkTop; y < ground; y++)
-            for (var x = inkX; x < inkX + inkW; x++)
+        var mansionX = (int)(b.Cols * 0.02);                              // dark wooden wall
+        const int mansionW = 96;
+        var mansionTop = ground - 66;
+        for (var y = mansionTop; y < ground; y++)
+            for (var x = mansionX; x < mansionX + mansionW; x++)
             {
-                uint c = DotMath.Pick(new uint[] { 0x4A3220, 0x3E2A1A, 0x543A24 }, (x - inkX) / 4, (y - inkTop) / 4, 0x93);
-                if ((x - inkX) % 16 == 0) c = 0x2E1E12;
+                uint c = DotMath.Pick(new uint[] { 0x4A3220, 0x3E2A1A, 0x543A24 }, (x - mansionX) / 4, (y - mansionTop) / 4, 0x93);
+                if ((x - mansionX) % 16 == 0) c = 0x2E1E12;
                 if (y > ground - 10) c = DotMath.Pick(new uint[] { 0x7A7A7A, 0x6A6A6A, 0x8A8A8A }, x / 3, y / 3, 0x94);
                 b.Set(x, y, c);
             }
         for (var k = 0; k < 5; k++)                                       // stepped roof
-            for (var x = inkTop - 10 + k * 2; x < inkTop - 8 + k * 2; x++)
-                b.Fill(inkX - 4 + k * 2, x, inkW + 8 - k * 4, 1, 0x3A2416);
-        b.Fill(inkX - 4, inkTop - 2, inkW + 8, 2, 0x2A1A10);             // eave
+            for (var y = mansionTop - 10 + k * 2; y < mansionTop - 8 + k * 2; y++)
+                b.Fill(mansionX - 4 + k * 2, y, mansionW + 8 - k * 4, 1, 0x3A2416);
+        b.Fill(mansionX - 4, mansionTop - 2, mansionW + 8, 2, 0x2A1A10);  // eave
         for (var row = 0; row < 2; row++)                                 // windows
             for (var col = 0; col < 4; col++)
             {
-                var tx = inkX + 8 + col * 22;
-                var ty = inkTop + 8 + row * 24;
+                var tx = mansionX + 8 + col * 22;
+                var ty = mansionTop + 8 + row * 24;
                 b.Fill(tx, ty, 12, 14, 0xD8D0B8);
                 b.Fill(tx + 1, ty + 1, 10, 12, 0x6A88A8);
                 b.Fill(tx + 5, ty + 1, 1, 12, 0xD8D0B8);               // mullion
                 if ((row + col) % 3 == 0) b.Fill(tx + 1, ty + 1, 4, 12, 0xF0C060);
             }
-        b.Fill(inkX + 40, ground - 22,                                   // door
+        b.Fill(mansionX + 40, ground - 22,                               // door
             16, 22, 0x2A1A10);
         Strata(b, ground, new uint[] { 0x4F8F35, 0x3E7A2C, 0x5DA03F }, 4,
             new uint[] { 0x6F4627, 0x8A5A33 }, 30, new uint[] { 0x6E6E6E, 0x7F7F7F }, 0x95);
@@ -126,25 +126,25 @@ public sealed class Exploration : IDotScene
 
     public void PaintDynamic(DotBuffer b, double t, SceneCast cast)
     {
-        var ground = (int)(b.Rows * 0.66);
-        var ink = (int)(b.Cols * 0.78);
-        var ix = (int)(b.Cols * 0.46);
+        var ground = Ground(b);
+        var playerX = (int)(b.Cols * 0.78);
+        var evokerX = (int)(b.Cols * 0.46);
         // Loop of 10 seconds: casting 0.8–2.6, fangs from 2.0, player scared 3.1–5.5, totem gone
         // 3.1–6.5.
         var c = Mod(t, 10.0);
-        var howling = c >= 0.8 && c <= 2.6;
-        Player.Draw(b, Evoker, null, new PlayerPose(), ix, ground - 1, t, true);
-        if (howling)
+        var casting = c >= 0.8 && c <= 2.6;
+        Player.Draw(b, Evoker, null, new PlayerPose(), evokerX, ground - 1, t, true);
+        if (casting)
             for (var k = 0; k < 8; k++)                                  // spell particles rising
             {
                 // Each of 8 particles is offset by k/8 of a cycle and rises 14 rows 1.5 times per
                 // second, wrapping to the bottom.
                 var f = Mod((c - 0.8) * 1.5 + k / 8.0, 1.0);
-                b.Set(ix + 2 + (int)(Math.Sin(k * 2 + t * 3) * 7), ground - 34 - (int)(f * 14), k % 2 == 0 ? 0xB0B0C8u : 0x8A8AA8u);
+                b.Set(evokerX + 2 + (int)(Math.Sin(k * 2 + t * 3) * 7), ground - 34 - (int)(f * 14), k % 2 == 0 ? 0xB0B0C8u : 0x8A8AA8u);
             }
 
-        var gx0 = ix + 16;
-        var gx1 = ink - 6;
+        var gx0 = evokerX + 16;
+        var gx1 = playerX - 6;
         for (var k = 0; k < 7; k++)
         {
             // Seven strikes start 0.18 s apart and each lasts 0.9 s, so up to five are visible at
@@ -163,12 +163,12 @@ public sealed class Exploration : IDotScene
             var a = t * 1.4 + k * Math.PI;
             // The two spirits are half a turn apart; the 1.3 factor on the vertical makes the path
             // a non-circular loop.
-            b.Blit(Vex, ix + 14 + (int)(Math.Cos(a) * 30), ground - 46 + (int)(Math.Sin(a * 1.3) * 10), flipX: Math.Sin(a) > 0);
+            b.Blit(Vex, evokerX + 14 + (int)(Math.Cos(a) * 30), ground - 46 + (int)(Math.Sin(a * 1.3) * 10), flipX: Math.Sin(a) > 0);
         }
 
-        var lk = new PlayerProps();
+        var props = new PlayerProps();
         var Scared = c >= 3.1 && c <= 5.5;
-        var pose = Player.Idle(t, lk, 3.0);
+        var pose = Player.Idle(t, props, 3.0);
         if (Scared)
         {
             // The flinch starts at full strength and fades to zero over 0.6 s.
@@ -178,7 +178,7 @@ public sealed class Exploration : IDotScene
         // The totem is held before 3.1 and after 6.5, so between those it exists only as the burst
         // effect.
         var stolen = new PlayerProps { Held = c < 3.1 || c > 6.5 ? new HeldItem(Totem) : null };
-        Player.Draw(b, cast.Player, stolen, pose, ink, ground - 1, t);
+        Player.Draw(b, cast.Player, stolen, pose, playerX, ground - 1, t);
         if (Scared)
         {
             // burst runs 0→1 over the 2.4 s scared window.
@@ -190,7 +190,7 @@ public sealed class Exploration : IDotScene
                 // Particles spread outward up to about 34 + 4 radius, each at its own noise-scaled
                 // speed.
                 var r = 4 + burst * 30 * (0.5 + DotMath.Noise(k, 1, 150));
-                var px = ink + 4 + (int)(Math.Cos(a) * r);
+                var px = playerX + 4 + (int)(Math.Cos(a) * r);
                 // The squared term makes the cloud sag faster as it ages.
                 var py = ground - 18 + (int)(Math.Sin(a) * r * 0.8 + burst * burst * 10);
                 // The visibility threshold rises with burst, so particles thin out from flickering
@@ -202,7 +202,7 @@ public sealed class Exploration : IDotScene
             var scale = burst < 0.7 ? 2 : 1;
             var jitter = (int)(t * 6) % 2 == 0;
             if (burst < 0.85)
-                b.Blit(Totem, ink - 6 - (scale - 1) * 5, ground - 26 - (int)(burst * 20),
+                b.Blit(Totem, playerX - 6 - (scale - 1) * 5, ground - 26 - (int)(burst * 20),
                     scaleX: Totem.Width * scale, scaleY: Totem.Height * scale, flipX: jitter);
         }
     }

@@ -73,7 +73,7 @@ public sealed class Frostburn : IDotScene
 
     public void PaintStatic(DotBuffer b)
     {
-        var ground = (int)(b.Rows * 0.66);
+        var ground = Ground(b);
         Sky(b, ground, new uint[] { 0x6A8ED8, 0x8FB3FF, 0xB4CCF8, 0xD8E4FA });
         for (var i = 0; i < 12; i++)                                     // distant snowy pines
         {
@@ -97,7 +97,7 @@ public sealed class Frostburn : IDotScene
 
     public void PaintDynamic(DotBuffer b, double t, SceneCast cast)
     {
-        var ground = (int)(b.Rows * 0.66);
+        var ground = Ground(b);
         Falling(b, t, 40, new uint[] { 0xFFFFFF, 0xE6EEFA }, 0, ground, 0.04, 0x91);
         // Loop of 10 seconds; the bear rears and roars from 3.4 to 6.4.
         var c = Mod(t, 10.0);

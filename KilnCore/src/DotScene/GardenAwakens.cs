@@ -132,9 +132,7 @@ public sealed class GardenAwakens : IDotScene
     public void PaintDynamic(DotBuffer b, double t, SceneCast cast)
     {
         int ground = Ground(b);
-        // Here drift is the player's column, 76% of the width, which is not the same value as the
-        // ridge depth called drift in PaintStatic.
-        int drift = (int)(b.Cols * 0.76);
+        int playerX = (int)(b.Cols * 0.76);
         // chimes, each clapper flickering on its own beat
         for (int x = 14; x < b.Cols - 4; x++)
             if (Noise(x, 0, 13) > 0.9)
@@ -157,19 +155,19 @@ public sealed class GardenAwakens : IDotScene
                 if (Noise((x + (int)(t * 3)) / 5, y / 2, 21) * density > 0.42 && Dither(x, y, 0.35)) b.Set(x, y, 0x7A8282);
         }
 
-        // the schedule: day / bird to drift / day / bird to house / noon
+        // the schedule: day / creaking to drift / day / creaking to house / noon
         double cycle = Paint.Mod(t, 12);
-        // The day repeats every 12 seconds. With 120 columns, driftX is 7 + 16 = 23, houseX is 91
+        // The day repeats every 12 seconds. With 120 columns, treeX is 7 + 16 = 23, houseX is 91
         // - 26 = 65 and midAir is 44.
-        double driftX = HeartTree(b) + 16, houseX = drift - 26, midAir = (driftX + houseX) / 2;
-        double birdX = driftX;
+        double treeX = HeartTree(b) + 16, houseX = playerX - 26, midAir = (treeX + houseX) / 2;
+        double creakingX = treeX;
         bool aloft = false;
-        if (cycle < 2) birdX = driftX; // day one
-        else if (cycle < 3.6) { birdX = driftX + (midAir - driftX) * (cycle - 2) / 1.6; aloft = true; } // flies to drift
-        else if (cycle < 5.5) birdX = midAir; // watching
-        else if (cycle < 7.0) { birdX = midAir + (houseX - midAir) * (cycle - 5.5) / 1.5; aloft = true; } // leads home
-        else if (cycle < 11.4) birdX = houseX; // home
-        else birdX = driftX; // back at the tree
+        if (cycle < 2) creakingX = treeX; // day one
+        else if (cycle < 3.6) { creakingX = treeX + (midAir - treeX) * (cycle - 2) / 1.6; aloft = true; } // flies to drift
+        else if (cycle < 5.5) creakingX = midAir; // watching
+        else if (cycle < 7.0) { creakingX = midAir + (houseX - midAir) * (cycle - 5.5) / 1.5; aloft = true; } // leads home
+        else if (cycle < 11.4) creakingX = houseX; // home
+        else creakingX = treeX; // back at the tree
 
         int hx = HeartTree(b) - 6, hy = HeartY(b);
         // it sleeps inside its little case
@@ -187,10 +185,10 @@ public sealed class GardenAwakens : IDotScene
         {
             // The creature looks awake only while it stays in place. In flight it is drawn with
             // dim eyes and alternates legs five times a second.
-            var bird = Creaking(!aloft, aloft ? (int)(t * 5) % 2 : 0);
+            var creaking = Creaking(!aloft, aloft ? (int)(t * 5) % 2 : 0);
             if (cycle is >= 8.6 and <= 9.4) // waking scrape
-            { double k = 1 - (cycle - 8.6) / 0.8; var src = bird; bird = new Sprite(src.Width, src.Height, (x, y) => { uint c = src.Px[y * src.Width + x]; return c != 0 ? (Dither(x, y, k * 0.6) ? 0xF4E8D8 : c & 0xFFFFFF) : null; }); }
-            b.Blit(bird, (int)birdX, ground - 1);
+            { double k = 1 - (cycle - 8.6) / 0.8; var src = creaking; creaking = new Sprite(src.Width, src.Height, (x, y) => { uint c = src.Px[y * src.Width + x]; return c != 0 ? (Dither(x, y, k * 0.6) ? 0xF4E8D8 : c & 0xFFFFFF) : null; }); }
+            b.Blit(creaking, (int)creakingX, ground - 1);
         }
         else // sparks arc from the house back into the heart case
         {
@@ -212,11 +210,11 @@ public sealed class GardenAwakens : IDotScene
         }
 
         // the player stands by and watches
-        var hz = Player.Idle(t, new PlayerProps(), 3);
-        hz.LookBack = (cycle >= 2 && cycle <= 3.6) || (cycle >= 5.5 && cycle <= 7); // watches it on the way over
+        var pose = Player.Idle(t, new PlayerProps(), 3);
+        pose.LookBack = (cycle >= 2 && cycle <= 3.6) || (cycle >= 5.5 && cycle <= 7); // watches it on the way over
         // Over one second the arm rises to 1.8 during the first 40%, then falls back over the
         // remaining 60%.
-        if (cycle >= 8.2 && cycle <= 9.2) { double k = (cycle - 8.2) / 1.0; hz.ArmAngle = k < 0.4 ? 1.8 * k / 0.4 : 1.8 * (1 - (k - 0.4) / 0.6); }
-        Player.Draw(b, cast.Player, null, hz, drift, ground - 1, t);
+        if (cycle >= 8.2 && cycle <= 9.2) { double k = (cycle - 8.2) / 1.0; pose.ArmAngle = k < 0.4 ? 1.8 * k / 0.4 : 1.8 * (1 - (k - 0.4) / 0.6); }
+        Player.Draw(b, cast.Player, null, pose, playerX, ground - 1, t);
     }
 }

@@ -26,11 +26,11 @@ public sealed class HorseUpdate : IDotScene
                 => HorseUpdate.Brown(coat, cx, cy, k);
 
             // ear
-            var horn = Np(x, y, neckTop.Item1 - 1, neckTop.Item2 + 1, neckAngle - 0.35, ears ? 7 : 3, 2);
-            if (horn.HasValue) return Brown(x, y, 0.85);
+            var ear = OnBar(x, y, neckTop.Item1 - 1, neckTop.Item2 + 1, neckAngle - 0.35, ears ? 7 : 3, 2);
+            if (ear.HasValue) return Brown(x, y, 0.85);
 
             // head
-            if (Np(x, y, neckTop.Item1 - 2, neckTop.Item2 + 2, headAngle, 11, 6) is { } o)
+            if (OnBar(x, y, neckTop.Item1 - 2, neckTop.Item2 + 2, headAngle, 11, 6) is { } o)
             {
                 var (t, w) = o;
                 // Armour covers the first 6 dots of the head, using the second colour on its upper
@@ -41,7 +41,7 @@ public sealed class HorseUpdate : IDotScene
                 return Brown(x, y, w > 1.8 ? 0.85 : 1);
             }
             // neck
-            if (Np(x, y, neckBase.Item1, neckBase.Item2, neckAngle, neckLen + 1.5, 7) is { } n)
+            if (OnBar(x, y, neckBase.Item1, neckBase.Item2, neckAngle, neckLen + 1.5, 7) is { } n)
             {
                 if (n.Item2 < -1.8) return mane;
                 if (armor is { } a) return n.Item2 > 2 ? a[1] : a[0];
@@ -80,7 +80,7 @@ public sealed class HorseUpdate : IDotScene
         => DotMath.Shade(DotMath.Pick(coat, cx / 2, cy / 2, 126), k);
 
     /// <summary>Project a pixel onto a rotated bar, or null if outside it.</summary>
-    static (double, double)? Np(int x, int y, double ox, double oy, double angle, double len, double w)
+    static (double, double)? OnBar(int x, int y, double ox, double oy, double angle, double len, double w)
     {
         double tx = x + 0.5 - ox, ty = y + 0.5 - oy;
         double t = tx * Math.Sin(angle) - ty * Math.Cos(angle);
@@ -147,9 +147,9 @@ public sealed class HorseUpdate : IDotScene
         // armoured, saddled horse on the right
         int hx4 = (int)(b.Cols * 0.7);
         // Zero most of the time; it reaches 0.4 at the top of each slow sine.
-        double say = Math.Max(0, Math.Sin(t * 0.7) - 0.8) * 2;   // head toss
+        double toss = Math.Max(0, Math.Sin(t * 0.7) - 0.8) * 2;   // head toss
         int bob16 = Math.Sin(t * 2.4) > 0.6 ? 1 : 0;
-        b.Blit(Horse([0xE8E8E8, 0xD8D8D8, 0xF4F4F4, 0xC8C8C8], 0x9A9A9A, false, 2, false, null, [0x4AEDD9, 0x1A9B8A], true, say),
+        b.Blit(Horse([0xE8E8E8, 0xD8D8D8, 0xF4F4F4, 0xC8C8C8], 0x9A9A9A, false, 2, false, null, [0x4AEDD9, 0x1A9B8A], true, toss),
                hx4 - 8, ground - 1 - bob16, null, null, true);
         // the player rides the horse
         var idle = Player.Idle(t, new(), 8);

@@ -147,24 +147,24 @@ public sealed class IceCaves : IDotScene
         var ex = (int)(b.Cols * 0.18);
         // The throw and block sequence repeats every 4 seconds.
         var ph = Paint.Mod(t, 4);
-        var cue = new PlayerPose { ArmAngle = 1.35 + Math.Sin(t * 2.0) * 0.08, Dx = (int)Math.Round(Math.Sin(t * 0.8) * 3) };
+        var frostbitePose = new PlayerPose { ArmAngle = 1.35 + Math.Sin(t * 2.0) * 0.08, Dx = (int)Math.Round(Math.Sin(t * 0.8) * 3) };
         if (ph >= 0.4 && ph <= 1.0)
         {
             // The arm rises by 1.4 over 0.3 seconds and comes back down over the next 0.3,
             // reaching its peak at ph 0.7.
-            cue.ArmAngle = ph < 0.7 ? 1.35 + 1.4 * (ph - 0.4) / 0.3 : 2.75 - 1.4 * (ph - 0.7) / 0.3;
+            frostbitePose.ArmAngle = ph < 0.7 ? 1.35 + 1.4 * (ph - 0.4) / 0.3 : 2.75 - 1.4 * (ph - 0.7) / 0.3;
         }
-        Player.Draw(b, Frostbite, null, cue, ex, ground - 1, t + 2.0, facingRight: true);
+        Player.Draw(b, Frostbite, null, frostbitePose, ex, ground - 1, t + 2.0, facingRight: true);
 
         // The back-arm throw
         var handX = ex + 18;
-        var mobX = px - 6;
+        var impactX = px - 6;
         // The thrown ice flies from 0.9 to 2.1, bursts from 2.1 to 2.6, and the shield is raised
         // from 1.6 to 2.8, so it is up before the impact.
         if (ph >= 0.9 && ph <= 2.1)
         {
             var f = (ph - 0.9) / 1.2;
-            var gx = handX + (mobX - handX) * f;
+            var gx = handX + (impactX - handX) * f;
             // The ice follows a sine arc with a 22-row peak halfway along its flight.
             var gy = ground - 24 - Math.Sin(f * Math.PI) * 22;
             b.Blit(new Sprite(new[] { ".bb.", "bWbb", "bbbB", ".BB." }, new Dictionary<char, uint> { ['b'] = 0x90B4FC, ['W'] = 0xFFFFFF, ['B'] = 0x6078C0 }),
@@ -178,7 +178,7 @@ public sealed class IceCaves : IDotScene
                 var a = i / 8.0 * Math.PI + Math.PI / 2;
                 // The burst fragments spread outward along a half circle and sink with f squared,
                 // falling as they scatter.
-                b.Set((int)mobX - (int)(Math.Cos(a) * f * 8) - 2, ground - 24 + (int)(Math.Sin(a + Math.PI / 2) * f * 6) + (int)(f * f * 10),
+                b.Set((int)impactX - (int)(Math.Cos(a) * f * 8) - 2, ground - 24 + (int)(Math.Sin(a + Math.PI / 2) * f * 6) + (int)(f * f * 10),
                     (uint)(i % 2 == 0 ? 0xFFFFFF : 0x90B4FC));
             }
         }

@@ -173,19 +173,19 @@ public sealed class JungleUpdate : IDotScene
                     new Dictionary<char, uint> { ['r'] = 0xC81E2Eu, ['R'] = 0xF0384Au }), sx, sy);
             }
 
-        var fol = new PlayerProps { Held = RawCod };
+        var props = new PlayerProps { Held = RawCod };
         // Player.Idle builds the resting pose, and the window below overrides it to hold the cod
         // out toward the cat.
-        var folPose = Player.Idle(t, fol, 4);
+        var pose = Player.Idle(t, props, 4);
         // The arm goes up at 1.5, just before the sneak begins, and comes down at 9, when feeding
         // ends and taming starts.
         if (ph >= 1.5 && ph <= 9)
         {
-            folPose.ArmAngle = 0.7;
-            folPose.LookBack = false;
-            folPose.HeadDip = 1;
+            pose.ArmAngle = 0.7;
+            pose.LookBack = false;
+            pose.HeadDip = 1;
         }
-        Player.Draw(b, cast.Player, fol, folPose, playerX, ground - 1, t);
+        Player.Draw(b, cast.Player, props, pose, playerX, ground - 1, t);
     }
 }
 
@@ -230,19 +230,19 @@ public sealed class DesertTrade : IDotScene
         uint[] tc = { 0xE0D2A0, 0xD8C890, 0xE8DCAE, 0xCFC088 };
         // The 120-wide temple starts 4 percent in, with a 28-wide tower at each end and a
         // 26-column inset for the stepped centre.
-        int by = (int)(b.Cols * 0.04), bw = 120;
+        int templeX = (int)(b.Cols * 0.04), bw = 120;
         for (int r = 0; r < 4; r++)
         {
             // Each tier rises 8 rows and pulls in 10 columns per side, so tier 3 spans 120 - 52 -
             // 60 = 8 columns.
             int step = r * 10, cy = ground - 16 - r * 8;
             for (int y = cy; y < cy + 8; y++)
-                for (int x = by + 26 + step; x < by + bw - 26 - step; x++)
+                for (int x = templeX + 26 + step; x < templeX + bw - 26 - step; x++)
                     b.Set(x, y, y == cy ? (uint)0xF0E6C0 : DotMath.Pick(tc, x / 4, y / 4, 110));
         }
         // This filled base, drawn after the tiers, covers the 16 rows below the lowest tier.
-        b.Fill(by + 26, ground - 16, bw - 52, 16, 0xD8C890);
-        foreach (int tx in new[] { by, by + bw - 28 })
+        b.Fill(templeX + 26, ground - 16, bw - 52, 16, 0xD8C890);
+        foreach (int tx in new[] { templeX, templeX + bw - 28 })
         {
             for (int y = ground - 54; y < ground; y++)
                 for (int x = tx; x < tx + 28; x++)

@@ -135,9 +135,9 @@ public sealed class MountsOfMayhem : IDotScene
     /// <inheritdoc />
     public void PaintStatic(DotBuffer buffer)
     {
-        var c = Ground(buffer);
+        var ground = Ground(buffer);
 
-        Paint.Sky(buffer, c, [0x2e2660, 0x5a3a78, 0x9a4a72, 0xd8705a, 0xf4a85a, 0xf8d890]);
+        Paint.Sky(buffer, ground, [0x2e2660, 0x5a3a78, 0x9a4a72, 0xd8705a, 0xf4a85a, 0xf8d890]);
 
         // Two sine-shaped dune bands, lightly dithered.
         ValueTuple<double, double, uint>[] profile =
@@ -149,10 +149,10 @@ public sealed class MountsOfMayhem : IDotScene
             var (height, baseFrac, shade) = profile[k];
             for (var x = 0; x < buffer.Cols; x++)
             {
-                // Each band's height runs from c * baseFrac up to c * baseFrac + height; the
-                // second band uses a faster wave (0.05 against 0.03) and a phase offset of 1.
-                var top = (int)(c * baseFrac + (Math.Sin(x * (0.03 + 0.02 * k) + k) * 0.5 + 0.5) * height);
-                for (var y = c - top; y < c; y++)
+                // Each band's height runs from ground * baseFrac up to ground * baseFrac + height;
+                // the second band uses a faster wave (0.05 against 0.03) and a phase offset of 1.
+                var top = (int)(ground * baseFrac + (Math.Sin(x * (0.03 + 0.02 * k) + k) * 0.5 + 0.5) * height);
+                for (var y = ground - top; y < ground; y++)
                 {
                     buffer.Set(x, y, DotMath.Dither(x, y, 0.3) ? DotMath.Shade(shade, 0.92) : shade);
                 }
@@ -166,10 +166,10 @@ public sealed class MountsOfMayhem : IDotScene
             var x = (int)(buffer.Cols * posts[i]);
             // Cactus heights grow 18, 23, 28 from left to right, and each one stands on the ground
             // row.
-            var top = c - (18 + (i * 5));
+            var top = ground - (18 + (i * 5));
             buffer.Fill(x, top, 5, 18 + (i * 5), 0x3e7a2c);
             // Rib marks alternate on two columns, one row apart, every third row down the trunk.
-            for (var y = top + 1; y < c; y += 3)
+            for (var y = top + 1; y < ground; y += 3)
             {
                 buffer.Set(x + 1, y, 0x2e5a22);
                 buffer.Set(x + 3, y + 1, 0x5da03f);
@@ -197,14 +197,14 @@ public sealed class MountsOfMayhem : IDotScene
             {
                 // Rock offsets reach up to four rows above the ground line, forming a small mound
                 // centred on x.
-                buffer.Set(x + dx, c - 1 + dy, 0x8a6238);
+                buffer.Set(x + dx, ground - 1 + dy, 0x8a6238);
             }
         }
 
         // Sandstone layers below the ground line.
         Paint.Strata(
             buffer,
-            c,
+            ground,
             [0xdbcfa3, 0xe3d7ae, 0xcfc294, 0xd6c99b],
             16,
             [0xd8c78e, 0xc9b67a, 0xd1bf85],
@@ -284,21 +284,21 @@ public sealed class MountsOfMayhem : IDotScene
 
         // The hero steps in and thrusts the iron spear while the husk stands.
         var props = new PlayerProps { Held = IronSpear };
-        var han = Player.Idle(t, props, 6);
+        var heroPose = Player.Idle(t, props, 6);
         if (cycle >= 3.6 && cycle <= 5.6)
         {
             // The arm rises over 3.6 to 3.9, holds, and lowers over 5.2 to 5.6, which wraps the
             // strike.
             var lift = DotMath.Ramp(cycle, 3.6, 3.9) * (1 - DotMath.Ramp(cycle, 5.2, 5.6));
-            han.ArmAngle = 0.06 + (1.45 * lift);
-            han.ItemTilt = -1.95 * lift;
+            heroPose.ArmAngle = 0.06 + (1.45 * lift);
+            heroPose.ItemTilt = -1.95 * lift;
             var back = DotMath.Ramp(cycle, 4.0, 4.3) * (1 - DotMath.Ramp(cycle, 4.6, 5.4));
             // The lunge closes the gap between hero and husk, minus 56 columns, so the spear
             // reaches the husk.
-            han.Dx = -(int)((hero - x1 - 56) * back);
+            heroPose.Dx = -(int)((hero - x1 - 56) * back);
             if (cycle is >= 4.0 and <= 4.3 or >= 4.6 and <= 5.4)
             {
-                han.Walk = t * 14; // stepping in and back out
+                heroPose.Walk = t * 14; // stepping in and back out
             }
 
             if (cycle is >= 4.0 and <= 4.8)
@@ -310,12 +310,12 @@ public sealed class MountsOfMayhem : IDotScene
                     // skick runs 0 to 1 over the step, carrying the sand forward 6 columns in an
                     // arc.
                     var skick = (cycle - 4) / 0.8;
-                    buffer.Set(hero + col + han.Dx + (puff * 2) + (int)(skick * 6), ground - 1 - (int)((Math.Sin((skick * Math.PI) + puff) * 3) + 2), puff % 2 == 0 ? 0xf4e4b8u : 0xd8c78eu);
+                    buffer.Set(hero + col + heroPose.Dx + (puff * 2) + (int)(skick * 6), ground - 1 - (int)((Math.Sin((skick * Math.PI) + puff) * 3) + 2), puff % 2 == 0 ? 0xf4e4b8u : 0xd8c78eu);
                 }
             }
         }
 
-        Player.Draw(buffer, cast.Player, props, han, hero, ground - 1, t, false);
+        Player.Draw(buffer, cast.Player, props, heroPose, hero, ground - 1, t, false);
     }
 
     private static readonly PlayerLook Parched = new()

@@ -30,10 +30,10 @@ public static class Player
         Leg(4, 7, -flap, 0.8);
         Leg(0, 3, flap);
 
-        Sprite head = RotCcw(look.BodyFront);
-        s.Blit(head, bx - 6, by + 7, head.Width, 7);
-        Sprite coat = RotCcw(look.NearArm);
-        s.Blit(coat, bx - 5, by + 9, coat.Width, 3);
+        Sprite torso = RotCcw(look.BodyFront);
+        s.Blit(torso, bx - 6, by + 7, torso.Width, 7);
+        Sprite arm = RotCcw(look.NearArm);
+        s.Blit(arm, bx - 5, by + 9, arm.Width, 3);
         s.Blit(look.HeadFront, bx - 15, by + 6);
         s.Blit(look.HeadSide, bx - 7, by + 6);
 
@@ -141,8 +141,7 @@ public static class Player
         props ??= new(); look = look.Wearing(props.Armor);
         var s = new DotBuffer(84, 64);
         const int hipY = 60; // crotch line — legs hang from here
-        int lift = pose.Lift;
-        int by = hipY - lift;
+        int by = hipY - pose.Lift;
 
         int legs = pose.Sitting ? 10 : 12;
         // This is a one-pixel bob, on for the part of each 3.4 s cycle where the sine exceeds

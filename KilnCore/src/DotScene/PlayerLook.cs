@@ -137,7 +137,7 @@ public class PlayerLook
         look.BodySide = sprite(strips(ref page, 28, 20, 4, 12, (28, 36), step: 2, k: 0.78));
 
         // Slim arms are 3px wide, wide arms 4px; the far arm keeps only its last three columns
-        var e = slim ? 3 : 4;
+        var armWidth = slim ? 3 : 4;
         if (page.legacy)
         {
             // The arm front comes out mirrored and the side is the mirrored arm column at x 40,
@@ -155,10 +155,10 @@ public class PlayerLook
         {
             // A slim arm is one pixel narrower, so its side face starts one column earlier at 39
             // and its overlay at 55.
-            look.NearArm = sprite(strips(ref page, 36, 52, e, 12, (52, 52)), strips(ref page, slim ? 39 : 40, 52, 4, 12, (slim ? 55 : 56, 52), step: 2, k: 0.78));
-            // With e = 3 the Skip removes nothing; with e = 4 it drops the first column, so the
-            // far arm is always 3 wide.
-            look.FarArm = sprite(strips(ref page, 44, 20, e, 12, (44, 36), step: 1, k: 0.82)
+            look.NearArm = sprite(strips(ref page, 36, 52, armWidth, 12, (52, 52)), strips(ref page, slim ? 39 : 40, 52, 4, 12, (slim ? 55 : 56, 52), step: 2, k: 0.78));
+            // With armWidth = 3 the Skip removes nothing; with armWidth = 4 it drops the first
+            // column, so the far arm is always 3 wide.
+            look.FarArm = sprite(strips(ref page, 44, 20, armWidth, 12, (44, 36), step: 1, k: 0.82)
                 .Select(r => r.Skip(r.Length - 3).ToArray()).ToArray());
             // Legs are right leg front (4), left leg front (4) and left leg side (2), making the
             // 10-column sprite that Wearing paints by x >= 8.
@@ -246,10 +246,10 @@ public class PlayerLook
         var jumper = new[] { "TTTSSTTT" }.Concat(Enumerable.Repeat("TTTTTTTT", 10)).Concat(new[] { "tttttttt" }).ToArray();
         Put(20, 20, jumper, toneTable);
         Put(28, 20, Enumerable.Repeat("TTTt", 11).Concat(new[] { "tttt" }).ToArray(), toneTable);
-        // The arm width must match the e used in FromSkin, 3 for slim and 4 for wide, so the slim
-        // front face is three columns wide.
-        var sl = alex ? 3 : 4;
-        var am = Enumerable.Repeat(new string('T', sl), 4).Concat(Enumerable.Repeat(new string('S', sl), 7)).Concat(new[] { new string('s', sl) }).ToArray();
+        // The arm width must match the armWidth used in FromSkin, 3 for slim and 4 for wide, so
+        // the slim front face is three columns wide.
+        var armWidth = alex ? 3 : 4;
+        var am = Enumerable.Repeat(new string('T', armWidth), 4).Concat(Enumerable.Repeat(new string('S', armWidth), 7)).Concat(new[] { new string('s', armWidth) }).ToArray();
         var amb = Enumerable.Repeat("TTTt", 4).Concat(Enumerable.Repeat("SSSs", 7)).Concat(new[] { "ssss" }).ToArray();
         Put(44, 20, am, toneTable); Put(40, 20, amb, toneTable);
         // The near arm's side faces start at 39 for slim, matching the offsets FromSkin reads in

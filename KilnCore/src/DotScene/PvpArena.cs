@@ -48,15 +48,15 @@ public sealed class PvpArena : IDotScene
 
         // The ledge sits 45% of the way from the window top down to the ground, and PaintDynamic
         // recomputes the same value to place the torches.
-        var far = windowTop + (ground - windowTop) * 45 / 100;
-        Arches(windowTop + 4, far - 3, width: 12, gap: 10);
+        var ledgeY = windowTop + (ground - windowTop) * 45 / 100;
+        Arches(windowTop + 4, ledgeY - 3, width: 12, gap: 10);
         for (var x = 0; x < b.Cols; x++) // ledge between the two rows of arches
         {
-            b.Set(x, far - 2, 0x5A5A5A);
-            b.Set(x, far - 1, 0x9A9A9A);
+            b.Set(x, ledgeY - 2, 0x5A5A5A);
+            b.Set(x, ledgeY - 1, 0x9A9A9A);
         }
 
-        Arches(far + 3, ground - 7, width: 16, gap: 12);
+        Arches(ledgeY + 3, ground - 7, width: 16, gap: 12);
 
         // Stone floor
         for (var y = ground - 6; y < ground; y++)
@@ -66,12 +66,12 @@ public sealed class PvpArena : IDotScene
         // Banners along the top of the wall, alternating red and blue
         for (int tx = 8, i = 0; tx < b.Cols - 8; tx += 46, i++)
         {
-            var stone = (uint)(i % 2 == 0 ? 0xB02E26 : 0x3C44AA);
+            var bannerColor = (uint)(i % 2 == 0 ? 0xB02E26 : 0x3C44AA);
             b.Fill(tx - 1, windowTop - 1, 9, 1, 0x6B5133);
             for (var dy = 0; dy < 16; dy++)
                 for (var dx = 0; dx < 7; dx++)
                 {
-                    var c = stone;
+                    var c = bannerColor;
                     if (i % 2 == 0 && (dx == 3 || dy == 6)) c = 0xF0F0F0; // white cross
                     if (i % 2 == 1 && Math.Abs(dx - 3) == Math.Abs(dy - 7) % 4) c = 0xF9D84A; // yellow diamonds
                     if (dy == 15 && dx % 2 == 1) continue; // ragged hem
@@ -87,32 +87,30 @@ public sealed class PvpArena : IDotScene
     {
         var ground = Ground(b);
         var windowTop = (int)(b.Rows * 0.16);
-        var far = windowTop + (ground - windowTop) * 45 / 100;
+        var ledgeY = windowTop + (ground - windowTop) * 45 / 100;
 
         // Clouds drifting past above the wall
         Paint.Clouds(b, t, windowTop - 4, 3, 0xF7F9FF, 0xD5E1FB, 41);
 
-        uint[] flame = { 0xB78A6B, 0xE1B48E, 0x8E6249, 0xF2CBA4 };
-        uint[] hot = { 0x3B2717, 0xE3792B, 0x1E1E1D, 0xD9B648 };
-        // The two rows of lights sit just below the top of each row of arches.
-        foreach (var (r, top) in new[] { (0, far - 7), (1, ground - 12) })
+        uint[] skinTones = { 0xB78A6B, 0xE1B48E, 0x8E6249, 0xF2CBA4 };
+        uint[] hairTones = { 0x3B2717, 0xE3792B, 0x1E1E1D, 0xD9B648 };
+        // The two rows of spectators' heads sit just below the top of each row of arches.
+        foreach (var (r, top) in new[] { (0, ledgeY - 7), (1, ground - 12) })
             for (var x = 0; x < b.Cols; x += 5)
             {
-                // Only about 65% of the five-column slots get a light, chosen by seeded noise so
-                // the same slots stay lit across frames.
+                // Only about 65% of the five-column slots hold a spectator, chosen by seeded noise
+                // so the same slots stay filled across frames.
                 if (DotMath.Noise(x, r, 77) <= 0.35) continue;
-                var flick = Math.Sin(t * (3 + DotMath.Noise(x, r, 78) * 4) + x) > 0.6 ? 1 : 0;
-                var c = DotMath.Pick(flame, x, r, 79);
-                b.Fill(x, top - flick, 3, 2, c);
-                var c2 = DotMath.Pick(hot, x, r, 80);
-                b.Fill(x, top - 1 - flick, 3, 1, c2);
+                var bob = Math.Sin(t * (3 + DotMath.Noise(x, r, 78) * 4) + x) > 0.6 ? 1 : 0;
+                b.Fill(x, top - bob, 3, 2, DotMath.Pick(skinTones, x, r, 79));
+                b.Fill(x, top - 1 - bob, 3, 1, DotMath.Pick(hairTones, x, r, 80));
             }
 
         // Torches along the ledge
         for (var x = 30; x < b.Cols; x += 46)
         {
-            b.Fill(x, far + 8, 1, 5, 0x6B5133);
-            Paint.Flame(b, x - 1, far + 7, 3, 4, t + x);
+            b.Fill(x, ledgeY + 8, 1, 5, 0x6B5133);
+            Paint.Flame(b, x - 1, ledgeY + 7, 3, 4, t + x);
         }
 
         // Each swings once on his own clock, easing in, striking at the peak, resetting
@@ -147,8 +145,8 @@ public sealed class PvpArena : IDotScene
         // The 5.2-second cycle runs your swing first and then his, each followed by a knockback
         // and a block.
         var p = Paint.Mod(t, period);
-        var now = new PlayerPose { Dx = (int)Math.Round(Math.Sin(t * 1.9) * 2.0), ArmAngle = 0.5 };
-        var mob = new PlayerPose { Dx = (int)Math.Round(Math.Sin(t * 1.9 + Math.PI) * 2.0), ArmAngle = 0.5 };
+        var playerPose = new PlayerPose { Dx = (int)Math.Round(Math.Sin(t * 1.9) * 2.0), ArmAngle = 0.5 };
+        var authorPose = new PlayerPose { Dx = (int)Math.Round(Math.Sin(t * 1.9 + Math.PI) * 2.0), ArmAngle = 0.5 };
 
         // Your swing
         if (p >= 0.4 && p <= 1.15)
@@ -156,66 +154,66 @@ public sealed class PvpArena : IDotScene
             var f = (p - 0.4) / 0.75;
             // 4f(1-f) peaks at 1 when f is 0.5, so the hop rises to 10 rows halfway through the
             // swing.
-            now.Lift = (int)Math.Round(4 * f * (1 - f) * 10);
+            playerPose.Lift = (int)Math.Round(4 * f * (1 - f) * 10);
             if (p is >= 0.75 and <= 1.05)
             {
-                now.ArmAngle = Swing((p - 0.75) / 0.3);
-                now.ItemTilt = 0;
+                playerPose.ArmAngle = Swing((p - 0.75) / 0.3);
+                playerPose.ItemTilt = 0;
             }
         }
         if (p is >= 0.95 and <= 2.3)
         {
-            mob.Hurt = Math.Max(0, 1 - (p - 0.95) / 0.3);
+            authorPose.Hurt = Math.Max(0, 1 - (p - 0.95) / 0.3);
             // The knockback eases out over 0.35 seconds, holds, then eases back over 0.7 seconds,
             // reaching up to 6 columns.
-            mob.Dx -= (int)Math.Round(6.0 * DotMath.Ramp(p, 0.95, 1.3) * (1 - DotMath.Ramp(p, 1.6, 2.3)));
+            authorPose.Dx -= (int)Math.Round(6.0 * DotMath.Ramp(p, 0.95, 1.3) * (1 - DotMath.Ramp(p, 1.6, 2.3)));
             if (p < 1.3)
-                mob.Lift = (int)Math.Round(Math.Sin((p - 0.95) / 0.35 * Math.PI) * 3);
+                authorPose.Lift = (int)Math.Round(Math.Sin((p - 0.95) / 0.35 * Math.PI) * 3);
         }
 
         // His swing
         if (p >= 2.8 && p <= 3.5)
         {
             var f = (p - 2.8) / 0.7;
-            mob.Lift = (int)Math.Round(4 * f * (1 - f) * 8);
+            authorPose.Lift = (int)Math.Round(4 * f * (1 - f) * 8);
             if (p is >= 3.05 and <= 3.35)
             {
-                mob.ArmAngle = Swing((p - 3.05) / 0.3);
-                mob.ItemTilt = 0;
+                authorPose.ArmAngle = Swing((p - 3.05) / 0.3);
+                authorPose.ItemTilt = 0;
             }
         }
         if (p is >= 3.25 and <= 4.5)
         {
-            now.Hurt = Math.Max(0, 1 - (p - 3.25) / 0.3);
-            now.Dx += (int)Math.Round(6.0 * DotMath.Ramp(p, 3.25, 3.6) * (1 - DotMath.Ramp(p, 3.9, 4.5)));
+            playerPose.Hurt = Math.Max(0, 1 - (p - 3.25) / 0.3);
+            playerPose.Dx += (int)Math.Round(6.0 * DotMath.Ramp(p, 3.25, 3.6) * (1 - DotMath.Ramp(p, 3.9, 4.5)));
             if (p < 3.6)
-                now.Lift = (int)Math.Round(Math.Sin((p - 3.25) / 0.35 * Math.PI) * 3);
+                playerPose.Lift = (int)Math.Round(Math.Sin((p - 3.25) / 0.35 * Math.PI) * 3);
         }
 
         // In-scene blocking between the parries
         if (p is >= 1.6 and <= 2.6 || p is >= 3.9 and <= 4.9)
         {
-            now.ArmAngle = BlockHit(0);
-            mob.ArmAngle = BlockHit(1.3);
+            playerPose.ArmAngle = BlockHit(0);
+            authorPose.ArmAngle = BlockHit(1.3);
         }
 
         // Items point at their targets between swings
-        var nowSwinging = p is >= 0.75 and <= 1.05;
-        var mobSwinging = p is >= 3.05 and <= 3.35;
+        var playerSwinging = p is >= 0.75 and <= 1.05;
+        var authorSwinging = p is >= 3.05 and <= 3.35;
         // The item tilt is set against the arm angle so the sword keeps pointing at the opponent
         // while the arm moves.
-        if (!nowSwinging) now.ItemTilt = -0.45 - now.ArmAngle + Math.PI / 2 - 1.35;
-        if (!mobSwinging) mob.ItemTilt = -0.45 - mob.ArmAngle + Math.PI / 2 - 1.35;
+        if (!playerSwinging) playerPose.ItemTilt = -0.45 - playerPose.ArmAngle + Math.PI / 2 - 1.35;
+        if (!authorSwinging) authorPose.ItemTilt = -0.45 - authorPose.ArmAngle + Math.PI / 2 - 1.35;
 
         var props = new PlayerProps { Held = HeldItem.DiamondSword, Armor = Armor.Full(ArmorMaterial.Diamond) };
-        var farX = (int)(b.Cols * 0.585);
-        var nowX = (int)(b.Cols * 0.40);
-        // The mob pose is drawn at nowX and the player's pose at farX, and the crit bursts below
-        // use those same positions.
-        Player.Draw(b, cast.Author, props, mob, nowX, ground - 1, t + 0.7, facingRight: true);
-        Player.Draw(b, cast.Player, props, now, farX, ground - 1, t);
+        var playerX = (int)(b.Cols * 0.585);
+        var authorX = (int)(b.Cols * 0.40);
+        // The author's pose is drawn at authorX and the player's pose at playerX, and the crit
+        // bursts below use those same positions.
+        Player.Draw(b, cast.Author, props, authorPose, authorX, ground - 1, t + 0.7, facingRight: true);
+        Player.Draw(b, cast.Player, props, playerPose, playerX, ground - 1, t);
         // The crits are offset by the phase each hit lands at, 0.95 and 3.25.
-        Crits(nowX + 8 + mob.Dx, ground - 22, p - 0.95);
-        Crits(farX + 2 + now.Dx, ground - 22, p - 3.25);
+        Crits(authorX + 8 + authorPose.Dx, ground - 22, p - 0.95);
+        Crits(playerX + 2 + playerPose.Dx, ground - 22, p - 3.25);
     }
 }

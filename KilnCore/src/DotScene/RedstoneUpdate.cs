@@ -100,41 +100,40 @@ public sealed class RedstoneUpdate : IDotScene
             b.Set((int)qx, (int)qy, DotMath.Shade(c, 1.2));
         }
         // torches lit by the signal strength
-        double steam = Math.Sin(t * 0.8) * 0.5 + 0.5;
+        double signal = Math.Sin(t * 0.8) * 0.5 + 0.5;
         int nx = dx + 18;
         b.Fill(nx, ground - 3, 14, 3, 0xB8B8B8);
         // The outer torches light at signal 0.2, the middle one only above 0.6.
-        foreach (var (rx2, lit) in new[] { (2, steam > 0.2), (10, steam > 0.2), (6, steam > 0.6) })
+        foreach (var (rx2, lit) in new[] { (2, signal > 0.2), (10, signal > 0.2), (6, signal > 0.6) })
         {
             b.Fill(nx + rx2, ground - 7, 2, 4, 0x8A6A3A);
             b.Fill(nx + rx2, ground - 8, 2, 2, lit ? 0xFF3A2Au : 0x6A1A1Au);
         }
         int sx = nx + 15;
         // redstone line powers the lamps as the signal rises
-        double[] invX = [0.38, 0.5, 0.62];
+        double[] lampFracs = [0.38, 0.5, 0.62];
         int targetX = (int)(b.Cols * 0.66);
         // Lit length of the line is the signal share of the distance from sx to targetX.
-        int trel = (int)((targetX - sx) * steam);
+        int litLength = (int)((targetX - sx) * signal);
         for (int x = sx; x < targetX; x++)
-            b.Set(x, ground - 1, (x - sx) < trel ? (x % 3 == 0 ? 0xFF4A2Au : 0xD8241Au) : 0x5A1010u);
-        for (int i = 0; i < invX.Length; i++)
+            b.Set(x, ground - 1, (x - sx) < litLength ? (x % 3 == 0 ? 0xFF4A2Au : 0xD8241Au) : 0x5A1010u);
+        for (int i = 0; i < lampFracs.Length; i++)
         {
-            double ix = invX[i];
-            int pxp = (int)(b.Cols * ix);
+            int lampX = (int)(b.Cols * lampFracs[i]);
             // A lamp lights once the powered part of the line reaches its x.
-            bool seen = pxp - sx < trel;
+            bool lampLit = lampX - sx < litLength;
             for (int yy = 0; yy < 14; yy++)
                 for (int xx = 0; xx < 14; xx++)
                 {
                     bool bord = xx == 0 || yy == 0 || xx == 13 || yy == 13;
-                    uint col = seen
+                    uint col = lampLit
                         ? bord ? 0x9A5A2Au : ((xx + yy + i) % 5 == 0 ? 0xFFF0B0u : 0xF8C860u)
                         : bord ? 0x5A3418u : ((xx + yy) % 5 == 0 ? 0x8A5A30u : 0x6A4224u);
-                    b.Set(pxp + xx, ground - 15 - yy, col);
+                    b.Set(lampX + xx, ground - 15 - yy, col);
                 }
-            if (seen) for (int k = 0; k < 6; k++)
-                if (DotMath.Dither(pxp + k * 3, ground - 20, 0.5))
-                    b.Set(pxp - 2 + k * 3, ground - 17 - (int)(DotMath.Noise(k, (int)(t * 4), 125) * 4), 0xFFE08A);
+            if (lampLit) for (int k = 0; k < 6; k++)
+                if (DotMath.Dither(lampX + k * 3, ground - 20, 0.5))
+                    b.Set(lampX - 2 + k * 3, ground - 17 - (int)(DotMath.Noise(k, (int)(t * 4), 125) * 4), 0xFFE08A);
         }
         // player holding a quartz item
         var props = new PlayerProps { Held = Quartz };

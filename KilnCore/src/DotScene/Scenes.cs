@@ -227,8 +227,8 @@ public class SulfurCaves : IDotScene
 
         // Hop tuples are (start time within cycle, height); for example, the first cube hops 12
         // dots at 0.4 s into each 8.4 s cycle.
-        Line(16, (int)(b.Cols * 0.13), new[] { (0.4, 12.0), (3.0, 12.0), (3.75, 7.0), (6.6, 14.0) }, 8.4, null, null, 3.7, f);
-        Line(9, (int)(b.Cols * 0.25), new[] { (1.1, 9.0), (2.4, 8.0), (6.9, 10.0) }, 7.3, (3.6, 5.6, 9),
+        HoppingCube(16, (int)(b.Cols * 0.13), new[] { (0.4, 12.0), (3.0, 12.0), (3.75, 7.0), (6.6, 14.0) }, 8.4, null, null, 3.7, f);
+        HoppingCube(9, (int)(b.Cols * 0.25), new[] { (1.1, 9.0), (2.4, 8.0), (6.9, 10.0) }, 7.3, (3.6, 5.6, 9),
             (4.4, 5.2), 2.9, f);
 
         for (var i = 0; i < 36; i++)
@@ -251,7 +251,7 @@ public class SulfurCaves : IDotScene
     /// (4·u·(1−u) is 1 at u=0.5), then leans for 0.3 s as it lands. When a later hop overlaps an
     /// earlier one, the later hop's height wins.
     /// </summary>
-    private static void Line(int n, int x, (double start, double alt)[] hops, double cycle,
+    private static void HoppingCube(int n, int x, (double start, double alt)[] hops, double cycle,
         (double start, double end, int drop)? slide, (double a, double b)? lookAway,
         double blinkEvery, Frame f)
     {

@@ -184,8 +184,8 @@ public sealed class TheEnd : IDotScene
 
         // A tall dark figure that hops between two spots.
         double pt = Paint.Mod(t, 10);
-        int playerX = (int)(b.Cols * (pt < 5 ? 0.18 : 0.40)) + (int)(Math.Sin(t * 0.5) * 6);
-        var climber = new Sprite(8, 46, (x, y) =>
+        int figureX = (int)(b.Cols * (pt < 5 ? 0.18 : 0.40)) + (int)(Math.Sin(t * 0.5) * 6);
+        var figure = new Sprite(8, 46, (x, y) =>
         {
             if (y < 8) return y == 4 && (x == 1 || x == 2 || x == 5 || x == 6) ? (x == 2 || x == 5 ? 0xE8A8FFu : 0xC86AE0u) : 0x141414u;
             if (y < 20) return (x >= 2 && x <= 5) ? (uint?)0x0E0E0E : (x == 0 || x == 7 ? (uint?)0x161616u : null);
@@ -193,12 +193,12 @@ public sealed class TheEnd : IDotScene
             if ((x == 2 || x == 5) && y >= 20) return 0x121212u;
             return null;
         });
-        b.Blit(climber, playerX, ground - 1);
+        b.Blit(figure, figureX, ground - 1);
         // The bursts are 0.8-second windows centred on the hops at pt 5 and at pt 10, which wraps
         // to 0.
         if (pt >= 4.6 && pt <= 5.4 || pt > 9.6 || pt < 0.4)   // burst as it lands
             for (int k = 0; k < 14; k++)
-                b.Set(playerX - 4 + (int)(DotMath.Noise(k, (int)(t * 8), 93) * 16),
+                b.Set(figureX - 4 + (int)(DotMath.Noise(k, (int)(t * 8), 93) * 16),
                       ground - 4 - (int)(DotMath.Noise(k, (int)(t * 8), 94) * 46), 0xC86AE0);
         // 🗡 An enchantment gloss sweeping the player's sword — a diagonal
         // glint pass, then rest, on a beat.

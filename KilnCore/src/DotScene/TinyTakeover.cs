@@ -175,29 +175,29 @@ public sealed class TinyTakeover : IDotScene
 
         // The chick hops over to the hero, waits, then hops back.
         var cycle = Paint.Mod(t, 10);
-        var xShortA = buffer.Cols * 0.56;
+        var homeX = buffer.Cols * 0.56;
         // The chick stops 16 columns left of the hero.
-        var xCast = hero - 16;
-        var x = xShortA;
+        var stopX = hero - 16;
+        var x = homeX;
         if (cycle < 2)
         {
-            x = xShortA;
+            x = homeX;
         }
         else if (cycle < 3.5)
         {
-            x = xShortA + ((xCast - xShortA) * DotMath.Ease((cycle - 2) / 1.5));
+            x = homeX + ((stopX - homeX) * DotMath.Ease((cycle - 2) / 1.5));
         }
         else if (cycle < 7)
         {
-            x = xCast;
+            x = stopX;
         }
         else if (cycle < 8.5)
         {
-            x = xCast - ((xCast - xShortA) * DotMath.Ease((cycle - 7) / 1.5));
+            x = stopX - ((stopX - homeX) * DotMath.Ease((cycle - 7) / 1.5));
         }
         else
         {
-            x = xShortA;
+            x = homeX;
         }
 
         // Hopping is a bouncing arc up to 3 rows while the chick travels; otherwise it gives an
@@ -229,17 +229,17 @@ public sealed class TinyTakeover : IDotScene
 
         // The hero holds the golden dandelion.
         var props = new PlayerProps { Held = GoldenDandelion };
-        var han = Player.Idle(t, props, 7);
+        var pose = Player.Idle(t, props, 7);
         if (cycle is >= 3.4 and <= 5)
         {
             // Lift it, look down at it, lower it again.
             var lift = DotMath.Ramp(cycle, 3.4, 3.8) * (1 - DotMath.Ramp(cycle, 4.6, 5));
-            han.ArmAngle = 0.9 * lift;
-            han.HeadDip = lift > 0.5 ? 1 : 0;
-            han.ItemUp = 0;
+            pose.ArmAngle = 0.9 * lift;
+            pose.HeadDip = lift > 0.5 ? 1 : 0;
+            pose.ItemUp = 0;
         }
 
-        Player.Draw(buffer, cast.Player, props, han, hero, ground - 1, t, false);
+        Player.Draw(buffer, cast.Player, props, pose, hero, ground - 1, t, false);
     }
 
     /// <summary>Golden dandelion: a flower head on a stem with one leaf.</summary>

@@ -31,13 +31,13 @@ public sealed class TrickyTrials : IDotScene
 
         // The trim band starts 30% of the way down the wall and is 5 rows tall; PaintDynamic works
         // out the same row to place its lights.
-        int sl = (int)(ground * 0.3);
-        for (int y = sl; y < sl + 5; y++)
+        int trimY = (int)(ground * 0.3);
+        for (int y = trimY; y < trimY + 5; y++)
             for (int x = 0; x < b.Cols; x++)
             {
                 bool dark = DotMath.Noise(x / 6, 0, 9) > 0.6;
                 b.Set(x, y,
-                    y == sl ? (dark ? 0x8FD6B8u : 0xF0A070u)
+                    y == trimY ? (dark ? 0x8FD6B8u : 0xF0A070u)
                     : dark ? DotMath.Pick([0x4FA88Au, 0x5DB89Au], x, y, 10)
                            : DotMath.Pick([0xC46A3Au, 0xB05A2Eu, 0xD07A48u], x, y, 11));
             }
@@ -45,9 +45,9 @@ public sealed class TrickyTrials : IDotScene
         // Grates are 16 pixels square, start at column 10 and repeat every 60 columns, with a
         // 4-pixel lattice.
         for (int bx = 10; bx < b.Cols; bx += 60)
-            for (int y = sl + 9; y < sl + 25; y++)
+            for (int y = trimY + 9; y < trimY + 25; y++)
                 for (int x = bx; x < bx + 16; x++)
-                    b.Set(x, y, (x - bx) % 4 == 0 || (y - sl - 9) % 4 == 0 ? 0xB05A2Eu : 0x2A2C2Du);
+                    b.Set(x, y, (x - bx) % 4 == 0 || (y - trimY - 9) % 4 == 0 ? 0xB05A2Eu : 0x2A2C2Du);
 
         Paint.Strata(b, ground, [0x7A7D7Eu, 0x6C6F70u, 0x84878Au], 2, [0x5F6162u, 0x56595Au, 0x646768u], 16, [0x4F5152u, 0x46484Au], 12);
         for (int gx = 0; gx < b.Cols; gx += 16)
@@ -129,13 +129,13 @@ public sealed class TrickyTrials : IDotScene
     public void PaintDynamic(DotBuffer b, double t, SceneCast cast)
     {
         int ground = Ground(b);
-        int sl = (int)(ground * 0.3);
+        int trimY = (int)(ground * 0.3);
 
         for (int ox = 40, n = 0; ox < b.Cols; ox += 70, n++)
         {
             bool on = Math.Sin(t * 0.9 + n * 1.7) > -0.2;
-            b.Fill(ox, sl + 5, 6, 6, on ? 0xF9C66Au : 0x8A5A2Eu);
-            if (on) b.Fill(ox + 1, sl + 6, 4, 4, 0xFFF0B0u);
+            b.Fill(ox, trimY + 5, 6, 6, on ? 0xF9C66Au : 0x8A5A2Eu);
+            if (on) b.Fill(ox + 1, trimY + 6, 4, 4, 0xFFF0B0u);
         }
 
         int sx = (int)(b.Cols * 0.4);

@@ -84,7 +84,7 @@ namespace Kiln.Core.DotScene
             }
 
             // colourful tufts along the seabed
-            uint[] kelp = { 0xD9579B, 0x3D5BD9, 0xD8341F, 0xF1C232, 0xA34ED9 };
+            uint[] coral = { 0xD9579B, 0x3D5BD9, 0xD8341F, 0xF1C232, 0xA34ED9 };
             for (int s = 0; s < 14; s++)
             {
                 // Tufts are placed only from column 4 to trench - 8, inside the sloping trench
@@ -94,7 +94,7 @@ namespace Kiln.Core.DotScene
                 // Skips a tuft whose base would sit within 6 rows of the waterline, so it stays
                 // under water.
                 if (baseY <= water + 6) continue;
-                uint col = kelp[s % kelp.Length];
+                uint col = coral[s % coral.Length];
                 int blades = 3 + (int)(DotMath.Noise(s, 1, 31) * 6);
                 for (int i = 0; i < blades; i++)
                 {

@@ -104,8 +104,7 @@ namespace Kiln.Core.DotScene
                         // of the 7-column lava fall.
                         double d = 1 - Math.Abs(xx - lx - 3) / 23.0;
                         if (d <= 0) continue;
-                        uint lc = 0x7A2A14;
-                        if (DotMath.Dither(xx, yy, d * 0.6)) b.Set(xx, yy, lc);
+                        if (DotMath.Dither(xx, yy, d * 0.6)) b.Set(xx, yy, 0x7A2A14);
                     }
             double[] pillars = { 0.10, 0.50, 0.95 };
             for (int p = 0; p < pillars.Length; p++)
@@ -163,13 +162,13 @@ namespace Kiln.Core.DotScene
             // 1.2–3.8 s, swings 3.8–4.3 s, dirt flies out from 4.1 s and lies until 8.4 s.
             double period = 9.0, phase = Paint.Mod(t, period);
             int bx = (int)(b.Cols * 0.22), cacheX = (int)(b.Cols * 0.62) + 4, cacheY = top - 6;
-            bool spit = phase >= 1.2 && phase <= 3.8;
-            int headDip = spit && Math.Sin(t * 5) > 0 ? 1 : 0;
+            bool inspecting = phase >= 1.2 && phase <= 3.8;
+            int headDip = inspecting && Math.Sin(t * 5) > 0 ? 1 : 0;
             int bob = Math.Sin(t * 2.2) > 0.5 ? 1 : 0;
             b.Blit(PiglinBody(headDip), bx, top - 1 - bob);
             double angle = 0.10 + Math.Sin(t * 1.4) * 0.06;
             if (phase >= 0.7 && phase <= 1.2) angle = 0.9;
-            if (spit) angle = 1.5;
+            if (inspecting) angle = 1.5;
             // Arm angle climbs from 1.5 to 2.1 over the half second after the hold ends.
             if (phase >= 3.8 && phase <= 4.3) angle = 1.5 + (phase - 3.8) / 0.5 * 0.6;
             // 23 rows above the feet puts the shoulder at the top of the torso.
@@ -178,8 +177,8 @@ namespace Kiln.Core.DotScene
             // Hand sits at the end of the arm, 10.5 pixels along the rotated direction from the
             // shoulder.
             double handX = shoulderX + Math.Sin(angle) * 10.5, handY = shoulderY + Math.Cos(angle) * 10.5;
-            if (spit || (phase >= 0.95 && phase <= 1.2))
-                b.Blit(GoldIngot, (int)handX - 3, (int)handY + 2 - (spit ? 2 : 0));
+            if (inspecting || (phase >= 0.95 && phase <= 1.2))
+                b.Blit(GoldIngot, (int)handX - 3, (int)handY + 2 - (inspecting ? 2 : 0));
             if (phase >= 0.35 && phase <= 1.0)
             {
                 double f = (phase - 0.35) / 0.65;

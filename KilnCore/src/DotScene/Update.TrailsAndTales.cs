@@ -63,13 +63,13 @@ namespace Kiln.Core.DotScene
                     b.Set(x, y, c);
                 }
             }
-            double[] shells = { 0.06, 0.44, 0.93 };
-            for (int s = 0; s < shells.Length; s++)
+            double[] trees = { 0.06, 0.44, 0.93 };
+            for (int s = 0; s < trees.Length; s++)
             {
-                int cx = (int)(b.Cols * shells[s]);
-                int rim = 34 + s * 6;
-                b.Fill(cx, ground - rim, 4, rim, 0x5E3A3A);
-                for (int y = ground - rim; y < ground; y++) if (DotMath.Noise(cx, y, 5) < 0.3) b.Set(cx + 1, y, 0x4A2C2E);
+                int cx = (int)(b.Cols * trees[s]);
+                int trunkH = 34 + s * 6;
+                b.Fill(cx, ground - trunkH, 4, trunkH, 0x5E3A3A);
+                for (int y = ground - trunkH; y < ground; y++) if (DotMath.Noise(cx, y, 5) < 0.3) b.Set(cx + 1, y, 0x4A2C2E);
                 for (int yy = -18; yy <= 6; yy++)
                     for (int xx = -24; xx <= 26; xx++)
                     {
@@ -78,7 +78,7 @@ namespace Kiln.Core.DotScene
                         double k = (xx * xx) / (100.0 * 6) + (yy * yy) / (20.0 * 7);
                         if (k >= 1 || DotMath.Noise(cx + xx, yy, 6 + s) <= 0.1) continue;
                         // Colour leans to the lightest pink toward the middle, jittered by noise.
-                        b.Set(cx + xx, ground - rim + yy, DotMath.DitherRamp(new uint[] { 0xE58FB8, 0xF5B3D2, 0xFAD0E3 },
+                        b.Set(cx + xx, ground - trunkH + yy, DotMath.DitherRamp(new uint[] { 0xE58FB8, 0xF5B3D2, 0xFAD0E3 },
                             1 - k + DotMath.Noise(cx + xx, yy, 7) * 0.2, cx + xx, yy));
                     }
             }
@@ -105,13 +105,13 @@ namespace Kiln.Core.DotScene
             double s = Paint.Mod(t, 5.0);
             // The sniffer digs from 2.2 s to 4.0 s of each 5 s cycle, with its head lowered 4–5
             // rows.
-            bool brushing = s > 2.2 && s < 4.0;
-            int head = brushing ? (Math.Sin(t * 10) > 0 ? 5 : 4)
+            bool digging = s > 2.2 && s < 4.0;
+            int head = digging ? (Math.Sin(t * 10) > 0 ? 5 : 4)
                 : (s < 1.0 ? 0 : Math.Sin(t * 4) > 0 ? 1 : 0);
             int dx = (int)(b.Cols * 0.06);
-            b.Blit(Sniffer(head), dx, ground - 1 + (brushing ? 4 : 0) - (brushing ? 4 : 0));
+            b.Blit(Sniffer(head), dx, ground - 1 + (digging ? 4 : 0) - (digging ? 4 : 0));
 
-            if (brushing)
+            if (digging)
                 for (int i = 0; i < 7; i++)
                 {
                     double p = Paint.Mod(t * 3 + i * 0.15, 1);
@@ -123,14 +123,14 @@ namespace Kiln.Core.DotScene
 
             var pose = new PlayerPose();
             // The player brushes for 5.5 s of every 8 s and idles for the rest.
-            bool away = Paint.Mod(t, 8.0) < 5.5;
-            pose.ArmAngle = away ? 1.05 + Math.Sin(t * 8) * 0.22 : Player.Idle(t, new PlayerProps { Held = HeldItem.Brush }, 0).ArmAngle;
-            pose.ItemTilt = away ? -1.2 : 0;
-            pose.HeadDip = away ? 1 : 0;
+            bool brushing = Paint.Mod(t, 8.0) < 5.5;
+            pose.ArmAngle = brushing ? 1.05 + Math.Sin(t * 8) * 0.22 : Player.Idle(t, new PlayerProps { Held = HeldItem.Brush }, 0).ArmAngle;
+            pose.ItemTilt = brushing ? -1.2 : 0;
+            pose.HeadDip = brushing ? 1 : 0;
             // Player stands 20 columns right of the sand block's left edge.
             int px = (int)(b.Cols * 0.66) + 20;
             Player.Draw(b, cast.Player, new PlayerProps { Held = HeldItem.Brush }, pose, px, ground - 1, t);
-            if (away)
+            if (brushing)
                 for (int i = 0; i < 6; i++)
                 {
                     double p = Paint.Mod(t * 1.8 + i * 0.17, 1);

@@ -118,7 +118,7 @@ public sealed class VillageAndPillage : IDotScene
         {
             // Each row of the bell widens by one every two rows, from 4 to 7.
             int w = 4 + i / 2;
-            b.Fill(sx + 7 - w / 2, gy - 20 + i, w, 1, (uint)(i == 7 ? 0xC49A2Au : i % 3 == 0 ? 0xFFE27Au : 0xF5C840u));
+            b.Fill(sx + 7 - w / 2, gy - 20 + i, w, 1, i == 7 ? 0xC49A2Au : i % 3 == 0 ? 0xFFE27Au : 0xF5C840u);
         }
 
         Paint.Strata(b, gy, new uint[] { 0x5DA03F, 0x6DB34A, 0x4F8F35 }, 3, new uint[] { 0x8A5A33, 0x6F4627, 0x9B6B3F }, 30, new uint[] { 0x7F7F7F, 0x6E6E6E }, 21);

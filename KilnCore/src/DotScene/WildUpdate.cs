@@ -165,11 +165,11 @@ public sealed class WildUpdate : IDotScene
         int sp = 0;
         int px = (int)(b.Cols * 0.58);
         // While sp is 0, only the sine lights the sensor, for the stretch where it exceeds 0.85.
-        bool held = sp != 0 || Math.Sin(t * 1.3) > .85;
+        bool sensorLit = sp != 0 || Math.Sin(t * 1.3) > .85;
         for (int i = 0; i < 4; i++)
         {
             int mx = px + 3 + i * 3;
-            for (int j = 0; j < 4 + (i % 2) * 2; j++) b.Set(mx, ground - 9 - j, held ? 0x6FF4FFu : 0x0E3B45u);
+            for (int j = 0; j < 4 + (i % 2) * 2; j++) b.Set(mx, ground - 9 - j, sensorLit ? 0x6FF4FFu : 0x0E3B45u);
         }
 
         // The player sneaking with a recovery compass, ducking while the Warden roars.
@@ -182,8 +182,8 @@ public sealed class WildUpdate : IDotScene
         Player.Draw(b, cast.Player, cfg, pose, p, ground - 1, t);
 
         // A darkness pulse every 3.6s: clear close around the player, thickening further out.
-        double quake = Math.Pow(Math.Max(0, Math.Sin(t * 2 * Math.PI / 3.6)), 2) * 0.92;
-        if (quake > 0.02)
+        double darkness = Math.Pow(Math.Max(0, Math.Sin(t * 2 * Math.PI / 3.6)), 2) * 0.92;
+        if (darkness > 0.02)
         {
             double qx = p + 5, qy = ground - 16;
             for (int dy = 0; dy < b.Rows; dy++)
@@ -194,8 +194,8 @@ public sealed class WildUpdate : IDotScene
                     double ring = Math.Sqrt((dx - qx) * (dx - qx) / (30.0 * 30.0)
                         + (dy - qy) * (dy - qy) / 500.0);
                     // Coverage grows 1.6 per unit of ring beyond 0.35 and saturates at ring ≈
-                    // 0.975, scaled by quake.
-                    if (DotMath.Dither(dx, dy, quake * Math.Min(1, Math.Max(0, ring - 0.35) * 1.6))) b.Set(dx, dy, 0x020304u);
+                    // 0.975, scaled by darkness.
+                    if (DotMath.Dither(dx, dy, darkness * Math.Min(1, Math.Max(0, ring - 0.35) * 1.6))) b.Set(dx, dy, 0x020304u);
                 }
         }
     }

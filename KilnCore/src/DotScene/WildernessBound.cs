@@ -39,12 +39,11 @@ public sealed class WildernessBound : IDotScene
         Paint.Sky(b, ground, [0x1E1A3A, 0x2A2350, 0x4A3468, 0x8A4A5E, 0xD9784A]);
 
         // Tall trees, each a trunk under an autumn crown.
-        uint[][] lifts = [[0xB8322A, 0xD9483A, 0xE86A4A], [0xD9702A, 0xEA8A3A, 0xF5A64A], [0xD9B02E, 0xEACB4A, 0xF5DE6A]];
-        double[] peaks = [0.04, 0.17, 0.30, 0.60, 0.72, 0.86, 0.97];
-        for (int h = 0; h < peaks.Length; h++)
+        uint[][] crownRamps = [[0xB8322A, 0xD9483A, 0xE86A4A], [0xD9702A, 0xEA8A3A, 0xF5A64A], [0xD9B02E, 0xEACB4A, 0xF5DE6A]];
+        double[] treeFracs = [0.04, 0.17, 0.30, 0.60, 0.72, 0.86, 0.97];
+        for (int h = 0; h < treeFracs.Length; h++)
         {
-            double cx = peaks[h];
-            int px = (int)(b.Cols * cx);
+            int px = (int)(b.Cols * treeFracs[h]);
             // Tree height is between 55% and 80% of the ground row, fixed per tree by noise.
             int height = (int)(ground * (0.55 + 0.25 * DotMath.Noise(h, 0, 3)));
             bool shade = h % 2 == 1;
@@ -60,7 +59,7 @@ public sealed class WildernessBound : IDotScene
                 b.Fill(px + 3, ground - height / 3 + 1, 3, 1, 0xA86E36);
             }
             // The crown, an uneven dithered oval of autumn leaves, darker on every other tree.
-            uint[] lift = lifts[h % lifts.Length];
+            uint[] crownRamp = crownRamps[h % crownRamps.Length];
             for (int dy = -26; dy <= 6; dy++)
                 for (int dx = -9; dx <= 11; dx++)
                 {
@@ -69,7 +68,7 @@ public sealed class WildernessBound : IDotScene
                     double r2 = dx * dx / 90.0 + dy * dy / 420.0;
                     if (r2 < 1 && DotMath.Noise(px + dx, dy, 5 + h) > 0.15)
                     {
-                        uint c = DotMath.DitherRamp(lift, 1 - r2, px + dx, dy);
+                        uint c = DotMath.DitherRamp(crownRamp, 1 - r2, px + dx, dy);
                         b.Set(px + dx, ground - height + dy, shade ? DotMath.Shade(c, 0.7) : c);
                     }
                 }

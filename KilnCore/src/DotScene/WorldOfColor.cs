@@ -73,18 +73,18 @@ public sealed class WorldOfColor : IDotScene
         // clipped.
         for (var i = 0; x < b.Cols; i++)
         {
-            var w = 1 + (int)(DotMath.Noise(i, 0, 3) * 4);
-            var h = 1 + (int)(DotMath.Noise(i, 1, 3) * 2);
-            for (var band = 0; band < h; band++)
-                for (var f = 0; f < w; f++)
+            var floors = 1 + (int)(DotMath.Noise(i, 0, 3) * 4);
+            var columns = 1 + (int)(DotMath.Noise(i, 1, 3) * 2);
+            for (var col = 0; col < columns; col++)
+                for (var floor = 0; floor < floors; floor++)
                 {
                     // Stepping by 3 per tower and by 1 per floor and column walks the palette, so
                     // neighbouring blocks rarely share a colour.
-                    var c = Concrete[((i * 3 + f + band)) % Concrete.Length];
+                    var c = Concrete[((i * 3 + floor + col)) % Concrete.Length];
                     // Higher floors are shaded slightly lighter, starting at 0.78.
-                    Paint.Block(b, x + band * 16, ground - 16 * (f + 1), DotMath.Shade(c, 0.78 + 0.05 * f), 16, i);
+                    Paint.Block(b, x + col * 16, ground - 16 * (floor + 1), DotMath.Shade(c, 0.78 + 0.05 * floor), 16, i);
                 }
-            x += h * 16 + 6 + (int)(DotMath.Noise(i, 2, 3) * 18);
+            x += columns * 16 + 6 + (int)(DotMath.Noise(i, 2, 3) * 18);
         }
 
         // Patterned tiles with diamond rings
